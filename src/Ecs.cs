@@ -1,6 +1,7 @@
 using ProjectM.Network;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Unity.Collections;
 using Unity.Entities;
@@ -12,6 +13,9 @@ namespace CastleSieges;
 internal static class Ecs
 {
     public static World Server;
+
+    // item names by hash, for the spoils lines: the labels of the plugin's reward tables
+    public static readonly Dictionary<int, string> Names = RewardItems.Shattered.ToDictionary(w => w.hash, w => w.label);
 
     public static bool FindServerWorld()
     {
@@ -66,6 +70,9 @@ internal static class Ecs
     }
 
     public static bool Has<T>(this Entity e) => EM.HasComponent(e, RO<T>());
+
+    // The entity itself, so a read can be chained on it: Ecs.OfEntity(e).Read<T>().
+    public static Entity OfEntity(Entity e) => e;
 
     // A NativeArray's data can be walked directly through its buffer pointer without
     // calling into the game for each element - far faster than the safe accessors.

@@ -271,7 +271,7 @@ internal static class PieceIndex
     /// Every entity of <paramref name="kind"/> standing within <paramref name="radius"/> of any of the
     /// given points, passing <paramref name="keep"/>, and - when <paramref name="alive"/> - still existing.
     /// </summary>
-    public static List<(Entity, float3)> Near(Kind kind, IEnumerable<float2> centres, float radius,
+    public static List<(Entity e, float3 pos)> Near(Kind kind, IEnumerable<float2> centres, float radius,
         Func<float3, bool> keep = null, bool alive = true)
     {
         if (!Ready)
@@ -313,6 +313,6 @@ internal static class PieceIndex
         return result;
     }
 
-    public static List<(Entity, float3)> Near(Kind kind, float2 centre, float radius,
+    public static List<(Entity e, float3 pos)> Near(Kind kind, float2 centre, float radius,
         Func<float3, bool> keep = null, bool alive = true) => Near(kind, new[] { centre }, radius, keep, alive);
 }

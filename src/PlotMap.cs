@@ -50,6 +50,7 @@ internal sealed class PlotMap
     public float SigAt;
     public int BlocksSeen;
     public int Stairs;
+    public int FloorTiles;
     public int TerrBlocked;
     public bool FootDone;
     public bool Raised;
@@ -146,6 +147,39 @@ internal sealed class PlotMap
         return L * NN + c;
     }
     public bool Ground(int node) => node / NN == L;
+    /// <summary>
+    /// The storey a height stands on: the nearest interior floor within 1.5, or -1 when none is.
+    /// </summary>
+    public int Level(float y)
+    {
+        int row = -1; float best = 1.5f;
+        for (int b = 0; b < L; b++)
+        {
+            var d = math.abs(y - Ys[b]);
+            if (d > best) continue;
+            best = d; row = b;
+        }
+        return row;
+    }
+    /// <summary>
+    /// Calls back (i, j, level) for each cell a piece's rectangle covers, drawn in by pad on each side (a
+    /// rectangle thinner than that keeps its middle line). The level is the storey the rectangle's top
+    /// stands on, or the ground layer L when it stands on none.
+    /// </summary>
+    public void Mark((float2 min, float2 max, float top) r, float pad, Action<int, int, int> at)
+    {
+        float2 lo = r.min + pad - O, hi = r.max - pad - O;
+        float2 mid = (r.min + r.max) / 2f - O;
+        if (lo.x > hi.x) lo.x = hi.x = mid.x;
+        if (lo.y > hi.y) lo.y = hi.y = mid.y;
+        int level = Level(r.top);
+        if (level < 0) level = L;
+        int i0 = Math.Max(0, (int)math.floor(lo.x)), i1 = Math.Min(N - 1, (int)math.floor(hi.x));
+        int j0 = Math.Max(0, (int)math.floor(lo.y)), j1 = Math.Min(N - 1, (int)math.floor(hi.y));
+        for (int i = i0; i <= i1; i++)
+            for (int j = j0; j <= j1; j++)
+                at(i, j, level);
+    }
     public float3 Center(int node, float y)
     {
         int s = node / NN;
@@ -154,6 +188,27 @@ internal sealed class PlotMap
         // When the ground height is unknown, the caller's y is used.
         var gy = s < L ? Ys[s] : float.IsNaN(GroundH[c]) ? y : GroundH[c];
         return new float3(O.x + x + .5f, gy, O.y + z + .5f);
+    }
+
+    /// <summary>A world point on the map and whether a unit may stand there.</summary>
+    public readonly struct WalkPoint
+    {
+        public readonly float3 At;
+        public readonly bool pass;
+        public WalkPoint(float3 at, bool pass) { At = at; this.pass = pass; }
+        public static implicit operator float3(WalkPoint w) => w.At;
+    }
+    /// <summary>
+    /// The point at (x, z) on the node a unit at height y would stand on, at that node's height; it passes
+    /// when there is such a node and it is neither blocked nor a wall. Off the map it stays at y and fails.
+    /// </summary>
+    public WalkPoint Wp(float x, float z, float y)
+    {
+        var p = new float3(x, y, z);
+        int node = Node(p);
+        if (node < 0) return new WalkPoint(p, false);
+        p.y = Center(node, y).y;
+        return new WalkPoint(p, !Blocked[node] && !Wall[node]);
     }
 
     public void Edges(int node, List<(int, float)> into)

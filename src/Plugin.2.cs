@@ -1,3 +1,7 @@
+using System;
+using System.Linq;
+using Stunlock.Core;
+
 namespace CastleSieges
 {
 	/// <summary>
@@ -6,7 +10,17 @@ namespace CastleSieges
 	/// expression. MinHeartLevel and Weight are plain ints with no range enforced here. HeartLevels
 	/// is a single string, and no format for it is checked in this type.
 	/// </summary>
-	public readonly record struct FactionRow(string Id, string Name, string Color, int MinHeartLevel, int Weight, string Warning, string Victory, string Defeat, string HeartLevels);
+	public readonly record struct FactionRow(string Id, string Name, string Color, int MinHeartLevel, int Weight, string Warning, string Victory, string Defeat, string HeartLevels)
+	{
+		// The side the faction comes from: each faction of the sheet its own, spread round the compass,
+		// as a point far out (10 km) that way.
+		public (double X, double Z) Bearing
+		{
+			get { double a = 2 * Math.PI * Array.IndexOf(Sheets.Factions, this) / Sheets.Factions.Length; return (Math.Cos(a) * 10000, Math.Sin(a) * 10000); }
+		}
+		// How many of the faction's units are its tougher, higher-level kind.
+		public int PrefabHighLevelCount { get { var id = Id; return Sheets.Units.Count(u => u.Faction == id && u.Role == "tough"); } }
+	}
 	
 	
 	/// <summary>
@@ -77,5 +91,14 @@ namespace CastleSieges
 			(-413259500, "shattered blue ancestral Reaper", false), (886814985, "shattered purple ancestral Reaper", true), (3759455, "shattered blue ancestral Slashers", false), (1271087499, "shattered purple ancestral Slashers", true), (2142983740, "shattered blue ancestral Spear", false), (1717016192, "shattered purple ancestral Spear", true), (-1421775051, "shattered blue ancestral Sword", false), (1048769481, "shattered purple ancestral Sword", true),
 			(1579758125, "shattered blue ancestral TwinBlades", false), (1479621167, "shattered purple ancestral TwinBlades", true), (-1222824286, "shattered blue ancestral Whip", false), (1490846791, "shattered purple ancestral Whip", true)
 		};
+	}
+	
+	/// <summary>
+	/// The Raid Captain's weapon drops, from Shattered: Wp the common (blue) ones, Wu the unique (purple) ones.
+	/// </summary>
+	internal static class GearTiers
+	{
+		public static readonly PrefabGUID[] Wp = RewardItems.Shattered.Where(w => !w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
+		public static readonly PrefabGUID[] Wu = RewardItems.Shattered.Where(w => w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
 	}
 }

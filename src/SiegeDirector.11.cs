@@ -32,12 +32,12 @@ namespace CastleSieges
             float heartStandOff = Settings.F("HeartStandOff");
 
             // The positions are read once, so the whole tick uses this snapshot.
-            var blockers = s.Blockers.Where(e => EntityManager.Exists(e) && !Health.IsDead(e))
-                .Select(e => (e, p: EntityManager.GetComponentData<Translation>(e).Value)).ToList();
+            var blockers = s.Blockers.Where(e => Ecs.EM.Exists(e) && !Ecs.Read<Health>(e).IsDead)
+                .Select(e => (e, p: Ecs.EM.GetComponentData<Translation>(e).Value)).ToList();
 
             int marching = 0, fighting = 0, standing = 0, steered = 0, huntsStarted = 0;
             int hunting = 0, noWay = 0, walked = 0, closing = 0;
-            var tracked = s.Tracked.Where(e => EntityManager.Exists(e) && !Health.IsDead(e)).ToList();
+            var tracked = s.Tracked.Where(e => Ecs.EM.Exists(e) && !Ecs.Read<Health>(e).IsDead).ToList();
 
             CachePositions(tracked);
             CaptainAura(s);
@@ -383,6 +383,15 @@ namespace CastleSieges
                     + $"{huntsStarted} started a hunt; {walked} on a walked way "
                     + $"({sequence.N.Count} walked spots), {s.WayDoors.Count} door(s) on the way in.");
             }
+        }
+
+        // The door ahead of the heart route's last node when that node lies on the plot map: the first
+        // standing door on the way down the map from it, sharing the plot's door memo.
+        Entity WayDoor(Siege s, int index)
+        {
+            var plot = s.Plot;
+            if (plot == null || s.HeartRoute == null) return Entity.Null;
+            return PlotDoorsFrom(s, s.HeartRoute.G.N[index], plot.DoorMemoAll, plot.DoorMemo);
         }
     }
 }

@@ -9,7 +9,7 @@ using Stunlock.Core;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
-using static CastleSieges.CastleScan;
+using static CastleSieges.PieceIndex;
 using Entity = Unity.Entities.Entity;
 
 namespace CastleSieges;
@@ -407,7 +407,7 @@ public partial class SiegeDirector
         float2 e = across ? new float2(0.35f, 2.5f) : new float2(2.5f, 0.35f);
         return (c - e, c + e, t.y);
     }
-    static (float2 lo, float2 hi, float floor) Rect(Entity b)
+    static (float2 min, float2 max, float top) Rect(Entity b)
     {
         // Geom must run first. It drops the rectangle of a piece that has moved, before the lookup
         // below can return it.

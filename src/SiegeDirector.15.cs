@@ -118,7 +118,7 @@ public partial class SiegeDirector {
     // 1.42 is just over √2, so the search radius also reaches the square's corners.
     float rad = N / 2f * 1.42f;
     var ground = PieceIndex.Near(PieceIndex.Kind.Floor, near, rad, p => true, true)
-                    .Where(t => !NoGo(s, t.p) || m.OutSteps == 20).ToList();
+                    .Where(t => !NoGo(s, t.pos) || m.OutSteps == 20).ToList();
     m.Ys = FloorLevels(m.Y, ground);
     m.Alloc(m.Ys.Length, s.PlotSpare); // the scratch buffers are reused between recalcs; allocate them on first use
     s.PlotSpare = null;
@@ -138,7 +138,7 @@ public partial class SiegeDirector {
     if (gHeart >= 0) { m.Floor[0][gHeart] = true; if (m.Lowest[gHeart] < 0) m.Lowest[gHeart] = 0; }
     // Doors are marked after every other piece so that a dead or broken door reopens the cells
     // that the walls beside it have just blocked.
-    foreach (var (e, p, _) in Structure(s).Where(x => !IsDoor(x.e)).Concat(Structure(s).Where(x => IsDoor(x.e)))) {
+    foreach (var (e, p, _) in Structure(s).Where(x => !IsDoor(x.piece)).Concat(Structure(s).Where(x => IsDoor(x.piece)))) {
       int k = m.Level(p.y);
       if (k < 0 || !Ecs.EM.Exists(e)) continue;
       bool door = IsDoor(e);
@@ -163,11 +163,13 @@ public partial class SiegeDirector {
         if (lvl == 0) {
           // A cell already held by a standing door keeps that door and is not blocked by a later
           // piece, unless the door is open and OutSteps is under 20.
-          if (m.Blocked[i * N + j] == false && m.DoorAt[i * N + j] != 0 && DoorStands(m.DoorAt[i * N + j]) && !(m.DoorOpen[m.DoorAt[i * N + j] - 1] && m.OutSteps < 20)) return;
+          if (m.Blocked[i * N + j] == false && m.DoorAt[i * N + j] != 0 && DoorStands(m.Doors[m.DoorAt[i * N + j] - 1]) && !(m.DoorOpen[m.DoorAt[i * N + j] - 1] && m.OutSteps < 20)) return;
           if (door && S > 0) m.DoorAt[i * N + j] = (short)S; else m.Blocked[i * N + j] = true;
         }
       });
     }
+    // The flat distance between two cells of this map.
+    float HDist(int a, int b) => math.distance(new float2(a / N, a % N), new float2(b / N, b % N));
     foreach (var (e, p) in PieceIndex.Near(PieceIndex.Kind.Stairs, near, rad, p => p.y >= s.Home.y - 20f - 1.5f && p.y <= s.Home.y + 1.5f && p.y >= m.Y - 1.5f, true)) {
       if (OwnerOf(e) != s.Heart || Broken.Contains(e)) continue;
       var r = Rect(e);
@@ -219,6 +221,13 @@ public partial class SiegeDirector {
     // search can leave it.
     if (gHeart >= 0) { int src = gHeart; m.Dist[src] = 0f; m.Blocked[src] = false; m.Wall[src] = false; m.Pq.Enqueue(src, 0f); }
     s.PlotNext = m;
+  }
+  // Whether a cell is open to stand on: the heart's floor there, or open ground where no floor is, and neither
+  // a wall nor blocked.
+  static bool Open(PlotMap m, int i, int j) {
+    int q = i * m.N + j;
+    int look = m.Floor[0][q] ? q : (m.Lowest[q] < 0 ? m.L * m.NN + q : -1);
+    return look >= 0 && !m.Wall[look] && !m.Blocked[look];
   }
   static bool GPatch(PlotMap m, float3 p) {
     if (m == null) return true; // no plot yet: nothing to know

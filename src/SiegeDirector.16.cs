@@ -112,7 +112,7 @@ namespace CastleSieges
                         // ruled out.
                         ways++;
                         climb = math.max(climb, highest[i] - here);
-                        if (CastleSieges.SiegeDirector.NoGo(s, m.Center(way[foot], m.Y)))
+                        if (NoGo(s, m.Center(way[foot], m.Y)))
                             break;
                         int back = way[foot];
                         // Step back up to five cells away from the climb. Stop at ground off by
@@ -122,7 +122,7 @@ namespace CastleSieges
                             if (m.Out[way[j]] > m.OutSteps - 10)
                                 break;
                             float h = GroundH(m, way[j]);
-                            if (float.IsNaN(h) || math.abs(h - footH) > 1f || CastleSieges.SiegeDirector.NoGo(s, m.Center(way[j], m.Y)))
+                            if (float.IsNaN(h) || math.abs(h - footH) > 1f || NoGo(s, m.Center(way[j], m.Y)))
                                 break;
                             back = way[j];
                         }
@@ -154,7 +154,7 @@ namespace CastleSieges
                 // throws, the foot chosen by cost is kept.
                 foreach (var (footCell, backCell) in feet)
                 {
-                    Unity.Entities.Entity door = CastleSieges.SiegeDirector.PlotDoorsFrom(s, m.Center(backCell, m.Y), looked, cache);
+                    Unity.Entities.Entity door = PlotDoorsFrom(s, m.Center(backCell, m.Y), looked, cache);
                     if (door != Unity.Entities.Entity.Null)
                     {
                         withDoor.Add((Foot: footCell, Back: backCell, Dist: m.Dist[footCell], Door: door));
@@ -273,7 +273,7 @@ namespace CastleSieges
                             continue;
                         if (run == bestRun && m.Dist[node] >= bestDist)
                             continue;
-                        if (CastleSieges.SiegeDirector.NoGo(s, m.Center(node, m.Y)))
+                        if (NoGo(s, m.Center(node, m.Y)))
                             continue;
                         end = node;
                         bestRun = run;
@@ -282,6 +282,73 @@ namespace CastleSieges
                 }
             }
             return end;
+        }
+        // The height a node stands at: its floor's for a floor node, the ground's for a ground node, NaN where
+        // the ground there was not read.
+        private static float GroundH(CastleSieges.PlotMap m, int cell)
+        {
+            return m.Center(cell, float.NaN).y;
+        }
+        // A node's cell as (x, z) on the map.
+        private static Unity.Mathematics.int2 CellXY(CastleSieges.PlotMap m, int cell)
+        {
+            int c = cell % m.NN;
+            return new Unity.Mathematics.int2(c / m.N, c % m.N);
+        }
+        // The next node on the way in from a node (-1 at a dead end), remembered in next for the walks that
+        // pass it again.
+        private int NextOnWay(CastleSieges.PlotMap m, System.Collections.Generic.Dictionary<int, int> next, int cell)
+        {
+            if (!next.TryGetValue(cell, out int to))
+            {
+                to = Downhill(m, cell);
+                next[cell] = to;
+            }
+            return to;
+        }
+        // Whether a node of a way lies on the plot: the flood took no step outside the territory to reach it.
+        private static bool ReachedPlot(CastleSieges.PlotMap m, int cell)
+        {
+            return m.Out[cell] == 0;
+        }
+        // Two ways up stand side by side when their climbs start within 5 cells of each other, at known ground
+        // no more than 1 m apart.
+        private static bool SideBySide(CastleSieges.PlotMap m, (int Top, int Back) a, (int Top, int Back) b)
+        {
+            Unity.Mathematics.int2 p = CellXY(m, a.Top);
+            Unity.Mathematics.int2 q = CellXY(m, b.Top);
+            if (System.Math.Max(System.Math.Abs(p.x - q.x), System.Math.Abs(p.y - q.y)) > 5)
+                return false;
+            float ha = GroundH(m, a.Top);
+            float hb = GroundH(m, b.Top);
+            return !float.IsNaN(ha) && !float.IsNaN(hb) && math.abs(ha - hb) <= 1f;
+        }
+        // How far open ground runs from a cell straight toward the heart (the middle of the map): whole cells,
+        // each within MaxRise of the one before, until a floor, rock, a wall, unread ground, the plot itself
+        // or the map's edge.
+        private static int UpRun(CastleSieges.PlotMap m, int x, int z, float h)
+        {
+            Unity.Mathematics.float2 dir = new Unity.Mathematics.float2(m.N / 2 - x, m.N / 2 - z);
+            if (math.lengthsq(dir) < 1f)
+                return 0;
+            dir = math.normalize(dir);
+            int run = 0;
+            float last = h;
+            for (int step = 1; step <= m.N; step++)
+            {
+                int i = (int)math.floor(x + 0.5f + dir.x * step);
+                int j = (int)math.floor(z + 0.5f + dir.y * step);
+                if (i < 0 || j < 0 || i >= m.N || j >= m.N)
+                    break;
+                int cell = i * m.N + j;
+                int node = m.L * m.NN + cell;
+                float g = m.GroundH[cell];
+                if (m.Lowest[cell] >= 0 || m.Out[node] == 0 || m.Blocked[node] || m.Wall[node] || float.IsNaN(g) || math.abs(g - last) > CastleSieges.PlotMap.MaxRise)
+                    break;
+                last = g;
+                run++;
+            }
+            return run;
         }
         private static void ReadTerrain(CastleSieges.PlotMap m, int cell)
         {
@@ -582,7 +649,7 @@ namespace CastleSieges
                 Unity.Mathematics.float3? near = NearestOnMap(s, plot, p, 12);
                 if (!near.HasValue)
                     return 0;
-                CastleSieges.SiegeDirector.Go(e, near.Value, p, defenders);
+                Go(e, near.Value, p, defenders);
                 return 1;
             }
             if (_plotOff.TryGetValue(k, out float offUntil) && Now < offUntil)
@@ -610,7 +677,7 @@ namespace CastleSieges
                         target = plot.Center(asideNode, aside.y);
                     }
                 }
-                CastleSieges.SiegeDirector.Go(e, target, p, defenders);
+                Go(e, target, p, defenders);
                 return 1;
             }
             bool shortWay = _plotShort.TryGetValue(k, out float shortUntil) && Now < shortUntil;
@@ -655,7 +722,7 @@ namespace CastleSieges
                         }
                         // Not yet in reach of the door, so the unit goes to the last step before
                         // it, or to its own node if this is the first step.
-                        CastleSieges.SiegeDirector.Go(e, (step.HasValue && i > 0) ? step.Value : plot.Center(node, p.y), p, defenders);
+                        Go(e, (step.HasValue && i > 0) ? step.Value : plot.Center(node, p.y), p, defenders);
                         return 1;
                     }
                 }
@@ -678,7 +745,7 @@ namespace CastleSieges
                     // target 6.8 m along. max(...,0.01) avoids dividing by zero on top of the
                     // gate.
                     Unity.Mathematics.float2 before = CastleSieges.SiegeDirector.XZ(p) + toGate / math.max(gateDist, 0.01f) * math.max(0f, gateDist - reach * 0.8f);
-                    CastleSieges.SiegeDirector.Go(e, (step.HasValue && i > 0) ? step.Value : new Unity.Mathematics.float3(before.x, p.y, before.y), p, defenders);
+                    Go(e, (step.HasValue && i > 0) ? step.Value : new Unity.Mathematics.float3(before.x, p.y, before.y), p, defenders);
                     return 1;
                 }
                 if (next / plot.NN != layer)
@@ -702,7 +769,7 @@ namespace CastleSieges
             if (!step.HasValue)
                 return 0;
             _unitDoor.Remove(k);
-            CastleSieges.SiegeDirector.Go(e, step.Value, p, defenders);
+            Go(e, step.Value, p, defenders);
             return 1;
         }
         private bool ThroughOpening(CastleSieges.SiegeDirector.Siege s, Unity.Entities.Entity e, Unity.Mathematics.float3 p, System.Collections.Generic.List<CastleSieges.SiegeDirector.Defender> defenders)
@@ -748,7 +815,7 @@ namespace CastleSieges
                     dir = ((math.lengthsq(dir) < 0.01f) ? new Unity.Mathematics.float2(1f, 0f) : math.normalize(dir));
                     target = new Unity.Mathematics.float3(value.x + dir.x * 3f, value.y, value.z + dir.y * 3f);
                 }
-                CastleSieges.SiegeDirector.Go(e, target, p, defenders);
+                Go(e, target, p, defenders);
                 return true;
             }
             catch
@@ -804,7 +871,7 @@ namespace CastleSieges
                     Unity.Mathematics.float2 back = math.normalize(CastleSieges.SiegeDirector.Flat(p) - doorPos + new Unity.Mathematics.float2(0.001f, 0f));
                     value = new Unity.Mathematics.float3(doorPos.x + back.x * 2f, p.y, doorPos.y + back.y * 2f);
                 }
-                CastleSieges.SiegeDirector.Go(e, value, p, defenders);
+                Go(e, value, p, defenders);
                 return Step.Moving;
             }
             return Step.NoWay;

@@ -230,7 +230,7 @@ public partial class SiegeDirector
                 float3 at = c != Entity.Null && Ecs.EM.Exists(c) && Ecs.Has<Translation>(c) ? Ecs.Read<Translation>(c).Value : float3.zero;
                 // A siege within SiegeReach of the player is taken first; otherwise the nearest
                 // siege is chosen.
-                var own = mine.FirstOrDefault(x => math.distance(x.Home, at) <= GeoArgument.SiegeReach);
+                var own = mine.FirstOrDefault(x => math.distance(x.Home, at) <= Settings.F("CastleRadius"));
                 var pick = own ?? mine.OrderBy(x => math.distance(x.Home, at)).First();
                 // A non-admin may stop a siege away from their own castle only when it lies within
                 // RewardRadius.

@@ -102,6 +102,7 @@ public partial class SiegeDirector
             ServerChatUtils.SendSystemMessageToClient(Ecs.EM, u, ref reply);
         }
     }
+        void Say(User u, string m) { var s = new FixedString512Bytes(m); ServerChatUtils.SendSystemMessageToClient(Ecs.EM, u, ref s); }
         void HandleSiegeRequests()
     {
         while (true)

@@ -47,9 +47,9 @@ public partial class SiegeDirector
     // castles .........................................................
     readonly HashSet<long> _dirtyCastles = new(); // castles whose pieces/doors changed since last look
     readonly HashSet<long> _loadedCastles = new();
-    readonly ConcurrentQueue<(long pid, (float3 pos, int gate)[] built, float3[] towers)> _loaded = new();
+    readonly ConcurrentQueue<(long key, (float3 pos, int gate)[] trails, float3[] spots)> _loaded = new();
     readonly Dictionary<long, CastleTrails> _trailsByCastle = new();
-    readonly Dictionary<long, (float3 pos, int gate, float at)> _lastTrail = new();
+    readonly Dictionary<long, (float3 pos, int seg, float time)> _lastTrail = new();
     readonly Dictionary<long, float> _lastSample = new();
     int _nextSeg = 1;
     readonly Dictionary<long, float3> _lastInside = new(); // your units inside the castle: last floor they stood on
@@ -57,11 +57,11 @@ public partial class SiegeDirector
     readonly List<(Entity e, Entity owner, float at)> _pendingDestroy = new();
     readonly Dictionary<Entity, (CastleHeartEvent ev, float at)> _guardHearts = new();
     readonly Dictionary<long, float> _nextSteer = new();
-    readonly Dictionary<long, (float3 pos, float at)> _stuck = new();
+    readonly Dictionary<long, (float3 last, float t)> _stuck = new();
     readonly Dictionary<long, Entity> _unitDoor = new();
     readonly HashSet<long> _engaged = new();
     readonly Dictionary<long, float> _nextSwing = new();
-    readonly Dictionary<long, (float3 pos, float at)> _goal = new();
+    readonly Dictionary<long, (float3 goal, float t)> _goal = new();
     readonly Dictionary<long, (float from, float until)> _gateWalk = new();
     readonly Dictionary<long, float> _lastNearDefender = new();
     readonly Dictionary<long, (float3 pos, float at)> _still = new();

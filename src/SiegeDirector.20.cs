@@ -32,7 +32,7 @@ public partial class SiegeDirector
     /// One shared empty list; anything added to it would show up for every later reader.
     /// </summary>
     static readonly List<(float3 At, int Ver)> NoTrail = [];
-    static readonly Dictionary<Entity, (HashSet<int2> Cells, float R2)> _terrBlocks = new();
+    static readonly Dictionary<Entity, (HashSet<int2> blocks, float at)> _terrBlocks = new();
     static readonly Dictionary<(int, int), bool> _insidePlot = new();
     static float _insidePlotAt = -100f;
     static Dictionary<Entity, List<Entity>> _pieces = [];
@@ -53,7 +53,7 @@ public partial class SiegeDirector
     static readonly Dictionary<Entity, (float3 Pos, float Cap)> _geom = [];
     static readonly Dictionary<Entity, (float2 A, float2 B, float R)> _rect = [];
     static readonly HashSet<int> _toldGeom = [];
-    static readonly Dictionary<Entity, (float3 Pos, float Cap)> _geomAt = [];
+    static readonly Dictionary<Entity, (float3 at, float since)> _geomAt = [];
 
     /// <summary>
     /// Keyed by list identity, not contents: a rebuilt wall list gets a fresh grid, and a grid is
@@ -91,7 +91,7 @@ public partial class SiegeDirector
     /// <summary>
     /// Each entry pairs a short key with an id and a readable phrase.
     /// </summary>
-    internal static readonly (string, int, string)[] VfxNames =
+    internal static readonly (string name, int id, string desc)[] VfxNames =
     [
         ("crimsonnova", -346299479, "Dracula's crimson nova"),
         ("bloodsoul",   250152500,  "feeding on one of Dracula's blood souls"),
@@ -139,16 +139,16 @@ public partial class SiegeDirector
     /// <summary>
     /// Returns the first row whose Id matches exactly, or the type's default when none does.
     /// </summary>
-    internal static UnitRow fy(string id) =>
+    internal static UnitRow UnitByName(string id) =>
         Sheets.Units.FirstOrDefault(u => u.Id == id);
 
     /// <summary>
     /// Drops the height, keeping x and z as a 2D point.
     /// </summary>
-    internal static float2 ga(float3 p) => new(p.x, p.z);
+    internal static float2 Flat(float3 p) => new(p.x, p.z);
 
     /// <summary>
-    /// Same projection as ga, dropping y.
+    /// Same projection as Flat, dropping y.
     /// </summary>
     internal static float2 ge(float3 v) => new(v.x, v.z);
 

@@ -219,7 +219,7 @@ public partial class SiegeDirector
 	        if (raidLevel >= 0) Plugin.Dbg($"PVESieges: raiders come at level {raidLevel}.");
 	        int cap = Settings.B("NoRaidersAbovePlayer") ? nearby.Max(d => PlayerLevel(d.Character)) : 0;
 	        var factionUnits = Sheets.Waves.Where(w => (!string.IsNullOrEmpty(w.Faction) ? w.Faction == s.Faction.Id : s.Faction.PrefabHighLevelCount >= 2000))
-	            .Select(w => w.Unit).Concat(Sheets.Captains.Where(c => (!string.IsNullOrEmpty(c.Faction) ? c.Faction == s.Faction.Id : s.Faction.PrefabHighLevelCount >= 2000)).Select(c => c.Unit)).Concat(Sheets.Units.Where(u => u.Kind == "Vampire" || u.Kind == "Undead" || u.Kind == "Demon").Select(u => u.Id)).Distinct()
+	            .Select(w => w.Unit).Concat(Sheets.Captains.Where(c => (!string.IsNullOrEmpty(c.Faction) ? c.Faction == s.Faction.Id : s.Faction.PrefabHighLevelCount >= 2000)).Select(c => c.Unit)).Concat(Sheets.Units.Where(u => u.Role == "Vampire" || u.Role == "Undead" || u.Role == "Demon").Select(u => u.Id)).Distinct()
 	            .Select(id => Sheets.Units.FirstOrDefault(u => u.Id == id)).Where(u => u.Id != null).ToList();
 	        int swapped = 0;
 	        var captainUnits = Sheets.Captains.Where(c => (!string.IsNullOrEmpty(c.Faction) ? c.Faction == s.Faction.Id : s.Faction.PrefabHighLevelCount >= 2000))
@@ -281,6 +281,29 @@ public partial class SiegeDirector
 	        s.CollectUntil = Now + 0.5f;
 	        // Spawning leaves PhaseEnds untouched, so this limit becomes the Fighting timeout.
 	        s.PhaseEnds = Now + Settings.F("WaveTimeLimitSeconds");
+
+	        // The type and level a raider comes as: at raidLevel (-1: the unit's own). With
+	        // NoRaidersAbovePlayer a raider above the strongest defender's level is swapped for the
+	        // pool's (else the faction's) strongest unit at or below it, or brought down to it.
+	        (UnitRow, int) TypedFor(UnitRow u, List<UnitRow> pool)
+	        {
+	            if (cap <= 0 || (raidLevel >= 0 ? raidLevel : PrefabLevel(u.PrefabGuid)) <= cap) return (u, raidLevel);
+	            var lower = raidLevel >= 0 ? default : (pool ?? factionUnits).Where(x => PrefabLevel(x.PrefabGuid) <= cap).OrderByDescending(x => PrefabLevel(x.PrefabGuid)).FirstOrDefault();
+	            if (lower.Id == null) return (u, cap);
+	            swapped++;
+	            return (lower, raidLevel);
+	        }
+	        // The next spawn spot: the ground spots round the form-up in turn, the first that
+	        // SpawnGround passes; the form-up itself when none does.
+	        float3 SpotNear()
+	        {
+	            for (int n = 0; n < spots.Count; n++)
+	            {
+	                var at = spots[spotIndex++ % spots.Count];
+	                if (SpawnGround(s, ref at)) return at;
+	            }
+	            return s.FormUp;
+	        }
 	    }
 
 	    private void StepSpawns()

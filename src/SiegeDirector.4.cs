@@ -142,7 +142,7 @@ namespace CastleSieges
                     {
                         var u = from[_rng.Next(from.Count)];
                         // Repeated draws of the same unit merge into one row with a higher count.
-                        picks[u.Name] = picks.TryGetValue(u.Name, out var p) ? (p.Item1, p.Item2 + 1) : (u, 1);
+                        picks[u.Id] = picks.TryGetValue(u.Id, out var p) ? (p.Item1, p.Item2 + 1) : (u, 1);
                     }
                 }
                 Take(fodder, fodderN);
@@ -159,6 +159,21 @@ namespace CastleSieges
             Split(fodderTypes, fodderSlots);
             Split(toughTypes, total - fodderSlots);
             return planned;
+
+            // The sheet rows of this kind, with the counts the sheet gives them.
+            List<(UnitRow Unit, int Count)> PickTypes(string role) =>
+                rows.Select(r => (Unit: UnitByName(r.Unit), r.Count)).Where(t => t.Unit.Id != null && t.Unit.Role == role).ToList();
+            // The slots are shared out in proportion to the sheet's counts; the last type takes what is left.
+            void Split(List<(UnitRow Unit, int Count)> types, int slots)
+            {
+                int sum = types.Sum(t => t.Count), given = 0;
+                for (int i = 0; i < types.Count; i++)
+                {
+                    int n = i == types.Count - 1 ? slots - given
+                          : Math.Min(slots - given, (int)Math.Round((double)slots * types[i].Count / sum, MidpointRounding.AwayFromZero));
+                    if (n > 0) { planned.Add((types[i].Unit, n)); given += n; }
+                }
+            }
         }
 
         private void Collect(Siege s)

@@ -199,6 +199,26 @@ public partial class SiegeDirector
         finally { Prof.Stop("form-up search", t0, "raid upkeep"); }
     }
 
+    // The planned spot checked against the ground: kept when it is level enough, else the nearest level
+    // spot off no-go ground on 16-point rings 2 m apart out to 20 m, set on the ground where it is read;
+    // the planned spot as it is when none is.
+    private float3 SafeFormUp(Siege s, float3 want)
+    {
+        if (LevelGround(want)) return want;
+        for (float ring = 2f; ring <= 20f; ring += 2f)
+            for (int i = 0; i < 16; i++)
+            {
+                float a = i * (math.PI * 2f / 16f);
+                float3 q = new(want.x + math.cos(a) * ring, want.y, want.z + math.sin(a) * ring);
+                if (!LevelGround(q) || NoGo(s, q)) continue;
+                var (h, _, n) = GroundAt(q, q.y);
+                if (n > 0) q.y = h;
+                Plugin.Dbg($"PVESieges: the planned form-up spot wasn't level; using level ground {ring:F0} m from it.");
+                return q;
+            }
+        return want;
+    }
+
     // Level enough: where the ground reading has hits, the ground is within 1.5 m of the spot and drops
     // no more than 1.5 m; otherwise no footprint within 3 m stands 2 to 8 m off the spot's height and at
     // least three stand within 1 m of it.

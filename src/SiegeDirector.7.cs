@@ -138,6 +138,48 @@ namespace CastleSieges
             }
         }
 
+        /// How much a door is walked: the walked spots within 3 m across and 2.5 m in height of it, and one for
+        /// each journey that passes there and goes on out past the door (3 m further from the heart than it is).
+        /// Remembered per door spot in the memo.
+        private static int TrailTraffic(float3 door, float2 home, List<float3> spots, List<(float3 P, int K)> trail, Dictionary<float3, int> memo)
+        {
+            if (memo.TryGetValue(door, out int known)) return known;
+            bool AtDoor(float3 p) => math.distance(XZ(p), XZ(door)) <= 3f && math.abs(p.y - door.y) <= 2.5f;
+            float hd = math.distance(XZ(door), home);
+            int traffic = spots.Count(AtDoor);
+            var by = new HashSet<int>();
+            var beyond = new HashSet<int>();
+            foreach (var (p, k) in trail)
+            {
+                if (AtDoor(p)) by.Add(k);
+                if (math.distance(XZ(p), home) > hd + 3f) beyond.Add(k);
+            }
+            by.IntersectWith(beyond);
+            return memo[door] = traffic + by.Count;
+        }
+
+        /// The way out through a door: flat, from the heart through the door's spot, or along +x for a door
+        /// standing within 0.1 m of the heart.
+        private static float3 WedOf(Siege s, float3 door)
+        {
+            float3 o = new(door.x - s.Home.x, 0, door.z - s.Home.z);
+            return math.lengthsq(o) < 0.01f ? new float3(1, 0, 0) : math.normalize(o);
+        }
+
+        /// Whose ground a point is on: 0 for nobody's, 1 for this castle's territory, 2 for another castle's
+        /// (or a pocket hemmed in by territories).
+        private int MemberOf(Siege s, float3 p) => !NoGo(s, p) ? 0 : InTerritory(s, p) ? 1 : 2;
+
+        private enum Mat { No, Ground }
+
+        /// What the ground is at a point: No where the terrain there is water or a spot that blocks; ground
+        /// anywhere else, also where the terrain is not read or not known.
+        private static Mat MaterialAt(float3 p)
+        {
+            if (!Settings.B("PlotTerrain") || !Terrain.Ground(p, out _, out bool flag)) return Mat.Ground;
+            return flag ? Mat.No : Mat.Ground;
+        }
+
         private System.Nullable<float3> WalkedFormUp(Siege s)
         {
             try
@@ -221,9 +263,9 @@ namespace CastleSieges
                 var near = PieceIndex.Near(PieceIndex.Kind.All, home, 160f, p => p.y <= cut, true);
                 for (int i = 0; i < near.Count; i++)
                 {
-                    Entity b = near[i].E;
+                    Entity b = near[i].e;
                     if (IsWall(b) || IsDoor(b) || IsHeart(b)) continue;
-                    float3 p = near[i].P;
+                    float3 p = near[i].pos;
                     if (math.distance(XZ(p), home) > 150) continue;
                     set.All.Add(p);
                     // floor is used rather than a cast, so a spot at x = -0.5 lands in cell -1,

@@ -217,6 +217,8 @@ public partial class SiegeDirector
         }
         Plugin.Dbg($"PVESieges: broke a {what}.");
     }
+    // The bits KindOf sets for a piece; only the entrance bit is asked for by name.
+    static class Kind { public const byte Entrance = 32; }
     static bool IsEntrance(Entity e) => (KindOf(e) & Kind.Entrance) != 0;
     static bool IsEntranceRaw(Entity e)
     {
@@ -230,7 +232,7 @@ public partial class SiegeDirector
     {
         if (door == Entity.Null || !IsDoor(door)) return false;
         if (Ecs.Has<PrefabGUID>(door) && WideDoors.Contains(Ecs.Read<PrefabGUID>(door).GuidHash)) return true;
-        var (_, a, _) = Geom(door);
+        var (_, a) = Geom(door);
         // a is half the width. For example a = 4.5 gives 9 m, which counts as wide.
         return a * 2 >= 9f; // nine metres across or wider
     }
