@@ -185,7 +185,7 @@ public partial class SiegeDirector
 	        int spotIndex = 0;
             bool allAtOnce = Settings.B("AllAtOnce");   // a mixed screen raid: every type in every wave
 
-	        var waveRows = Sheets.Waves.Where(r => allAtOnce || r.Wave == s.SheetWave).ToList();
+	        var waveRows = Sheets.Waves.Where(r => (allAtOnce || r.Wave == s.SheetWave) && r.Faction == s.Faction.Id).ToList();
 	        // Dead raiders are forgotten and dropped, and living ones carry over into the new
 	        // wave.
 	        foreach (var t in s.Tracked) if (!IsAlive(t)) ForgetRaider(t);

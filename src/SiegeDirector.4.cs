@@ -123,7 +123,7 @@ namespace CastleSieges
             {
                 // Captain units join the pool. Names that do not resolve to a unit with an Id are
                 // dropped.
-                var pool = rows.Select(r => r.Unit).Concat(Sheets.Captains.Select(c => c.Unit))
+                var pool = rows.Select(r => r.Unit).Concat(Sheets.Captains.Where(c => c.Faction == s.Faction.Id).Select(c => c.Unit))
                                .Distinct().Select(UnitByName).Where(u => u.Id != null).ToList();
                 var fodder = pool.Where(u => u.Role == "fodder").ToList();
                 var tough  = pool.Where(u => u.Role == "tough").ToList();
@@ -163,15 +163,16 @@ namespace CastleSieges
             // The sheet rows of this kind, with the counts the sheet gives them.
             List<(UnitRow Unit, int Count)> PickTypes(string role) =>
                 rows.Select(r => (Unit: UnitByName(r.Unit), r.Count)).Where(t => t.Unit.Id != null && t.Unit.Role == role).ToList();
-            // The slots are shared out in proportion to the sheet's counts; the last type takes what is left.
+            // The slots are shared out in proportion to the sheet's counts, rounding the running total
+            // so the shares add up to the slots.
             void Split(List<(UnitRow Unit, int Count)> types, int slots)
             {
-                int sum = types.Sum(t => t.Count), given = 0;
-                for (int i = 0; i < types.Count; i++)
+                int sum = types.Sum(t => t.Count), seen = 0, given = 0;
+                foreach (var (unit, count) in types)
                 {
-                    int n = i == types.Count - 1 ? slots - given
-                          : Math.Min(slots - given, (int)Math.Round((double)slots * types[i].Count / sum, MidpointRounding.AwayFromZero));
-                    if (n > 0) { planned.Add((types[i].Unit, n)); given += n; }
+                    seen += count;
+                    int upTo = (int)Math.Round((double)slots * seen / sum, MidpointRounding.AwayFromZero);
+                    if (upTo > given) { planned.Add((unit, upTo - given)); given = upTo; }
                 }
             }
         }

@@ -158,8 +158,16 @@ namespace ProjectM
             if (!em.HasBuffer<BuffBuffer>(from.Character)) em.AddBuffer<BuffBuffer>(from.Character);
             em.GetBuffer<BuffBuffer>(from.Character).Add(new BuffBuffer { Entity = buff, PrefabGuid = ev.BuffPrefabGUID });
         }
-        /// <summary>Casts are visual only here: the host has no abilities.</summary>
-        public void CastAbilityServerDebugEvent(int userIndex, ref CastAbilityServerDebugEvent ev, ref FromCharacter from) { }
+        /// <summary>A cast at a point is a strike there: the caster steps up to 1.5 m of it (its spawn point moves along).</summary>
+        public void CastAbilityServerDebugEvent(int userIndex, ref CastAbilityServerDebugEvent ev, ref FromCharacter from)
+        {
+            var em = World.s_AllWorlds.Find(w => w.Name == "Server").EntityManager;
+            if (!ev.AimPosition.has_value || !em.HasComponent<SpawnTransform>(from.Character)) return;
+            var aim = ev.AimPosition.value;
+            var to = aim - em.GetComponentData<Translation>(from.Character).Value;
+            to.y = 0;
+            if (math.length(to) > 1.5f) em.SetComponentData(from.Character, new SpawnTransform { Position = aim - math.normalize(to) * 1.5f });
+        }
     }
 
     /// <summary>The prefab collection: any PrefabGUID asked for gets a prefab entity, made on first request.</summary>

@@ -85,6 +85,7 @@ public class Host
     public void Stop()
     {
         foreach (var p in _plugins) p.Unload();
+        Console.WriteLine($"[host] unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
     }
 
     private void MakeWorld()
@@ -124,6 +125,7 @@ public class Host
         _em.AddComponentData(e, new LifeTime { Duration = 1.5f });
         _em.AddComponentData(e, new NetworkId());
         _em.AddBuffer<BuffBuffer>(e);
+        _em.AddBuffer<AbilityGroupSlotBuffer>(e).Add(new AbilityGroupSlotBuffer { BaseAbilityGroupOnSlot = new PrefabGUID(guid.GuidHash ^ 0x5A5A) });
         return e;
     }
 
