@@ -15,7 +15,7 @@ internal static class Ecs
     public static World Server;
 
     // item names by hash, for the spoils lines: the labels of the plugin's reward tables
-    public static readonly Dictionary<int, string> Names = RewardItems.Shattered.ToDictionary(w => w.hash, w => w.label);
+    public static readonly Dictionary<int, string> Names = RewardItems.Books.Select(b => (b.hash, b.label)).Concat(RewardItems.JewelsT1).Concat(RewardItems.Shattered.Select(w => (w.hash, w.label))).ToDictionary(w => w.hash, w => w.label);
 
     public static bool FindServerWorld()
     {

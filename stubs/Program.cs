@@ -85,7 +85,7 @@ public class Host
     public void Stop()
     {
         foreach (var p in _plugins) p.Unload();
-        Console.WriteLine($"[host] unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
+        Console.WriteLine($"[host] unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners.Count > 0)}");
     }
 
     private void MakeWorld()
