@@ -33,6 +33,7 @@ public sealed class Server : IDisposable
         psi.ArgumentList.Add(Path.Combine(root, "stubs", "bin", config, "net10.0", "Host.dll"));
         psi.ArgumentList.Add(Path.Combine(root, "src", "bin", config, "net10.0", "PVESieges.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
+        Directory.CreateDirectory(Path.Combine(Dir, "data")); // the local app data folder must exist to be used
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Dir, "data");
         psi.Environment["HOME"] = Dir;
         using var p = Process.Start(psi)!;
