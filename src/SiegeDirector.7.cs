@@ -201,7 +201,11 @@ namespace CastleSieges
                 }
                 if (walked.Count > 0)
                 {
-                    // ground was walked but none of it lies outside the territory: fall back to the
+                    // ground was walked but none of it lies outside the territory: the edge spot most like it
+                    // that way, toward the farthest door, comes first
+                    var gateDir = gate.HasValue && Unity.Mathematics.math.lengthsq(XZ(gate.Value) - XZ(s.Home)) > 0.01f ? Unity.Mathematics.math.normalize(XZ(gate.Value) - XZ(s.Home)) : default;
+                    if (EdgeFormUp(s, gateDir, walked) is { } edge) return edge;
+                    // else fall back to the
                     // farthest point walked, which at worst is a little way inside, and say so.
                     float3 far = walked.OrderByDescending(f => Unity.Mathematics.math.distancesq(XZ(f), XZ(s.Home))).First();
                     Plugin.Dbg($"PVESieges: no walked ground outside the territory yet; forming up at the farthest walked spot, {Unity.Mathematics.math.distance(far, s.Home):F0} m from the heart.");
