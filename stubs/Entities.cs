@@ -67,12 +67,9 @@ namespace Unity.Entities
 
     public struct ComponentType
     {
-        public enum AccessMode { ReadWrite, ReadOnly }
         public TypeIndex TypeIndex;
-        public AccessMode AccessModeType;
-        public static ComponentType ReadOnly(Il2CppSystem.Type t) => new() { TypeIndex = TypeManager.GetTypeIndex(t.Managed), AccessModeType = AccessMode.ReadOnly };
+        public static ComponentType ReadOnly(Il2CppSystem.Type t) => new() { TypeIndex = TypeManager.GetTypeIndex(t.Managed) };
         public static ComponentType ReadWrite(Il2CppSystem.Type t) => new() { TypeIndex = TypeManager.GetTypeIndex(t.Managed) };
-        public static ComponentType ReadOnly<T>() => new() { TypeIndex = TypeManager.GetTypeIndex<T>(), AccessModeType = AccessMode.ReadOnly };
         public static implicit operator ComponentType(Type t) => new() { TypeIndex = TypeManager.GetTypeIndex(t) };
     }
 
@@ -87,21 +84,18 @@ namespace Unity.Entities
         public int Length => List.Count;
         public T this[int i] { get => List[i]; set => List[i] = value; }
         public void Add(T item) => List.Add(item);
-        public void RemoveAt(int i) => List.RemoveAt(i);
-        public void Clear() => List.Clear();
     }
 
     public class World
     {
         public static readonly List<World> s_AllWorlds = new();
         public string Name { get; }
-        public bool IsCreated { get; private set; } = true;
+        public bool IsCreated => true;
         public EntityManager EntityManager { get; }
         private readonly Dictionary<Type, object> _systems = new();
         public World(string name) { Name = name; EntityManager = new EntityManager(this); s_AllWorlds.Add(this); }
         public T GetExistingSystemManaged<T>() where T : class => _systems.TryGetValue(typeof(T), out var s) ? (T)s : null;
         public T AddSystem<T>(T system) where T : class { _systems[typeof(T)] = system; return system; }
-        public void Dispose() { IsCreated = false; s_AllWorlds.Remove(this); }
     }
 
     /// <summary>The entity store: per entity, each component as raw bytes in unmanaged memory, and buffers as lists.</summary>

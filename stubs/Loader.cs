@@ -24,7 +24,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; init; }
         public string Location { get; init; }
-        public object Instance { get; set; }
     }
 
     public static class Paths
@@ -133,10 +132,7 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
     }
 
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-    }
+    public static class Debug { }
 }
 
 namespace HarmonyLib

@@ -76,7 +76,6 @@ public class Host
         foreach (var (t, meta) in found)
         {
             var plugin = (BasePlugin)Activator.CreateInstance(t);
-            IL2CPPChainloader.Instance.Plugins[meta.GUID].Instance = plugin;
             _plugins.Add(plugin);
             plugin.Load();
         }
