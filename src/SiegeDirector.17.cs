@@ -228,7 +228,7 @@ public partial class SiegeDirector
                 Entity c = u.LocalCharacter.GetEntityOnServer();
                 // With no live character, distances are measured from the world origin.
                 float3 at = c != Entity.Null && Ecs.EM.Exists(c) && Ecs.Has<Translation>(c) ? Ecs.Read<Translation>(c).Value : float3.zero;
-                // A siege within SiegeReach of the player is taken first; otherwise the nearest
+                // A siege within CastleRadius of the player is taken first; otherwise the nearest
                 // siege is chosen.
                 var own = mine.FirstOrDefault(x => math.distance(x.Home, at) <= Settings.F("CastleRadius"));
                 var pick = own ?? mine.OrderBy(x => math.distance(x.Home, at)).First();
