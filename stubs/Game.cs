@@ -140,9 +140,8 @@ namespace ProjectM
 
     public static class ServerChatUtils
     {
-        /// <summary>Where system messages go: the host prints them per user.</summary>
-        public static Action<User, string> Delivered = (u, m) => Console.WriteLine($"[chat {u.CharacterName}] {m}");
-        public static void SendSystemMessageToClient(EntityManager em, User user, ref FixedString512Bytes message) => Delivered(user, message.ToString());
+        /// <summary>The host prints each message with the name of the user it reaches.</summary>
+        public static void SendSystemMessageToClient(EntityManager em, User user, ref FixedString512Bytes message) => Console.WriteLine($"[chat {user.CharacterName}] {message}");
     }
 
     /// <summary>The game's debug-event entry points that the plugin calls.</summary>
@@ -321,9 +320,8 @@ namespace ProjectM
                 m.AddComponentData(e, guid);
                 m.AddComponentData(e, new Translation { Value = pos });
                 m.AddComponentData(e, new DroppedItem { Amount = amount });
-                Dropped?.Invoke(guid, amount, pos);
+                Console.WriteLine(FormattableString.Invariant($"[drop] {amount} x {guid.GuidHash} at ({pos.x:F1}, {pos.y:F1}, {pos.z:F1})"));
             });
-        public static Action<PrefabGUID, int, float3> Dropped;
     }
     public struct DroppedItem { public int Amount; }
 }

@@ -43,7 +43,6 @@ public class Host
     private readonly Dictionary<string, Entity> _clans = new(StringComparer.OrdinalIgnoreCase);
     private readonly Queue<NetConnectionId> _connects = new();
     private readonly List<(Entity e, double at)> _corpses = new();
-    private readonly HashSet<Entity> _spawned = new();
     private World _world;
     private EntityManager _em;
     private Entity _clock;
@@ -54,8 +53,6 @@ public class Host
     {
         _client = args.Contains("--client");
         UnityEngine.Application.productName = _client ? "VRising" : "VRisingServer";
-        ServerChatUtils.Delivered = (u, m) => Console.WriteLine($"[chat {u.CharacterName}] {m}");
-        InventoryUtilitiesServer.Dropped = (g, n, p) => Console.WriteLine(FormattableString.Invariant($"[drop] {n} x {g.GuidHash} at ({p.x:F1}, {p.y:F1}, {p.z:F1})"));
         if (!_client) MakeWorld();
         // As the loader does: every plugin is listed first (an id given with --loaded stands for another
         // plugin the loader holds), then each is made and loaded.
