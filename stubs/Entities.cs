@@ -89,6 +89,8 @@ namespace Unity.Entities
     public class World
     {
         public static readonly List<World> s_AllWorlds = new();
+        /// <summary>The server world, for the stand-in's own systems.</summary>
+        internal static World Server => s_AllWorlds.Find(w => w.Name == "Server");
         public string Name { get; }
         public bool IsCreated => true;
         public EntityManager EntityManager { get; }

@@ -150,7 +150,7 @@ namespace ProjectM
         /// <summary>Puts a buff entity of that prefab in the character's BuffBuffer.</summary>
         public void ApplyBuff(FromCharacter from, ApplyBuffDebugEvent ev)
         {
-            var em = World.s_AllWorlds.Find(w => w.Name == "Server").EntityManager;
+            var em = World.Server.EntityManager;
             var buff = em.CreateEntity();
             em.AddComponentData(buff, ev.BuffPrefabGUID);
             em.AddComponentData(buff, new EntityOwner { Owner = from.Character });
@@ -160,7 +160,7 @@ namespace ProjectM
         /// <summary>A cast at a point is a strike there: the caster steps up to 1.5 m of it (its spawn point moves along).</summary>
         public void CastAbilityServerDebugEvent(int userIndex, ref CastAbilityServerDebugEvent ev, ref FromCharacter from)
         {
-            var em = World.s_AllWorlds.Find(w => w.Name == "Server").EntityManager;
+            var em = World.Server.EntityManager;
             if (!ev.AimPosition.has_value || !em.HasComponent<SpawnTransform>(from.Character)) return;
             var aim = ev.AimPosition.value;
             var to = aim - em.GetComponentData<Translation>(from.Character).Value;
@@ -197,7 +197,7 @@ namespace ProjectM
     {
         public void OnUpdate()
         {
-            var em = World.s_AllWorlds.Find(w => w.Name == "Server").EntityManager;
+            var em = World.Server.EntityManager;
             foreach (var e in em.CreateEntityQuery(typeof(ChatMessageEvent)).ToEntityArray(Allocator.Temp)) em.DestroyEntity(e);
         }
     }
@@ -207,7 +207,7 @@ namespace ProjectM
     {
         public void OnUpdate()
         {
-            var em = World.s_AllWorlds.Find(w => w.Name == "Server").EntityManager;
+            var em = World.Server.EntityManager;
             foreach (var e in em.CreateEntityQuery(typeof(DeathEvent)).ToEntityArray(Allocator.Temp)) em.DestroyEntity(e);
         }
     }
@@ -299,7 +299,7 @@ namespace ProjectM.Scripting
         /// <summary>A copy of the prefab entity for that PrefabGUID.</summary>
         public Entity InstantiateEntityImmediate(Entity owner, PrefabGUID guid)
         {
-            var world = World.s_AllWorlds.Find(w => w.Name == "Server");
+            var world = World.Server;
             if (!world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(guid, out var prefab)) return Entity.Null;
             var e = world.EntityManager.Instantiate(prefab);
             if (world.EntityManager.HasComponent<NetworkId>(e)) world.EntityManager.SetComponentData(e, new NetworkId { Normal = ++_networkIds });
