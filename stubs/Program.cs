@@ -275,7 +275,10 @@ public class Host
         var blocks = _em.AddBuffer<CastleTerritoryBlocks>(territory);
         for (float x = at.x - 20; x < at.x + 20; x += 5)
             for (float z = at.z - 20; z < at.z + 20; z += 5)
-                blocks.Add(new CastleTerritoryBlocks { BlockCoordinate = new int2((int)math.floor((math.floor(x * 2) + 6400) / 10), (int)math.floor((math.floor(z * 2) + 6400) / 10)) });
+            {
+                var tile = ProjectM.Tiles.SpaceConversion.WorldToTile(new float2(x, z)); // a block is 10 x 10 tiles
+                blocks.Add(new CastleTerritoryBlocks { BlockCoordinate = new int2(tile.x / 10, tile.y / 10) });
+            }
         var heart = _em.CreateEntity();
         _em.AddComponentData(heart, new CastleHeart { Level = level, CastleTerritoryEntity = territory, _Region = new HeartRegion { Region = new RegionBounds { center = at, extents = new float3(20, 5, 20) } } });
         _em.AddComponentData(heart, new UserOwner { Owner = owner });
@@ -295,7 +298,7 @@ public class Host
                 var (dx, dz) = side switch { 0 => (t, -12f), 1 => (t, 12f), 2 => (-12f, t), _ => (12f, t) };
                 bool alongX = side < 2;
                 var p = at + new float3(dx, 0, dz);
-                if (side == 0 && t == -2) { var door = Piece(heart, p + new float3(0, 0, 0), 2f, 0.25f, typeof(Door)); _em.SetComponentData(door, new Door { OpenState = false }); }
+                if (side == 0 && t == -2) { var door = Piece(heart, p, 2f, 0.25f, typeof(Door)); _em.SetComponentData(door, new Door { OpenState = false }); }
                 else Piece(heart, p, alongX ? 2f : 0.25f, alongX ? 0.25f : 2f, typeof(CastleWall));
             }
     }
