@@ -209,6 +209,7 @@ public class Host
             case "run": Run(double.Parse(w[1], CultureInfo.InvariantCulture)); return;
             case "kill": Kill(w); break;
             case "vblood": VBlood(w[1], int.Parse(w[2], CultureInfo.InvariantCulture)); break;
+            case "ground": Ground(w); break;
             default: Console.WriteLine($"[host] unknown command: {w[0]}"); return;
         }
         Frame();
@@ -354,6 +355,13 @@ public class Host
         var ev = _em.CreateEntity();
         _em.AddComponentData(ev, new DeathEvent { Died = e, Killer = killer });
         if (!_em.HasComponent<PlayerCharacter>(e)) _corpses.Add((e, UnityEngine.Time.timeAsDouble + 5));
+    }
+
+    /// <summary>ground X0 Z0 X1 Z1 HEIGHT [blocked]: the ground of that rectangle (whole metres, corners included).</summary>
+    private static void Ground(string[] w)
+    {
+        var n = w.Skip(1).Take(4).Select(x => int.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+        ProjectM.Terrain.TerrainData.Set(Math.Min(n[0], n[2]), Math.Min(n[1], n[3]), Math.Max(n[0], n[2]), Math.Max(n[1], n[3]), float.Parse(w[5], CultureInfo.InvariantCulture), w.Contains("blocked"));
     }
 
     /// <summary>vblood NAME GUID: NAME's character kills a V Blood of that prefab.</summary>

@@ -131,11 +131,12 @@ public class CommandTests
     {
         using var server = new Server();
         server.Settings(Server.Advanced("ChatCommandAdminOnly = false"));
-        var output = server.Run("player Ana admin at 0 0 -12\nplayer Bo at 5 0 0\nrun 2\nsay Ana !siege terrain\nsay Bo !siege terrain\nsay Bo !siege pieces\nsay Bo !siege vfx\nrun 1\n");
-        Assert.Contains("PVESieges: terrain round (0, -12) (41 x 41 m, north up; ground under you 0.0 m)", output);
-        Assert.Equal(41, Count(output, @"PVESieges: terrain \| [=@]{41}"));
-        Assert.Contains("PVESieges: terrain | ====================@====================", output);
-        Assert.Contains("[chat Ana] Terrain map round you (41 x 41 m) is in the server log", output);
+        var output = server.Run("player Ana admin at 0 0 0\nplayer Bo at 5 0 0\nground 2 -3 6 1 0 blocked\nground -8 -3 -4 1 2\nrun 2\nsay Ana !siege terrain\nsay Bo !siege terrain\nsay Bo !siege pieces\nsay Bo !siege vfx\nrun 1\n");
+        Assert.Contains("PVESieges: terrain round (0, 0) (41 x 41 m, north up; ground under you 0.0 m)", output);
+        Assert.Equal(36, Count(output, @"PVESieges: terrain \| ={41}"));
+        Assert.Equal(4, Count(output, @"PVESieges: terrain \| ={12}\^{5}={5}X{5}={14}"));
+        Assert.Contains("PVESieges: terrain | ============^^^^^===@=XXXXX==============", output);
+        Assert.Contains("[chat Ana] Terrain map round you (41 x 41 m) is in the server log: the ground under you is at 0.0 m; 25 m² water, rock, cliff or trees", output);
         Assert.Contains("[chat Bo] Only admins can read the terrain.", output);
         Assert.Contains("[chat Bo] Only admins can list pieces.", output);
         Assert.Contains("[chat Bo] Only admins can preview the effect.", output);
