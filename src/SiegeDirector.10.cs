@@ -155,12 +155,13 @@ namespace CastleSieges
                     && (Ecs.Has<Disabled>(existing) || Ecs.Has<DisabledDueToNoPlayersInRange>(existing)))
                 {
                     // A disabled buff is woken first. It is destroyed only if the Disabled tag is
-                    // still present, so the check below can re-apply it.
+                    // still present, so the check below re-applies it (the destroyed entity may
+                    // still exist this tick).
                     KeepAwake(existing);
-                    if (Ecs.Has<Disabled>(existing)) DestroyUtility.Destroy(Ecs.EM, existing);
+                    if (Ecs.Has<Disabled>(existing)) { DestroyUtility.Destroy(Ecs.EM, existing); existing = Entity.Null; }
                 }
 
-                if (!HasBuff(captain, LevelAuraSelf, out _))
+                if (existing == Entity.Null || !HasBuff(captain, LevelAuraSelf, out _))
                 {
                     var dbg = Ecs.Server.GetExistingSystemManaged<DebugEventsSystem>();
                     dbg.ApplyBuff(new FromCharacter { User = s.Owner, Character = captain },

@@ -126,8 +126,8 @@ public partial class SiegeDirector
         if (!_gateWalk.TryGetValue(k, out rest)) _gateWalk[k] = rest = (Now, 0f);
         if (Now - rest.Item1 > 15f)
         {
-            // The start is reset to now and the raider is left out until 20 s from now.
-            _gateWalk[k] = (Now, Now + 20f);
+            // The raider is left out until 20 s from now, and its next walk is timed from then.
+            _gateWalk[k] = (Now + 20f, Now + 20f);
             Plugin.Dbg("PVESieges: a raider couldn't reach the door in front of it in 15 s; stepping again for a while.");
             return false;
         }

@@ -458,13 +458,13 @@ public partial class SiegeDirector
             PlotMap plot = s.Plot;
             bool restart = s.PlotRestart;
             // The signature is rechecked only while no map is being built, the structure version
-            // has changed, and 10 s have passed. The version is recorded either way, so only a
-            // changed signature restarts the map.
+            // has changed, and 10 s have passed. The version is recorded either way, so a changed
+            // signature is kept on the siege until its map restarts (another raid may start first).
             if (plot != null && s.PlotNext == null && ver != plot.Ver && Now - plot.SigAt >= 10f)
             {
                 plot.SigAt = Now;
                 plot.Ver = ver;
-                restart = PlotSig(s, plot) != plot.Sig;
+                if (PlotSig(s, plot) != plot.Sig) restart = s.PlotRestart = true;
             }
 
             if (s.PlotNext == null && (plot == null || restart) && !started)

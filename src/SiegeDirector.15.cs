@@ -170,7 +170,7 @@ public partial class SiegeDirector {
     }
     // The flat distance between two cells of this map.
     float HDist(int a, int b) => math.distance(new float2(a / N, a % N), new float2(b / N, b % N));
-    foreach (var (e, p) in PieceIndex.Near(PieceIndex.Kind.Stairs, near, rad, p => p.y >= s.Home.y - 20f - 1.5f && p.y <= s.Home.y + 1.5f && p.y >= m.Y - 1.5f, true)) {
+    foreach (var (e, p) in PieceIndex.Near(PieceIndex.Kind.Stairs, near, rad, p => p.y >= s.Home.y - 20f - 1.5f && p.y <= s.Home.y + 1.5f && p.y >= m.Ys[^1] - 7f, true)) {
       if (OwnerOf(e) != s.Heart || Broken.Contains(e)) continue;
       var r = Rect(e);
       m.Mark(r with { min = r.min - 1f, max = r.max + 1f }, 0f, (i, j, lvl) => m.OutSteps = (byte)Math.Max(m.OutSteps, 1));
@@ -196,7 +196,7 @@ public partial class SiegeDirector {
       var ring = new List<int>();
       m.Mark(r with { min = r.min - 1.2f, max = r.max + 1.2f, top = r.top }, 0f, (i, j, lvl) => {
         if (lvl != 0 || m.Blocked[i * N + j]) return;
-        var f = m.Wp((i + 0.5f) * 5f + m.O.x, (j + 0.5f) * 5f + m.O.y, m.Y);
+        var f = m.Wp(i + 0.5f + m.O.x, j + 0.5f + m.O.y, m.Y);
         float e0 = XZ(f).x - r.min.x, w = r.max.x - XZ(f).x, n0 = XZ(f).y - r.min.y, s0 = r.max.y - XZ(f).y;
         // Along a long stair, only cells within 0.7 m of either end count as a way on or off.
         if (!f.pass || alongX && math.min(e0, w) > 0.7f || alongZ && math.min(n0, s0) > 0.7f || !Open(m, i, j)) return;

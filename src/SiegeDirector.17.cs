@@ -221,7 +221,11 @@ public partial class SiegeDirector
             var mine = _sieges.Where(x => x.Phase != Phase.Done).ToList();
             if (mine.Count == 0) { Reply("No siege is going on."); continue; }
             List<Siege> target;
-            if (r.Arg.Equals("all", StringComparison.OrdinalIgnoreCase)) target = mine;
+            if (r.Arg.Equals("all", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!u.IsAdmin) { Reply("Only admins can stop every siege (log in with adminauth first)."); continue; }
+                target = mine;
+            }
             else
             {
                 // The siege on the player's castle, else the nearest one.
@@ -317,7 +321,7 @@ public partial class SiegeDirector
                         if (owner != Entity.Null && Ecs.EM.Exists(owner) && TeamKey(owner) == team) turned |= _pendingHeart.Remove(pe);
                     }
                     // A raid already under way still plays out.
-                    var busy = _sieges.Any(x => x.Owner != Entity.Null && Ecs.EM.Exists(x.Owner) && TeamKey(x.Owner) == team);
+                    var busy = _sieges.Any(x => x.Phase != Phase.Done && x.Owner != Entity.Null && Ecs.EM.Exists(x.Owner) && TeamKey(x.Owner) == team);
                     reply = (already ? (peer ? "Your clan has" : "You have") + " already opted out of raids."
                         : (peer ? "Your clan is" : "You are") + " opted out of raids until the server restarts.")
                         + (turned ? " The raid that was coming turns back." : "") + (busy ? " The raid under way still plays out." : "") + " Type !siegeoptin to take part again.";

@@ -85,8 +85,9 @@ public class CommandTests
         using var server = new Server();
         server.Settings(Server.Regular("WarningSeconds = 3") + Server.Advanced("ChatCommandAdminOnly = false"));
         var output = server.Run("player Ana at 0 0 0\nplayer Bo at 200 0 0\ncastle Ana at 0 0 0\ncastle Bo at 200 0 0\nrun 20\n" +
-            "say Ana !siege militia\nsay Bo !siege venom\nrun 1\nmove Bo 400 0 0\nsay Bo !siegestop\nrun 1\nmove Ana 150 0 0\nsay Ana !siegestop\nrun 1\n");
+            "say Ana !siege militia\nsay Bo !siege venom\nrun 1\nmove Bo 400 0 0\nsay Bo !siegestop all\nsay Bo !siegestop\nrun 1\nmove Ana 150 0 0\nsay Ana !siegestop\nrun 1\n");
         Assert.Contains("[chat Bo] There's no siege on your castle.", output);
+        Assert.Contains("[chat Bo] Only admins can stop every siege", output);
         Assert.Contains("siege by venom stopped by Ana.", output);
         Assert.DoesNotContain("siege by militia stopped", output);
     }
