@@ -102,7 +102,7 @@ public partial class SiegeDirector
         }
 
         // For example, a second Geom value of 4 gives 2.5; anything up to 1.5 gives 0.
-        return math.max(0f, Geom(piece).Item2 - 1.5f);
+        return math.max(0f, Geom(piece).half - 1.5f);
     }
 
     // The first blocker standing on the inner part of the step from one point to the next.
@@ -130,7 +130,7 @@ public partial class SiegeDirector
 
             // A door's reach grows with its second Geom value, e.g. 3 gives 3.5 m; other pieces
             // and narrow doors use 1.5 m.
-            float reach = IsDoor(piece) ? math.max(1.5f, Geom(piece).Item2 + 0.5f) : 1.5f;
+            float reach = IsDoor(piece) ? math.max(1.5f, Geom(piece).half + 0.5f) : 1.5f;
             if (math.distance(a + ab * t, p) <= reach)
             {
                 return piece;
@@ -156,7 +156,7 @@ public partial class SiegeDirector
             // Unlike BlockerOn, t is clamped to the step, so a door just past either end still
             // counts when it is within reach of that end node.
             float t = math.saturate(math.dot(p - a, ab) / math.max(0.01f, math.lengthsq(ab)));
-            if (math.distance(a + ab * t, p) <= math.max(1.8f, Geom(piece).Item2 + 0.6f))
+            if (math.distance(a + ab * t, p) <= math.max(1.8f, Geom(piece).half + 0.6f))
             {
                 return piece;
             }
@@ -593,7 +593,7 @@ public partial class SiegeDirector
 
         // The map counts as shut in when no open-ground exit cell was reached with a distance
         // below 500.
-        m.ShutIn = nearestOut >= 500f;
+        m.ShutIn = nearestOut >= PlotMap.WallCost;
         if (!m.ShutIn || s.ToldSmallPlot)
         {
             return;
@@ -610,7 +610,7 @@ public partial class SiegeDirector
             {
                 for (int col = min.y - 1; col <= max.y + 1 && !touches; col++)
                 {
-                    if (row >= 0 && col >= 0 && row < m.N && col < m.N && m.Dist[row * m.N + col] < 500f)
+                    if (row >= 0 && col >= 0 && row < m.N && col < m.N && m.Dist[row * m.N + col] < PlotMap.WallCost)
                     {
                         touches = true;
                     }

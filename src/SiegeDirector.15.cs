@@ -47,7 +47,7 @@ public partial class SiegeDirector {
         if (m.Wall[look]) line.Append('#');
         else if (m.Blocked[look]) line.Append('X');
         else if (m.DoorAt[look] != 0) line.Append('D');
-        else if (m.Dist[look] < 500f) line.Append(floor ? 'o' : 'g');
+        else if (m.Dist[look] < PlotMap.WallCost) line.Append(floor ? 'o' : 'g');
         else line.Append(floor ? 'f' : '.');
       }
       Plugin.L.LogInfo($"PVESieges: plot | {line}");
@@ -57,17 +57,17 @@ public partial class SiegeDirector {
   // Every distinct floor height at or below the heart, down to 20 m: one level per entry, the heart's level first.
   static float[] FloorLevels(float heartY, List<(Entity e, float3 p)> tiles) {
     var ys = tiles.Select(t => t.p.y).Where(y => y <= heartY + 1.5f).OrderByDescending(y => y).ToList();
-    var lv = new List<float> { heartY };
+    var levels = new List<float> { heartY };
     foreach (var y in ys)
-      if (lv[^1] - y > 2.5f && heartY - y <= 20f && lv.Count <= 6) lv.Add(y);
-    for (int i = 1; i < lv.Count; i++) {
-      float lvi = lv[i];
+      if (levels[^1] - y > 2.5f && heartY - y <= PlotMap.Depth && levels.Count <= PlotMap.MaxLower) levels.Add(y);
+    for (int i = 1; i < levels.Count; i++) {
+      float level = levels[i];
       // Each lower level moves to the median height within 1.5 m. With tiles at 10, 9.9, 6.1, 6
       // and 5.8 and the heart at 10, the levels become 10 and 6.
-      var b = ys.Where(y => math.abs(y - lvi) <= 1.5f).OrderBy(y => y).ToList();
-      if (b.Count > 0) lv[i] = b[b.Count / 2];
+      var near = ys.Where(y => math.abs(y - level) <= 1.5f).OrderBy(y => y).ToList();
+      if (near.Count > 0) levels[i] = near[near.Count / 2];
     }
-    return lv.ToArray();
+    return levels.ToArray();
   }
   long DoorStateKey(PlotMap m) {
     long k = m.Doors.Count;
@@ -84,12 +84,12 @@ public partial class SiegeDirector {
     foreach (var (e, p, _) in Structure(s)) {
       // Doors this map already knows don't count, so only a new door changes the signature. With
       // no map, every door counts.
-      if (p.y > s.Home.y + 1.5f || p.y < s.Home.y - 20f - 1.5f || Broken.Contains(e) || !Ecs.EM.Exists(e) || IsDoor(e) && known != null && known.DoorSet.Contains(e)) continue;
+      if (p.y > s.Home.y + 1.5f || p.y < s.Home.y - PlotMap.Depth - 1.5f || Broken.Contains(e) || !Ecs.EM.Exists(e) || IsDoor(e) && known != null && known.DoorSet.Contains(e)) continue;
       Add(e);
     }
-    var ct = new List<float2> { XZ(s.Home) };
+    var home = new List<float2> { XZ(s.Home) };
     foreach (var k in new[] { PieceIndex.Kind.Floor, PieceIndex.Kind.Stairs })
-      foreach (var (e, _) in PieceIndex.Near(k, ct, 170.4f, p => p.y >= s.Home.y - 20f - 1.5f && p.y <= s.Home.y + 1.5f, true))
+      foreach (var (e, _) in PieceIndex.Near(k, home, 170.4f, p => p.y >= s.Home.y - PlotMap.Depth - 1.5f && p.y <= s.Home.y + 1.5f, true))
         if (OwnerOf(e) == s.Heart) Add(e);
     return sig * 31 + n;
   }
@@ -99,12 +99,12 @@ public partial class SiegeDirector {
     var heart = HeartCenter(s.Heart, s.Home);
     m.Y = s.Home.y;
     m.Terrain = Settings.B("PlotTerrain") && Terrain.Ground(heart, out _, out _);
-    if (m.Terrain) m.OutSteps = s.PlotWide ? 75 : 20;
+    if (m.Terrain) m.OutSteps = s.PlotWide ? PlotMap.OutsideStepsTerrain : PlotMap.OutsideStepsNarrow;
     int N = 240; // the castle's own footprint, per the tile map: the bounding box of its blocks, set back
-    var cb = BlocksOf(TerritoryOf(s.Heart)); // by the farthest cell the siegers may reach around the ring
-    if (cb.Count > 0) {
+    var blocks = BlocksOf(TerritoryOf(s.Heart)); // by the farthest cell the siegers may reach around the ring
+    if (blocks.Count > 0) {
       float x0 = float.MaxValue, z0 = float.MaxValue, x1 = float.MinValue, z1 = float.MinValue;
-      foreach (var c in cb) { x0 = math.min(x0, c.x * 5f - 3200f); x1 = math.max(x1, c.x * 5f - 3195f); z0 = math.min(z0, c.y * 5f - 3200f); z1 = math.max(z1, c.y * 5f - 3195f); }
+      foreach (var c in blocks) { x0 = math.min(x0, c.x * 5f - 3200f); x1 = math.max(x1, c.x * 5f - 3195f); z0 = math.min(z0, c.y * 5f - 3200f); z1 = math.max(z1, c.y * 5f - 3195f); }
       var h = XZ(heart);
       float reach = math.max(math.max(h.x - x0, x1 - h.x), math.max(h.y - z0, z1 - h.y)) + m.OutSteps + 6f;
       // N spans both sides of the heart. If the farthest block edge is 30 m out and OutSteps is
@@ -118,7 +118,7 @@ public partial class SiegeDirector {
     // 1.42 is just over √2, so the search radius also reaches the square's corners.
     float rad = N / 2f * 1.42f;
     var ground = PieceIndex.Near(PieceIndex.Kind.Floor, near, rad, p => true, true)
-                    .Where(t => !NoGo(s, t.pos) || m.OutSteps == 20).ToList();
+                    .Where(t => !NoGo(s, t.pos) || m.OutSteps == PlotMap.OutsideStepsNarrow).ToList();
     m.Ys = FloorLevels(m.Y, ground);
     m.Alloc(m.Ys.Length, s.PlotSpare); // the scratch buffers are reused between recalcs; allocate them on first use
     s.PlotSpare = null;
@@ -128,7 +128,7 @@ public partial class SiegeDirector {
       var r = Rect(e);
       if (!_rect.ContainsKey(e)) r = (XZ(p) - 2.5f, XZ(p) + 2.5f, p.y);
       m.Mark(r, 0.05f, (i, j, lvl) => { if (!m.Floor[k][i * N + j]) { m.Floor[k][i * N + j] = true; m.FloorTiles++; } });
-      m.Mark(r with { min = r.min - 1f, max = r.max + 1f, top = r.top }, 0f, (i, j, lvl) => m.OutSteps = (byte)Math.Max(m.OutSteps, 1));
+      m.Mark(r with { min = r.min - 1f, max = r.max + 1f }, 0f, (i, j, lvl) => m.OutSteps = (byte)Math.Max(m.OutSteps, 1));
     }
     Array.Fill(m.Lowest, (sbyte)-1);
     for (int g = 0; g < m.NN; g++)
@@ -151,10 +151,10 @@ public partial class SiegeDirector {
         if (_toldThick.Add(Ecs.Has<PrefabGUID>(e) ? Ecs.Read<PrefabGUID>(e).GuidHash : 0)) Plugin.Dbg($"PVESieges: plot walking map: piece {(Ecs.Has<PrefabGUID>(e) ? Ecs.Read<PrefabGUID>(e).GuidHash : 0)} ({r.max.x - r.min.x:F1} x {r.max.y - r.min.y:F1} m, {p.y - m.Y:+0.0;-0.0} m from the heart's floor) is too big to be a wall: left out.");
         continue;
       }
-      int S = 0;
-      // S is the door's 1-based slot, so a DoorAt of 0 means no door and DoorOpen is read at
+      int slot = 0;
+      // slot is the door's 1-based slot, so a DoorAt of 0 means no door and DoorOpen is read at
       // DoorAt - 1.
-      if (door) { m.Doors.Add(e); m.DoorOpen.Add(IsOpenDoor(e)); S = m.Doors.Count; }
+      if (door) { m.Doors.Add(e); m.DoorOpen.Add(IsOpenDoor(e)); slot = m.Doors.Count; }
       // Tags the 1 m ring round a piece with a reach class of min(4, longest side / 2.5 + 1),
       // truncated to a byte. A 5 m piece gives 3 and a 7.5 m piece gives 4, so the gathering spot
       // search, which needs 3 or more, only looks beside pieces at least 5 m long.
@@ -163,14 +163,14 @@ public partial class SiegeDirector {
         if (lvl == 0) {
           // A cell already held by a standing door keeps that door and is not blocked by a later
           // piece, unless the door is open and OutSteps is under 20.
-          if (m.Blocked[i * N + j] == false && m.DoorAt[i * N + j] != 0 && DoorStands(m.Doors[m.DoorAt[i * N + j] - 1]) && !(m.DoorOpen[m.DoorAt[i * N + j] - 1] && m.OutSteps < 20)) return;
-          if (door && S > 0) m.DoorAt[i * N + j] = (short)S; else m.Blocked[i * N + j] = true;
+          if (m.Blocked[i * N + j] == false && m.DoorAt[i * N + j] != 0 && DoorStands(m.Doors[m.DoorAt[i * N + j] - 1]) && !(m.DoorOpen[m.DoorAt[i * N + j] - 1] && m.OutSteps < PlotMap.OutsideStepsNarrow)) return;
+          if (door && slot > 0) m.DoorAt[i * N + j] = (short)slot; else m.Blocked[i * N + j] = true;
         }
       });
     }
     // The flat distance between two cells of this map.
     float HDist(int a, int b) => math.distance(new float2(a / N, a % N), new float2(b / N, b % N));
-    foreach (var (e, p) in PieceIndex.Near(PieceIndex.Kind.Stairs, near, rad, p => p.y >= s.Home.y - 20f - 1.5f && p.y <= s.Home.y + 1.5f && p.y >= m.Ys[^1] - 7f, true)) {
+    foreach (var (e, p) in PieceIndex.Near(PieceIndex.Kind.Stairs, near, rad, p => p.y >= s.Home.y - PlotMap.Depth - 1.5f && p.y <= s.Home.y + 1.5f && p.y >= m.Ys[^1] - 7f, true)) {
       if (OwnerOf(e) != s.Heart || Broken.Contains(e)) continue;
       var r = Rect(e);
       m.Mark(r with { min = r.min - 1f, max = r.max + 1f }, 0f, (i, j, lvl) => m.OutSteps = (byte)Math.Max(m.OutSteps, 1));
@@ -194,22 +194,22 @@ public partial class SiegeDirector {
       float2 wh = r.max - r.min;
       bool alongX = wh.x > wh.y * 1.3f, alongZ = wh.y > wh.x * 1.3f;
       var ring = new List<int>();
-      m.Mark(r with { min = r.min - 1.2f, max = r.max + 1.2f, top = r.top }, 0f, (i, j, lvl) => {
+      m.Mark(r with { min = r.min - 1.2f, max = r.max + 1.2f }, 0f, (i, j, lvl) => {
         if (lvl != 0 || m.Blocked[i * N + j]) return;
         var f = m.Wp(i + 0.5f + m.O.x, j + 0.5f + m.O.y, m.Y);
-        float e0 = XZ(f).x - r.min.x, w = r.max.x - XZ(f).x, n0 = XZ(f).y - r.min.y, s0 = r.max.y - XZ(f).y;
+        float fromMinX = XZ(f).x - r.min.x, toMaxX = r.max.x - XZ(f).x, fromMinZ = XZ(f).y - r.min.y, toMaxZ = r.max.y - XZ(f).y;
         // Along a long stair, only cells within 0.7 m of either end count as a way on or off.
-        if (!f.pass || alongX && math.min(e0, w) > 0.7f || alongZ && math.min(n0, s0) > 0.7f || !Open(m, i, j)) return;
+        if (!f.pass || alongX && math.min(fromMinX, toMaxX) > 0.7f || alongZ && math.min(fromMinZ, toMaxZ) > 0.7f || !Open(m, i, j)) return;
         ring.Add(i * N + j);
       });
       if (ring.Count == 0) continue;
       m.Stairs++;
-      foreach (int rg in ring) {
-        int lo2 = foot.OrderBy(f => HDist(f % m.NN, rg % m.NN)).First();
-        int anW = footLevel * m.NN + lo2, anS = headLevel * m.NN + rg;
-        if (!m.Links.TryGetValue(anW, out var ls)) m.Links[anW] = ls = new List<int>();
-        if (!m.Links.TryGetValue(anS, out var ls2)) m.Links[anS] = ls2 = new List<int>();
-        ls.Add(anS); ls2.Add(anW);
+      foreach (int ringCell in ring) {
+        int footCell = foot.OrderBy(f => HDist(f % m.NN, ringCell % m.NN)).First();
+        int footNode = footLevel * m.NN + footCell, headNode = headLevel * m.NN + ringCell;
+        if (!m.Links.TryGetValue(footNode, out var fromFoot)) m.Links[footNode] = fromFoot = new List<int>();
+        if (!m.Links.TryGetValue(headNode, out var fromHead)) m.Links[headNode] = fromHead = new List<int>();
+        fromFoot.Add(headNode); fromHead.Add(footNode);
       }
     }
     // DoorSet must be filled before PlotSig runs, so the doors this map already holds are left out
@@ -219,7 +219,7 @@ public partial class SiegeDirector {
     m.Pq = new PriorityQueue<int, float>();
     // Dist grows outward from the heart. The heart cell is cleared of block and wall marks so the
     // search can leave it.
-    if (gHeart >= 0) { int src = gHeart; m.Dist[src] = 0f; m.Blocked[src] = false; m.Wall[src] = false; m.Pq.Enqueue(src, 0f); }
+    if (gHeart >= 0) { m.Dist[gHeart] = 0f; m.Blocked[gHeart] = false; m.Wall[gHeart] = false; m.Pq.Enqueue(gHeart, 0f); }
     s.PlotNext = m;
   }
   // Whether a cell is open to stand on: the heart's floor there, or open ground where no floor is, and neither
@@ -229,7 +229,7 @@ public partial class SiegeDirector {
     int look = m.Floor[0][q] ? q : (m.Lowest[q] < 0 ? m.L * m.NN + q : -1);
     return look >= 0 && !m.Wall[look] && !m.Blocked[look];
   }
-  static bool GPatch(PlotMap m, float3 p) {
+  static bool GroundPatchClear(PlotMap m, float3 p) {
     if (m == null) return true; // no plot yet: nothing to know
     int g = m.Cell(p); if (g < 0) return true;
     int r = Math.Max(0, (int)math.floor(Settings.F("GroundPatch") / 2f));
@@ -241,7 +241,7 @@ public partial class SiegeDirector {
         // A patch running off the grid fails, while a point off the grid passes.
         if (i < 0 || j < 0 || i >= m.N || j >= m.N) return false;
         int g2 = i * m.N + j;
-        if (m.Lowest[g2] >= 0 || m.Blocked[q + g2] || m.Wall[q + g2] || m.Dist[q + g2] >= 500f) return false;
+        if (m.Lowest[g2] >= 0 || m.Blocked[q + g2] || m.Wall[q + g2] || m.Dist[q + g2] >= PlotMap.WallCost) return false;
       }
     return true;
   }
@@ -252,41 +252,41 @@ public partial class SiegeDirector {
     m.GateDone = true; // once per plot
     int q = m.L * m.NN;
     var reach = new List<int>();
-    for (int g = 0; g < m.NN; g++) if (m.Out[q + g] >= 3 && !(m.Dist[q + g] >= 500f) && !m.Blocked[q + g] && !m.Wall[q + g]) reach.Add(q + g);
+    for (int g = 0; g < m.NN; g++) if (m.Out[q + g] >= 3 && !(m.Dist[q + g] >= PlotMap.WallCost) && !m.Blocked[q + g] && !m.Wall[q + g]) reach.Add(q + g);
     // Nearest to the heart by path first. The inner loop's break relies on this order.
     reach.Sort((a, b) => m.Dist[a].CompareTo(m.Dist[b]));
     var nearest = new Dictionary<int, Entity>();
-    var nogo = new HashSet<Entity>();
-    int vis = 0;
+    var seenDoors = new HashSet<Entity>();
+    int tried = 0;
     foreach (int g in reach) {
-      if (++vis > 400) break;
-      int gg = g;
-      var h = m.Center(gg, m.Y);
-      if (NoGo(s, h)) continue;
-      if (m.Terrain) { var (_, rs, rl) = GroundAt(h, h.y); if (rl > 0 && rs > 1.5f) continue; }
-      var gdoor = PlotDoorsFrom(s, h, nogo, nearest);
-      if (gdoor != Entity.Null) {
-        var gp = PiecePos(gdoor);
-        int gbest = -1; float gbd = float.MaxValue;
+      if (++tried > 400) break;
+      int cell = g;
+      var at = m.Center(cell, m.Y);
+      if (NoGo(s, at)) continue;
+      if (m.Terrain) { var (_, drop, reads) = GroundAt(at, at.y); if (reads > 0 && drop > 1.5f) continue; }
+      var door = PlotDoorsFrom(s, at, seenDoors, nearest);
+      if (door != Entity.Null) {
+        var doorPos = PiecePos(door);
+        int bestCell = -1; float bestDist = float.MaxValue;
         foreach (float want in new float[] { 15f, 60f }) {
           float far = m.Dist[g] + want;
           foreach (int n in reach) {
             if (m.Dist[n] > far) break;
             var f = m.Center(n, m.Y);
-            float df = math.distance(XZ(f), XZ(gp));
+            float toDoor = math.distance(XZ(f), XZ(doorPos));
             // A spot must be at least 0.5 m closer to the door than the best so far to replace it.
-            if (df >= gbd - 0.5f || math.abs(f.y - gp.y) > 2f || NoGo(s, f) || (!GPatch(m, f))) continue;
-            if (m.Terrain) { var (_, ds, dl) = GroundAt(f, f.y); if (dl > 0 && ds > 1.5f) continue; }
-            if (PlotDoorsFrom(s, f, nogo, nearest) != gdoor) continue;
-            gbest = n; gbd = df;
+            if (toDoor >= bestDist - 0.5f || math.abs(f.y - doorPos.y) > 2f || NoGo(s, f) || (!GroundPatchClear(m, f))) continue;
+            if (m.Terrain) { var (_, drop, reads) = GroundAt(f, f.y); if (reads > 0 && drop > 1.5f) continue; }
+            if (PlotDoorsFrom(s, f, seenDoors, nearest) != door) continue;
+            bestCell = n; bestDist = toDoor;
           }
-          if (gbest >= 0) break;
+          if (bestCell >= 0) break;
         }
-        if (gbest < 0) Plugin.Dbg($"PVESieges: no spot at the height of the door ({gp.y:F1}) in front of it with 5 x 5 m of open ground; the nearest way in is used.");
-        else { gg = gbest; h = m.Center(gg, m.Y); }
-      } else if (!GPatch(m, h)) continue;
-      Plugin.Dbg($"PVESieges: the army forms up in front of the castle's way in{(gdoor != Entity.Null ? $" ({(IsWideGate(gdoor) ? "a wide door" : "a door or gate")} {math.distance(XZ(PiecePos(gdoor)), XZ(h)):F0} m away)" : " (an open way)")}, {m.Out[gg]} m outside your plot, {math.distance(XZ(h), XZ(s.Home)):F0} m from the heart.");
-      return m.Gate = h;
+        if (bestCell < 0) Plugin.Dbg($"PVESieges: no spot at the height of the door ({doorPos.y:F1}) in front of it with 5 x 5 m of open ground; the nearest way in is used.");
+        else { cell = bestCell; at = m.Center(cell, m.Y); }
+      } else if (!GroundPatchClear(m, at)) continue;
+      Plugin.Dbg($"PVESieges: the army forms up in front of the castle's way in{(door != Entity.Null ? $" ({(IsWideGate(door) ? "a wide door" : "a door or gate")} {math.distance(XZ(PiecePos(door)), XZ(at)):F0} m away)" : " (an open way)")}, {m.Out[cell]} m outside your plot, {math.distance(XZ(at), XZ(s.Home)):F0} m from the heart.");
+      return m.Gate = at;
     }
     return null;
   }

@@ -1,28 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using HarmonyLib;
 using ProjectM;
 using ProjectM.Network;
 using ProjectM.Shared;
 using Unity.Collections;
+using Unity.Entities;
 using Unity.Mathematics;
 namespace CastleSieges
 {
     public partial class SiegeDirector
     {
-        private Unity.Mathematics.float3? FindFoot(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m)
+        private float3? FindFoot(Siege s, PlotMap m)
         {
             // Set before searching, so it is also set when no foot is found.
             m.FootDone = true;
             int n = m.N;
-            int nN = m.NN;
-            int layer = m.L * nN;
-            System.Collections.Generic.List<int> way = new System.Collections.Generic.List<int>(256);
+            int groundBase = m.L * m.NN;
+            List<int> way = new List<int>(256);
             int bestFoot = -1;
             int bestBack = -1;
             float bestDist = float.MaxValue;
             int ways = 0;
             float climb = 0f;
-            System.Collections.Generic.List<(int Top, int Back)> feet = new System.Collections.Generic.List<(int, int)>();
-            System.Collections.Generic.Dictionary<int, int> next = new System.Collections.Generic.Dictionary<int, int>();
+            List<(int Foot, int Back)> feet = new List<(int, int)>();
+            Dictionary<int, int> next = new Dictionary<int, int>();
             // Walks start from every fourth cell in each direction on the ground layer. Only cells
             // near the outer reach of the flood are used: with OutSteps=20, Out must be at least
             // 15.
@@ -30,7 +34,7 @@ namespace CastleSieges
             {
                 for (int z = 0; z < n; z += 4)
                 {
-                    int start = layer + x * n + z;
+                    int start = groundBase + x * n + z;
                     if (m.Dist[start] == float.MaxValue)
                         continue;
                     if (m.Out[start] < m.OutSteps - 5)
@@ -73,7 +77,7 @@ namespace CastleSieges
                         if (float.IsNaN(here))
                             continue;
                         float ahead = float.MinValue;
-                        for (int j = i + 1; j < System.Math.Min(way.Count, i + 7); j++)
+                        for (int j = i + 1; j < Math.Min(way.Count, i + 7); j++)
                         {
                             float h = GroundH(m, way[j]);
                             if (!float.IsNaN(h))
@@ -117,7 +121,7 @@ namespace CastleSieges
                         int back = way[foot];
                         // Step back up to five cells away from the climb. Stop at ground off by
                         // more than 1 m, at a NoGo spot, or at cells near the flood's outer reach.
-                        for (int j = foot - 1; j >= System.Math.Max(0, foot - 5); j--)
+                        for (int j = foot - 1; j >= Math.Max(0, foot - 5); j--)
                         {
                             if (m.Out[way[j]] > m.OutSteps - 10)
                                 break;
@@ -146,70 +150,69 @@ namespace CastleSieges
             string extra = "";
             try
             {
-                System.Collections.Generic.HashSet<Unity.Entities.Entity> looked = new System.Collections.Generic.HashSet<Unity.Entities.Entity>();
-                System.Collections.Generic.Dictionary<int, Unity.Entities.Entity> cache = new System.Collections.Generic.Dictionary<int, Unity.Entities.Entity>();
-                System.Collections.Generic.List<(int Foot, int Back, float Dist, Unity.Entities.Entity Door)> withDoor = new System.Collections.Generic.List<(int, int, float, Unity.Entities.Entity)>();
+                HashSet<Entity> looked = new HashSet<Entity>();
+                Dictionary<int, Entity> cache = new Dictionary<int, Entity>();
+                List<(int Foot, int Back, float Dist, Entity Door)> withDoor = new List<(int, int, float, Entity)>();
                 // A foot whose back cell leads to a plot door is preferred over a shorter one
                 // without a door. The looked and cache sets are shared across all feet. If this
                 // throws, the foot chosen by cost is kept.
                 foreach (var (footCell, backCell) in feet)
                 {
-                    Unity.Entities.Entity door = PlotDoorsFrom(s, m.Center(backCell, m.Y), looked, cache);
-                    if (door != Unity.Entities.Entity.Null)
+                    Entity door = PlotDoorsFrom(s, m.Center(backCell, m.Y), looked, cache);
+                    if (door != Entity.Null)
                     {
                         withDoor.Add((Foot: footCell, Back: backCell, Dist: m.Dist[footCell], Door: door));
                     }
                 }
                 if (withDoor.Count > 0)
                 {
-                    var (doorFoot, doorBack, _, doorPiece) = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(withDoor, x => x.Dist));
+                    var (doorFoot, doorBack, _, doorPiece) = withDoor.OrderBy(x => x.Dist).First();
                     if (doorFoot != bestFoot)
                     {
-                        extra = ", the way up to a " + (CastleSieges.SiegeDirector.IsWideGate(doorPiece) ? "wide door" : "door or gate") + " chosen over a shorter one with none";
+                        extra = ", the way up to a " + (IsWideGate(doorPiece) ? "wide door" : "door or gate") + " chosen over a shorter one with none";
                     }
                     else
                     {
-                        extra = ", the way up leads to a " + (CastleSieges.SiegeDirector.IsWideGate(doorPiece) ? "wide door" : "door or gate");
+                        extra = ", the way up leads to a " + (IsWideGate(doorPiece) ? "wide door" : "door or gate");
                     }
                     bestFoot = doorFoot;
                     bestBack = doorBack;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.L.LogWarning($"PVESieges: looking for a way up with a gate failed: {ex.Message}");
             }
             int wide = 0;
             try
             {
-                bestBack = this.MiddleOfWayUp(s, m, feet, bestFoot, bestBack, out wide);
+                bestBack = MiddleOfWayUp(s, m, feet, bestFoot, bestBack, out wide);
             }
-            catch (System.Exception ex2)
+            catch (Exception ex)
             {
-                Plugin.L.LogWarning($"PVESieges: looking for the middle of the way up failed: {ex2.Message}");
+                Plugin.L.LogWarning($"PVESieges: looking for the middle of the way up failed: {ex.Message}");
             }
-            Unity.Mathematics.float3 value = m.Center(bestBack, m.Y);
+            float3 spot = m.Center(bestBack, m.Y);
             // Use the sampled ground height where it is known, and keep the map height where it is
             // not.
             if (!float.IsNaN(m.GroundH[bestBack % m.NN]))
             {
-                value.y = m.GroundH[bestBack % m.NN];
+                spot.y = m.GroundH[bestBack % m.NN];
             }
-            Plugin.Dbg($"PVESieges: the plot is on high ground ({((wide > 1) ? $"a wide way up, {wide} ways side by side, formed up across its middle" : "a narrow way up")}{extra}): the army forms up at the foot of the way up ({math.distance(CastleSieges.SiegeDirector.XZ(value), CastleSieges.SiegeDirector.XZ(s.Home)):F0} m from the heart, {math.distance(CastleSieges.SiegeDirector.XZ(value), CastleSieges.SiegeDirector.XZ(m.Center(bestFoot, m.Y))):F0} m before the climb starts; the way climbs up to {climb:F1} m; {ways} way(s) up found).");
-            m.Foot = value;
-            return value;
+            Plugin.Dbg($"PVESieges: the plot is on high ground ({((wide > 1) ? $"a wide way up, {wide} ways side by side, formed up across its middle" : "a narrow way up")}{extra}): the army forms up at the foot of the way up ({math.distance(XZ(spot), XZ(s.Home)):F0} m from the heart, {math.distance(XZ(spot), XZ(m.Center(bestFoot, m.Y))):F0} m before the climb starts; the way climbs up to {climb:F1} m; {ways} way(s) up found).");
+            m.Foot = spot;
+            return spot;
         }
-        private int MiddleOfWayUp(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m, System.Collections.Generic.List<(int Top, int Back)> found, int bestFoot, int bestBack, out int wide)
+        private int MiddleOfWayUp(Siege s, PlotMap m, List<(int Foot, int Back)> found, int bestFoot, int bestBack, out int wide)
         {
             int n = m.N;
-            int nN = m.NN;
-            int layer = m.L * nN;
-            System.Collections.Generic.List<(int Top, int Back)> chosen = new System.Collections.Generic.List<(int, int)>
+            int groundBase = m.L * m.NN;
+            List<(int Foot, int Back)> chosen = new List<(int, int)>
             {
                 // bestFoot always comes from the found list, so First has a match.
-                System.Linq.Enumerable.First(found, ((int Top, int Back) f) => f.Top == bestFoot)
+                found.First(f => f.Foot == bestFoot)
             };
-            System.Collections.Generic.List<(int Top, int Back)> rest = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(found, ((int Top, int Back) f) => f.Top != bestFoot));
+            List<(int Foot, int Back)> rest = found.Where(f => f.Foot != bestFoot).ToList();
             bool moved = true;
             // Repeated passes add every foot joined to the chosen group through a chain of
             // side-by-side feet, not only the direct neighbours of the first one.
@@ -219,7 +222,7 @@ namespace CastleSieges
                 for (int i = rest.Count - 1; i >= 0; i--)
                 {
                     var f = rest[i];
-                    if (System.Linq.Enumerable.Any(chosen, ((int Top, int Back) c) => SideBySide(m, c, f)))
+                    if (chosen.Any(c => SideBySide(m, c, f)))
                     {
                         chosen.Add(f);
                         rest.RemoveAt(i);
@@ -236,12 +239,12 @@ namespace CastleSieges
             int end = bestBack;
             int bestRun = -1;
             float bestDist = float.MaxValue;
-            System.Collections.Generic.HashSet<int> seen = new System.Collections.Generic.HashSet<int>();
+            HashSet<int> seen = new HashSet<int>();
             // Search a 7x7 square around each chosen back cell for a level (within 1 m), reachable
             // cell outside the territory (Out above 0) that is not near the flood's outer reach.
             foreach (var (_, back) in chosen)
             {
-                Unity.Mathematics.int2 at = CellXY(m, back);
+                int2 at = CellXY(m, back);
                 for (int i = -3; i <= 3; i++)
                 {
                     for (int j = -3; j <= 3; j++)
@@ -251,7 +254,7 @@ namespace CastleSieges
                         if (x < 0 || z < 0 || x >= n || z >= n)
                             continue;
                         int cell = x * n + z;
-                        int node = layer + cell;
+                        int node = groundBase + cell;
                         if (!seen.Add(node))
                             continue;
                         float h = m.GroundH[cell];
@@ -285,19 +288,19 @@ namespace CastleSieges
         }
         // The height a node stands at: its floor's for a floor node, the ground's for a ground node, NaN where
         // the ground there was not read.
-        private static float GroundH(CastleSieges.PlotMap m, int cell)
+        private static float GroundH(PlotMap m, int cell)
         {
             return m.Center(cell, float.NaN).y;
         }
         // A node's cell as (x, z) on the map.
-        private static Unity.Mathematics.int2 CellXY(CastleSieges.PlotMap m, int cell)
+        private static int2 CellXY(PlotMap m, int cell)
         {
             int c = cell % m.NN;
-            return new Unity.Mathematics.int2(c / m.N, c % m.N);
+            return new int2(c / m.N, c % m.N);
         }
         // The next node on the way in from a node (-1 at a dead end), remembered in next for the walks that
         // pass it again.
-        private int NextOnWay(CastleSieges.PlotMap m, System.Collections.Generic.Dictionary<int, int> next, int cell)
+        private int NextOnWay(PlotMap m, Dictionary<int, int> next, int cell)
         {
             if (!next.TryGetValue(cell, out int to))
             {
@@ -307,28 +310,28 @@ namespace CastleSieges
             return to;
         }
         // Whether a node of a way lies on the plot: the flood took no step outside the territory to reach it.
-        private static bool ReachedPlot(CastleSieges.PlotMap m, int cell)
+        private static bool ReachedPlot(PlotMap m, int cell)
         {
             return m.Out[cell] == 0;
         }
         // Two ways up stand side by side when their climbs start within 5 cells of each other, at known ground
         // no more than 1 m apart.
-        private static bool SideBySide(CastleSieges.PlotMap m, (int Top, int Back) a, (int Top, int Back) b)
+        private static bool SideBySide(PlotMap m, (int Foot, int Back) a, (int Foot, int Back) b)
         {
-            Unity.Mathematics.int2 p = CellXY(m, a.Top);
-            Unity.Mathematics.int2 q = CellXY(m, b.Top);
-            if (System.Math.Max(System.Math.Abs(p.x - q.x), System.Math.Abs(p.y - q.y)) > 5)
+            int2 p = CellXY(m, a.Foot);
+            int2 q = CellXY(m, b.Foot);
+            if (Math.Max(Math.Abs(p.x - q.x), Math.Abs(p.y - q.y)) > 5)
                 return false;
-            float ha = GroundH(m, a.Top);
-            float hb = GroundH(m, b.Top);
+            float ha = GroundH(m, a.Foot);
+            float hb = GroundH(m, b.Foot);
             return !float.IsNaN(ha) && !float.IsNaN(hb) && math.abs(ha - hb) <= 1f;
         }
         // How far open ground runs from a cell straight toward the heart (the middle of the map): whole cells,
         // each within MaxRise of the one before, until a floor, rock, a wall, unread ground, the plot itself
         // or the map's edge.
-        private static int UpRun(CastleSieges.PlotMap m, int x, int z, float h)
+        private static int UpRun(PlotMap m, int x, int z, float h)
         {
-            Unity.Mathematics.float2 dir = new Unity.Mathematics.float2(m.N / 2 - x, m.N / 2 - z);
+            float2 dir = new float2(m.N / 2 - x, m.N / 2 - z);
             if (math.lengthsq(dir) < 1f)
                 return 0;
             dir = math.normalize(dir);
@@ -343,14 +346,14 @@ namespace CastleSieges
                 int cell = i * m.N + j;
                 int node = m.L * m.NN + cell;
                 float g = m.GroundH[cell];
-                if (m.Lowest[cell] >= 0 || m.Out[node] == 0 || m.Blocked[node] || m.Wall[node] || float.IsNaN(g) || math.abs(g - last) > CastleSieges.PlotMap.MaxRise)
+                if (m.Lowest[cell] >= 0 || m.Out[node] == 0 || m.Blocked[node] || m.Wall[node] || float.IsNaN(g) || math.abs(g - last) > PlotMap.MaxRise)
                     break;
                 last = g;
                 run++;
             }
             return run;
         }
-        private static void ReadTerrain(CastleSieges.PlotMap m, int cell)
+        private static void ReadTerrain(PlotMap m, int cell)
         {
             // Marked before the early returns, so cells with a known floor and castle cells are
             // never sampled.
@@ -361,11 +364,9 @@ namespace CastleSieges
                 return;
             if (m.Castle[cell])
                 return;
-            float height;
-            bool blocked;
             // Cell index is x*N+z. The sample is taken at the cell centre, offset 0.5 from the map
             // origin.
-            if (!CastleSieges.Terrain.Ground(new Unity.Mathematics.float3(m.O.x + cell / m.N + 0.5f, m.Y, m.O.y + cell % m.N + 0.5f), out height, out blocked))
+            if (!Terrain.Ground(new float3(m.O.x + cell / m.N + 0.5f, m.Y, m.O.y + cell % m.N + 0.5f), out float height, out bool blocked))
                 return;
             m.GroundH[cell] = height;
             if (blocked)
@@ -374,7 +375,7 @@ namespace CastleSieges
                 m.TerrBlocked++;
             }
         }
-        private bool InPlotBlock(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m, int cell)
+        private bool InPlotBlock(Siege s, PlotMap m, int cell)
         {
             int bx = cell / m.N / 2;
             int bz = cell % m.N / 2;
@@ -386,8 +387,8 @@ namespace CastleSieges
             // Territory is tested once per block, at the block's centre.
             if (known == 0)
             {
-                Unity.Mathematics.float3 pos = new Unity.Mathematics.float3(m.O.x + bx * 2 + 1f, m.Y, m.O.y + bz * 2 + 1f);
-                known = (CastleSieges.SiegeDirector.InTerritory(s, pos) ? ((byte)1) : ((byte)2));
+                float3 pos = new float3(m.O.x + bx * 2 + 1f, m.Y, m.O.y + bz * 2 + 1f);
+                known = (InTerritory(s, pos) ? ((byte)1) : ((byte)2));
                 m.PlotBlock[block] = known;
             }
             return known == 1;
@@ -397,9 +398,9 @@ namespace CastleSieges
         /// leaving the queue in m.Pq so the next call continues. It returns true once the queue is
         /// empty, and then drops the queue.
         /// </summary>
-        private bool FloodPlot(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m, long t0, long budget)
+        private bool FloodPlot(Siege s, PlotMap m, long t0, long budget)
         {
-            System.Collections.Generic.PriorityQueue<int, float> pq = m.Pq;
+            PriorityQueue<int, float> pq = m.Pq;
             while (pq.TryDequeue(out var node, out var dist))
             {
                 // The queue holds stale entries for nodes that were later reached more cheaply.
@@ -410,15 +411,15 @@ namespace CastleSieges
                 // The clock is read every 64 steps, or whenever terrain reading has loaded more
                 // blocks since the last check. Loading blocks is the slow part, so the clock is
                 // checked sooner then.
-                if (((m.Steps & 0x3F) == 0 || (m.Terrain && CastleSieges.Terrain.BlocksRead != m.BlocksSeen)) && System.Diagnostics.Stopwatch.GetTimestamp() - t0 > budget)
+                if (((m.Steps & 0x3F) == 0 || (m.Terrain && Terrain.BlocksRead != m.BlocksSeen)) && Stopwatch.GetTimestamp() - t0 > budget)
                 {
-                    m.BlocksSeen = CastleSieges.Terrain.BlocksRead;
+                    m.BlocksSeen = Terrain.BlocksRead;
                     // The node is put back with its cost, so the next call expands it first
                     // instead of losing it.
                     pq.Enqueue(node, dist);
                     return false;
                 }
-                m.BlocksSeen = CastleSieges.Terrain.BlocksRead;
+                m.BlocksSeen = Terrain.BlocksRead;
                 if (m.Terrain)
                 {
                     int cell = node % m.NN;
@@ -432,7 +433,7 @@ namespace CastleSieges
                             int z = cz + j;
                             if (x >= 0 && z >= 0 && x < m.N && z < m.N)
                             {
-                                CastleSieges.SiegeDirector.ReadTerrain(m, x * m.N + z);
+                                ReadTerrain(m, x * m.N + z);
                             }
                         }
                     }
@@ -456,14 +457,14 @@ namespace CastleSieges
                     // door's cells costs nothing extra.
                     if (m.DoorAt[to] != 0 && m.DoorAt[node] != m.DoorAt[to] && !m.DoorOpen[m.DoorAt[to] - 1])
                     {
-                        step += 30f;
+                        step += PlotMap.DoorCost;
                     }
                     // Only stepping onto a wall from off it costs 500, so a path runs along a wall
                     // at normal cost. Any Dist of 500 or more therefore includes cells reached
                     // through a wall, which other code filters out.
                     if (m.Wall[to] && !m.Wall[node])
                     {
-                        step += 500f;
+                        step += PlotMap.WallCost;
                     }
                     float total = dist + step;
                     if (!(total >= m.Dist[to]))
@@ -477,7 +478,7 @@ namespace CastleSieges
             m.Pq = null;
             return true;
         }
-        private Unity.Mathematics.float3? NearestOnMap(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m, Unity.Mathematics.float3 p, int r)
+        private float3? NearestOnMap(Siege s, PlotMap m, float3 p, int r)
         {
             int cell = m.Cell(p);
             int cx;
@@ -510,11 +511,11 @@ namespace CastleSieges
                         int node = m.L * m.NN + x * m.N + z;
                         // Cells reached only at a cost of 500 or more are skipped, which covers
                         // paths through a wall.
-                        if (m.Dist[node] >= 500f)
+                        if (m.Dist[node] >= PlotMap.WallCost)
                             continue;
                         if (m.Blocked[node])
                             continue;
-                        Unity.Mathematics.float3 result = m.Center(node, p.y);
+                        float3 result = m.Center(node, p.y);
                         if (math.abs(result.y - p.y) > 3f)
                             continue;
                         return result;
@@ -523,9 +524,9 @@ namespace CastleSieges
             }
             return null;
         }
-        private static bool ClearLine(CastleSieges.PlotMap m, int layer, Unity.Mathematics.float3 a, Unity.Mathematics.float3 b)
+        private static bool ClearLine(PlotMap m, int layer, float3 a, float3 b)
         {
-            Unity.Mathematics.float2 line = CastleSieges.SiegeDirector.XZ(b) - CastleSieges.SiegeDirector.XZ(a);
+            float2 line = XZ(b) - XZ(a);
             // The line is sampled every 0.5 m: 3.2 m gives 7 samples. The start cell is ignored so
             // that a unit standing in a blocked cell can still leave it. For a == b there are no
             // samples, and the result is true.
@@ -533,8 +534,8 @@ namespace CastleSieges
             int startCell = m.Cell(a);
             for (int i = 1; i <= steps; i++)
             {
-                Unity.Mathematics.float2 point = CastleSieges.SiegeDirector.XZ(a) + line * ((float)i / (float)steps);
-                int cell = m.Cell(new Unity.Mathematics.float3(point.x, 0f, point.y));
+                float2 point = XZ(a) + line * ((float)i / steps);
+                int cell = m.Cell(new float3(point.x, 0f, point.y));
                 if (cell < 0)
                     return false;
                 if (cell != startCell)
@@ -549,15 +550,15 @@ namespace CastleSieges
             }
             return true;
         }
-        private bool DoorStands(Unity.Entities.Entity d)
+        private bool DoorStands(Entity d)
         {
-            if (CastleSieges.Ecs.EM.Exists(d) && !Broken.Contains(d) && !CastleSieges.Ecs.Has<ProjectM.Dead>(d))
+            if (Ecs.EM.Exists(d) && !Broken.Contains(d) && !Ecs.Has<Dead>(d))
             {
-                return !CastleSieges.SiegeDirector.IsOpenDoor(d);
+                return !IsOpenDoor(d);
             }
             return false;
         }
-        private int PlotNode(CastleSieges.SiegeDirector.Siege s, CastleSieges.PlotMap m, Unity.Mathematics.float3 p)
+        private int PlotNode(Siege s, PlotMap m, float3 p)
         {
             if (m == null)
                 return -1;
@@ -574,7 +575,7 @@ namespace CastleSieges
             }
             return node;
         }
-        private int AlongWay(CastleSieges.PlotMap m, int node, int steps)
+        private int AlongWay(PlotMap m, int node, int steps)
         {
             int at = node;
             int layer = node / m.NN;
@@ -595,7 +596,7 @@ namespace CastleSieges
             }
             return at;
         }
-        private int Downhill(CastleSieges.PlotMap m, int node)
+        private int Downhill(PlotMap m, int node)
         {
             // Only once the flood is done are distances final, so the downhill neighbour can be
             // cached. In the cache, -2 means not computed and -1 means no lower neighbour. The
@@ -605,7 +606,7 @@ namespace CastleSieges
                 if (m.Next == null || m.Next.Length != m.Dist.Length)
                 {
                     m.Next = new int[m.Dist.Length];
-                    System.Array.Fill(m.Next, -2);
+                    Array.Fill(m.Next, -2);
                 }
                 int known = m.Next[node];
                 if (known != -2)
@@ -616,7 +617,7 @@ namespace CastleSieges
             }
             return DownhillNow(m, node);
         }
-        private int DownhillNow(CastleSieges.PlotMap m, int node)
+        private int DownhillNow(PlotMap m, int node)
         {
             m.Edges(node, _edges);
             int result = -1;
@@ -636,9 +637,9 @@ namespace CastleSieges
         /// Returns 0 when the map cannot steer this unit, 1 when it was sent somewhere, and 2 when
         /// it stopped at a standing door within reach, with home set there.
         /// </summary>
-        private int PlotStep(CastleSieges.SiegeDirector.Siege s, Unity.Entities.Entity e, Unity.Mathematics.float3 p, long k, bool stalled, System.Collections.Generic.List<CastleSieges.SiegeDirector.Defender> defenders, float reach, System.Collections.Generic.List<(Unity.Entities.Entity E, Unity.Mathematics.float3 Pos)> gates)
+        private int PlotStep(Siege s, Entity e, float3 p, long k, bool stalled, List<Defender> defenders, float reach, List<(Entity E, float3 Pos)> gates)
         {
-            CastleSieges.PlotMap plot = s.Plot;
+            PlotMap plot = s.Plot;
             int node = PlotNode(s, plot, p);
             if (node < 0)
             {
@@ -646,7 +647,7 @@ namespace CastleSieges
                 // but only on terrain maps.
                 if (plot == null || !plot.Terrain)
                     return 0;
-                Unity.Mathematics.float3? near = NearestOnMap(s, plot, p, 12);
+                float3? near = NearestOnMap(s, plot, p, 12);
                 if (!near.HasValue)
                     return 0;
                 Go(e, near.Value, p, defenders);
@@ -656,23 +657,23 @@ namespace CastleSieges
             {
                 // Loose following: a goal set under 4 s ago and still more than 3 m away is kept
                 // unless the unit stalls.
-                if (_goal.TryGetValue(k, out var goal) && Now - goal.Item2 < 4f && math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(goal.Item1)) > 3f && !stalled)
+                if (_goal.TryGetValue(k, out var goal) && Now - goal.t < 4f && math.distance(XZ(p), XZ(goal.goal)) > 3f && !stalled)
                     return 1;
                 // k%11 spreads units over 15..25 cells ahead so they do not all aim at one cell.
                 int ahead = AlongWay(plot, node, 15 + (int)((ulong)k % 11uL));
                 if (ahead < 0)
                     return 0;
-                Unity.Mathematics.float3 target = plot.Center(ahead, p.y);
+                float3 target = plot.Center(ahead, p.y);
                 if (stalled)
                 {
-                    Unity.Mathematics.float2 dir = math.normalize(CastleSieges.SiegeDirector.XZ(target) - CastleSieges.SiegeDirector.XZ(p) + new Unity.Mathematics.float2(0.001f, 0f));
+                    float2 dir = math.normalize(XZ(target) - XZ(p) + new float2(0.001f, 0f));
                     // A stalled unit shifts 4 m sideways, left or right by the parity of k. The
                     // shift is kept only if the side cell is on the same layer, passable, not
                     // behind a wall, and within 1 m of the target's height.
-                    Unity.Mathematics.float2 side = new Unity.Mathematics.float2(0f - dir.y, dir.x) * ((((ulong)k & 1uL) == 0L) ? 4f : (-4f));
-                    Unity.Mathematics.float3 aside = new Unity.Mathematics.float3(target.x + side.x, target.y, target.z + side.y);
+                    float2 side = new float2(-dir.y, dir.x) * ((k & 1) == 0 ? 4f : -4f);
+                    float3 aside = new float3(target.x + side.x, target.y, target.z + side.y);
                     int asideNode = PlotNode(s, plot, aside);
-                    if (asideNode >= 0 && asideNode / plot.NN == ahead / plot.NN && !plot.Blocked[asideNode] && !plot.Wall[asideNode] && plot.Dist[asideNode] < 500f && math.abs(plot.Center(asideNode, aside.y).y - target.y) <= 1f)
+                    if (asideNode >= 0 && asideNode / plot.NN == ahead / plot.NN && !plot.Blocked[asideNode] && !plot.Wall[asideNode] && plot.Dist[asideNode] < PlotMap.WallCost && math.abs(plot.Center(asideNode, aside.y).y - target.y) <= 1f)
                     {
                         target = plot.Center(asideNode, aside.y);
                     }
@@ -698,7 +699,7 @@ namespace CastleSieges
                     return 0;
                 }
             }
-            Unity.Mathematics.float3? step = null;
+            float3? step = null;
             int layer = node / plot.NN;
             for (int i = 0; i < (shortWay ? 2 : 10); i++)
             {
@@ -708,13 +709,13 @@ namespace CastleSieges
                 short doorIndex = plot.DoorAt[next];
                 if (doorIndex != 0 && plot.DoorAt[node] != doorIndex)
                 {
-                    Unity.Entities.Entity door = plot.Doors[doorIndex - 1];
+                    Entity door = plot.Doors[doorIndex - 1];
                     if (DoorStands(door))
                     {
                         s.PlotDoors.Add(door);
                         _unitDoor[k] = door;
-                        Unity.Mathematics.float3 doorPos = CastleSieges.SiegeDirector.PiecePos(door);
-                        if (math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(doorPos)) <= reach + CastleSieges.SiegeDirector.WideBy(door))
+                        float3 doorPos = PiecePos(door);
+                        if (math.distance(XZ(p), XZ(doorPos)) <= reach + WideBy(door))
                         {
                             SetHome(e, p);
                             _goal.Remove(k);
@@ -726,26 +727,26 @@ namespace CastleSieges
                         return 1;
                     }
                 }
-                Unity.Mathematics.float3 nextPos = plot.Center(next, p.y);
-                Unity.Entities.Entity gate = ((gates != null) ? CastleSieges.SiegeDirector.DoorOn(p, nextPos, gates) : Unity.Entities.Entity.Null);
-                if (gate != Unity.Entities.Entity.Null && DoorStands(gate))
+                float3 nextPos = plot.Center(next, p.y);
+                Entity gate = ((gates != null) ? DoorOn(p, nextPos, gates) : Entity.Null);
+                if (gate != Entity.Null && DoorStands(gate))
                 {
                     s.PlotDoors.Add(gate);
                     _unitDoor[k] = gate;
-                    Unity.Mathematics.float3 gatePos = CastleSieges.SiegeDirector.PiecePos(gate);
-                    if (math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(gatePos)) <= reach + CastleSieges.SiegeDirector.WideBy(gate))
+                    float3 gatePos = PiecePos(gate);
+                    if (math.distance(XZ(p), XZ(gatePos)) <= reach + WideBy(gate))
                     {
                         SetHome(e, p);
                         _goal.Remove(k);
                         return 2;
                     }
-                    Unity.Mathematics.float2 toGate = CastleSieges.SiegeDirector.XZ(gatePos) - CastleSieges.SiegeDirector.XZ(p);
+                    float2 toGate = XZ(gatePos) - XZ(p);
                     float gateDist = math.length(toGate);
                     // Stop 0.8 of reach short of the gate. Gate 10 m away with reach 4 gives a
                     // target 6.8 m along. max(...,0.01) avoids dividing by zero on top of the
                     // gate.
-                    Unity.Mathematics.float2 before = CastleSieges.SiegeDirector.XZ(p) + toGate / math.max(gateDist, 0.01f) * math.max(0f, gateDist - reach * 0.8f);
-                    Go(e, (step.HasValue && i > 0) ? step.Value : new Unity.Mathematics.float3(before.x, p.y, before.y), p, defenders);
+                    float2 before = XZ(p) + toGate / math.max(gateDist, 0.01f) * math.max(0f, gateDist - reach * 0.8f);
+                    Go(e, (step.HasValue && i > 0) ? step.Value : new float3(before.x, p.y, before.y), p, defenders);
                     return 1;
                 }
                 if (next / plot.NN != layer)
@@ -759,7 +760,7 @@ namespace CastleSieges
                 }
                 // The first step is always taken. Later steps need a clear line and no wall from
                 // where the unit stands.
-                if (i >= 1 && (!ClearLine(plot, layer, p, nextPos) || CastleSieges.SiegeDirector.WallBetween(p, nextPos, _walls)))
+                if (i >= 1 && (!ClearLine(plot, layer, p, nextPos) || WallBetween(p, nextPos, _walls)))
                     break;
                 step = nextPos;
                 node = next;
@@ -772,30 +773,30 @@ namespace CastleSieges
             Go(e, step.Value, p, defenders);
             return 1;
         }
-        private bool ThroughOpening(CastleSieges.SiegeDirector.Siege s, Unity.Entities.Entity e, Unity.Mathematics.float3 p, System.Collections.Generic.List<CastleSieges.SiegeDirector.Defender> defenders)
+        private bool ThroughOpening(Siege s, Entity e, float3 p, List<Defender> defenders)
         {
-            long t0 = CastleSieges.Prof.Start();
+            long t0 = Prof.Start();
             try
             {
-                Unity.Mathematics.float3 home = CastleSieges.SiegeDirector.HeartCenter(s.Heart, s.Home);
-                float away = math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(home));
-                Unity.Mathematics.float3? best = null;
+                float3 home = HeartCenter(s.Heart, s.Home);
+                float away = math.distance(XZ(p), XZ(home));
+                float3? best = null;
                 float bestScore = float.MaxValue;
-                foreach (Unity.Entities.Entity obstacle in s.Obstacles)
+                foreach (Entity obstacle in s.Obstacles)
                 {
                     // Candidates are entrances, and doors that exist and are open.
-                    if (!CastleSieges.SiegeDirector.IsEntrance(obstacle) && (!CastleSieges.SiegeDirector.IsDoor(obstacle) || !CastleSieges.Ecs.EM.Exists(obstacle) || !CastleSieges.SiegeDirector.IsOpenDoor(obstacle)))
+                    if (!IsEntrance(obstacle) && (!IsDoor(obstacle) || !Ecs.EM.Exists(obstacle) || !IsOpenDoor(obstacle)))
                         continue;
-                    Unity.Mathematics.float3 opening = CastleSieges.SiegeDirector.PiecePos(obstacle);
+                    float3 opening = PiecePos(obstacle);
                     if (math.abs(opening.y - p.y) > 3f)
                         continue;
-                    float dist = math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(opening));
+                    float dist = math.distance(XZ(p), XZ(opening));
                     // An opening must be within 40 m and 3 m of height, and at least 1 m closer to
                     // the heart than the unit. There must be no wall in between unless the unit is
                     // within 2.5 m.
-                    if (dist > 40f || math.distance(CastleSieges.SiegeDirector.XZ(opening), CastleSieges.SiegeDirector.XZ(home)) >= away - 1f || (dist > 2.5f && CastleSieges.SiegeDirector.WallBetween(p, opening, _walls)))
+                    if (dist > 40f || math.distance(XZ(opening), XZ(home)) >= away - 1f || (dist > 2.5f && WallBetween(p, opening, _walls)))
                         continue;
-                    float score = dist + math.distance(CastleSieges.SiegeDirector.XZ(opening), CastleSieges.SiegeDirector.XZ(home));
+                    float score = dist + math.distance(XZ(opening), XZ(home));
                     if (score < bestScore)
                     {
                         bestScore = score;
@@ -804,16 +805,16 @@ namespace CastleSieges
                 }
                 if (!best.HasValue)
                     return false;
-                Unity.Mathematics.float3 value = best.Value;
-                Unity.Mathematics.float3 target = value;
+                float3 spot = best.Value;
+                float3 target = spot;
                 // Already in the opening, so aim 3 m past it toward the heart. If that direction
                 // is zero, aim the way the unit was heading, or along +x as a last resort.
-                if (math.distance(CastleSieges.SiegeDirector.XZ(p), CastleSieges.SiegeDirector.XZ(value)) <= 2.5f)
+                if (math.distance(XZ(p), XZ(spot)) <= 2.5f)
                 {
-                    Unity.Mathematics.float2 dir = CastleSieges.SiegeDirector.XZ(home) - CastleSieges.SiegeDirector.XZ(value);
-                    dir = ((math.lengthsq(dir) < 0.01f) ? (CastleSieges.SiegeDirector.XZ(value) - CastleSieges.SiegeDirector.XZ(p)) : dir);
-                    dir = ((math.lengthsq(dir) < 0.01f) ? new Unity.Mathematics.float2(1f, 0f) : math.normalize(dir));
-                    target = new Unity.Mathematics.float3(value.x + dir.x * 3f, value.y, value.z + dir.y * 3f);
+                    float2 dir = XZ(home) - XZ(spot);
+                    dir = ((math.lengthsq(dir) < 0.01f) ? (XZ(spot) - XZ(p)) : dir);
+                    dir = ((math.lengthsq(dir) < 0.01f) ? new float2(1f, 0f) : math.normalize(dir));
+                    target = new float3(spot.x + dir.x * 3f, spot.y, spot.z + dir.y * 3f);
                 }
                 Go(e, target, p, defenders);
                 return true;
@@ -827,56 +828,55 @@ namespace CastleSieges
                 Prof.Stop("steering: through an open doorway", t0, "steering raiders");
             }
         }
-        private CastleSieges.SiegeDirector.Step StepToward(CastleSieges.SiegeDirector.Siege s, Unity.Entities.Entity e, Unity.Mathematics.float3 p, Unity.Mathematics.float3 target, long k, System.Collections.Generic.List<(Unity.Entities.Entity E, Unity.Mathematics.float3 Pos)> doors, System.Collections.Generic.List<CastleSieges.SiegeDirector.Defender> defenders)
+        private Step StepToward(Siege s, Entity e, float3 p, float3 target, long k, List<(Entity E, float3 Pos)> doors, List<Defender> defenders)
         {
-            float left = math.distance(CastleSieges.SiegeDirector.Flat(p), CastleSieges.SiegeDirector.Flat(target));
-            System.Collections.Generic.List<(Unity.Mathematics.float3 P, float Score)> stepCands = _stepCands;
-            stepCands.Clear();
-            foreach (Unity.Mathematics.float3 item in FootprintsNear(p, 14f))
+            float left = math.distance(Flat(p), Flat(target));
+            _stepCands.Clear();
+            foreach (float3 item in FootprintsNear(p, 14f))
             {
-                float dist = math.distance(CastleSieges.SiegeDirector.Flat(item), CastleSieges.SiegeDirector.Flat(p));
+                float dist = math.distance(Flat(item), Flat(p));
                 // Footprints must be 3..14 m away and within 2.5 m of height. Gain is progress
                 // toward the target less 0.3 per metre of height. Example: 10 m left, 5 m after, 1
                 // m up gives a gain of 4.7. At 6 m away the score is 4.7+0.9=5.6, which favours
                 // longer steps.
                 if (!(dist < 3f) && !(dist > 14f) && !(math.abs(item.y - p.y) > 2.5f))
                 {
-                    float gain = left - math.distance(CastleSieges.SiegeDirector.Flat(item), CastleSieges.SiegeDirector.Flat(target)) - math.abs(item.y - p.y) * 0.3f;
-                    if (!(gain <= 1.5f) && !CastleSieges.SiegeDirector.WallBetween(p, item, _walls))
+                    float gain = left - math.distance(Flat(item), Flat(target)) - math.abs(item.y - p.y) * 0.3f;
+                    if (!(gain <= 1.5f) && !WallBetween(p, item, _walls))
                     {
-                        stepCands.Add((item, gain + dist * 0.15f));
+                        _stepCands.Add((item, gain + dist * 0.15f));
                     }
                 }
             }
-            stepCands.Sort(ByScoreDesc);
+            _stepCands.Sort(ByScoreDesc);
             // Only the best candidate is used. Others are tried only when a door on the route
             // rules it out.
-            foreach (var (candidate, _) in stepCands)
+            foreach (var (candidate, _) in _stepCands)
             {
-                Unity.Mathematics.float3 value = candidate;
-                Unity.Entities.Entity door = CastleSieges.SiegeDirector.DoorOn(p, value, doors);
-                if (door != Unity.Entities.Entity.Null)
+                float3 dest = candidate;
+                Entity door = DoorOn(p, dest, doors);
+                if (door != Entity.Null)
                 {
                     if (s.RouteKnown && !s.WayDoors.Contains(door))
                         continue;
                     _unitDoor[k] = door;
-                    Unity.Mathematics.float2 doorPos = CastleSieges.SiegeDirector.Flat(CastleSieges.SiegeDirector.PiecePos(door));
-                    if (math.distance(CastleSieges.SiegeDirector.Flat(p), doorPos) <= Settings.F("WallReach") + CastleSieges.SiegeDirector.WideBy(door))
+                    float2 doorPos = Flat(PiecePos(door));
+                    if (math.distance(Flat(p), doorPos) <= Settings.F("WallReach") + WideBy(door))
                     {
                         SetHome(e, p);
                         return Step.AtDoor;
                     }
                     // Out of reach, the unit stands 2 m from the door on its own side. The tiny
                     // offset keeps normalize defined when standing on the door.
-                    Unity.Mathematics.float2 back = math.normalize(CastleSieges.SiegeDirector.Flat(p) - doorPos + new Unity.Mathematics.float2(0.001f, 0f));
-                    value = new Unity.Mathematics.float3(doorPos.x + back.x * 2f, p.y, doorPos.y + back.y * 2f);
+                    float2 back = math.normalize(Flat(p) - doorPos + new float2(0.001f, 0f));
+                    dest = new float3(doorPos.x + back.x * 2f, p.y, doorPos.y + back.y * 2f);
                 }
-                Go(e, value, p, defenders);
+                Go(e, dest, p, defenders);
                 return Step.Moving;
             }
             return Step.NoWay;
         }
-        public static void ReportDeath(Unity.Entities.Entity died, Unity.Entities.Entity killer, int guid)
+        public static void ReportDeath(Entity died, Entity killer, int guid)
         {
             // Readers of Kills must take the same lock.
             lock (Kills)
@@ -884,12 +884,9 @@ namespace CastleSieges
                 Kills.Enqueue((died, killer, guid));
             }
         }
-        public bool IsSiegeUnit(Unity.Entities.Entity e)
+        public bool IsSiegeUnit(Entity e)
         {
-            return System.Linq.Enumerable.Any(_sieges, delegate (CastleSieges.SiegeDirector.Siege s)
-            {
-                return s.Tracked.Contains(e);
-            });
+            return _sieges.Any(s => s.Tracked.Contains(e));
         }
     }
 }

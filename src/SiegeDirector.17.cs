@@ -85,10 +85,10 @@ public partial class SiegeDirector
                     if (m.UserEntity != user && TeamKey(m.UserEntity) == clan && clan != user && WantsMessages(m.User))
                         ServerChatUtils.SendSystemMessageToClient(Ecs.EM, m.User, ref word);
                 // The solo wording speaks of "your castle" rather than the clan's.
-                var rng = new FixedString512Bytes(clan != user
+                var killerWord = new FixedString512Bytes(clan != user
                     ? $"<color=#c0392b>[Castle Siege]</color> Word of your kill spreads. {who} will march on your clan's castle when one of you is home."
                     : $"<color=#c0392b>[Castle Siege]</color> Word of your kill spreads. {who} will march on your castle when you return home.");
-                if (WantsMessages(killerUser)) ServerChatUtils.SendSystemMessageToClient(Ecs.EM, killerUser, ref rng);
+                if (WantsMessages(killerUser)) ServerChatUtils.SendSystemMessageToClient(Ecs.EM, killerUser, ref killerWord);
             }
         }
     }
@@ -218,13 +218,13 @@ public partial class SiegeDirector
             if (!Settings.B("ChatCommand")) { Reply("Siege commands are turned off on this server."); continue; }
             if (Settings.B("ChatCommandAdminOnly") && !u.IsAdmin) { Reply("Only admins can stop a siege (log in with adminauth first)."); continue; }
             // Every unfinished siege counts here, not just the caller's.
-            var mine = _sieges.Where(x => x.Phase != Phase.Done).ToList();
-            if (mine.Count == 0) { Reply("No siege is going on."); continue; }
+            var running = _sieges.Where(x => x.Phase != Phase.Done).ToList();
+            if (running.Count == 0) { Reply("No siege is going on."); continue; }
             List<Siege> target;
             if (r.Arg.Equals("all", StringComparison.OrdinalIgnoreCase))
             {
                 if (!u.IsAdmin) { Reply("Only admins can stop every siege (log in with adminauth first)."); continue; }
-                target = mine;
+                target = running;
             }
             else
             {
@@ -234,8 +234,8 @@ public partial class SiegeDirector
                 float3 at = c != Entity.Null && Ecs.EM.Exists(c) && Ecs.Has<Translation>(c) ? Ecs.Read<Translation>(c).Value : float3.zero;
                 // A siege within CastleRadius of the player is taken first; otherwise the nearest
                 // siege is chosen.
-                var own = mine.FirstOrDefault(x => math.distance(x.Home, at) <= Settings.F("CastleRadius"));
-                var pick = own ?? mine.OrderBy(x => math.distance(x.Home, at)).First();
+                var own = running.FirstOrDefault(x => math.distance(x.Home, at) <= Settings.F("CastleRadius"));
+                var pick = own ?? running.OrderBy(x => math.distance(x.Home, at)).First();
                 // A non-admin may stop a siege away from their own castle only when it lies within
                 // RewardRadius.
                 if (own == null && !u.IsAdmin && math.distance(pick.Home, at) > Settings.F("RewardRadius"))
@@ -305,8 +305,8 @@ public partial class SiegeDirector
             else
             {
                 var team = TeamKey(o.User);
-                // peer is true for a clan member, and changes the reply wording to "your clan".
-                bool peer = team != o.User;
+                // inClan is true for a clan member, and changes the reply wording to "your clan".
+                bool inClan = team != o.User;
                 if (o.OptOut)
                 {
                     // Add returns false when the clan had already opted out.
@@ -314,26 +314,26 @@ public partial class SiegeDirector
                     // Raids waiting for the clan turn back.
                     var turned = _pendingRaids.Remove(team);
                     // The keys are copied so entries can be removed during the loop.
-                    foreach (var pe in _pendingHeart.Keys.ToList())
+                    foreach (var heart in _pendingHeart.Keys.ToList())
                     {
-                        var owner = Ecs.Read<UserOwner>(pe).Owner.GetEntityOnServer();
+                        var owner = Ecs.Read<UserOwner>(heart).Owner.GetEntityOnServer();
                         // |= keeps turned true once any raid has turned back.
-                        if (owner != Entity.Null && Ecs.EM.Exists(owner) && TeamKey(owner) == team) turned |= _pendingHeart.Remove(pe);
+                        if (owner != Entity.Null && Ecs.EM.Exists(owner) && TeamKey(owner) == team) turned |= _pendingHeart.Remove(heart);
                     }
                     // A raid already under way still plays out.
                     var busy = _sieges.Any(x => x.Phase != Phase.Done && x.Owner != Entity.Null && Ecs.EM.Exists(x.Owner) && TeamKey(x.Owner) == team);
-                    reply = (already ? (peer ? "Your clan has" : "You have") + " already opted out of raids."
-                        : (peer ? "Your clan is" : "You are") + " opted out of raids until the server restarts.")
+                    reply = (already ? (inClan ? "Your clan has" : "You have") + " already opted out of raids."
+                        : (inClan ? "Your clan is" : "You are") + " opted out of raids until the server restarts.")
                         + (turned ? " The raid that was coming turns back." : "") + (busy ? " The raid under way still plays out." : "") + " Type !siegeoptin to take part again.";
                     // Logged only the first time the clan opts out.
-                    if (!already) Plugin.L.LogInfo($"PVESieges: {u.CharacterName} opted {(peer ? "their clan" : "out")} {(peer ? "out " : "")}of raids{(turned ? " (a waiting raid turned back)" : "")}.");
+                    if (!already) Plugin.L.LogInfo($"PVESieges: {u.CharacterName} opted {(inClan ? "their clan" : "out")} {(inClan ? "out " : "")}of raids{(turned ? " (a waiting raid turned back)" : "")}.");
                 }
                 else
                 {
                     // Remove returns false when the clan was not opted out.
                     bool was = _optedOut.Remove(team);
-                    reply = was ? (peer ? "Your clan takes" : "You take") + " part in raids again." : (peer ? "Your clan isn't" : "You aren't") + " opted out of raids.";
-                    if (was) Plugin.L.LogInfo($"PVESieges: {u.CharacterName} opted {(peer ? "their clan " : "")}back in to raids.");
+                    reply = was ? (inClan ? "Your clan takes" : "You take") + " part in raids again." : (inClan ? "Your clan isn't" : "You aren't") + " opted out of raids.";
+                    if (was) Plugin.L.LogInfo($"PVESieges: {u.CharacterName} opted {(inClan ? "their clan " : "")}back in to raids.");
                 }
             }
             // Sent even when opting out is turned off, so the player always gets an answer.

@@ -87,12 +87,12 @@ public partial class SiegeDirector
     {
         while (true)
         {
-            (Entity user, string on) req;
+            (Entity user, string arg) req;
             // The lock covers only the dequeue, so chat messages are sent outside it.
             lock (MsgRequests) { if (MsgRequests.Count == 0) break; req = MsgRequests.Dequeue(); }
             if (!Ecs.EM.Exists(req.user)) continue;
             var u = Ecs.Read<User>(req.user);
-            var want = req.on.ToLowerInvariant();
+            var want = req.arg.ToLowerInvariant();
             // Only "on"/"show" and "off"/"hide" set the choice outright; any other word, or none,
             // flips the caller's current setting.
             bool show = want == "on" || want == "show" || (want != "off" && want != "hide" && !WantsMessages(u));
@@ -135,10 +135,10 @@ public partial class SiegeDirector
             req.arg = string.Join(" ", words);
 
             // Split into at most two parts: the sub-command and everything after it.
-            var funWords = req.arg.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            var parts = req.arg.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
 
             // One-off checks for admins, so you can line a castle up between sieges
-            if (funWords.Length > 0 && funWords[0].Equals("terrain", StringComparison.OrdinalIgnoreCase))
+            if (parts.Length > 0 && parts[0].Equals("terrain", StringComparison.OrdinalIgnoreCase))
             {
                 if (!u.IsAdmin) { Say(u, "Only admins can read the terrain."); continue; }
                 var me = OnlinePlayers().FirstOrDefault(d => d.UserEntity == req.user);
@@ -146,45 +146,45 @@ public partial class SiegeDirector
                 Say(u, Terrain.Dump(me.Pos));
                 continue;
             }
-            if (funWords.Length > 0 && funWords[0].Equals("pieces", StringComparison.OrdinalIgnoreCase))
+            if (parts.Length > 0 && parts[0].Equals("pieces", StringComparison.OrdinalIgnoreCase))
             {
                 if (!u.IsAdmin) { Say(u, "Only admins can list pieces."); continue; }
                 var me = OnlinePlayers().FirstOrDefault(d => d.UserEntity == req.user);
                 if (me == null) { Say(u, "Couldn't find you."); continue; }
-                var near = new List<(float, string)>();
-                foreach (var p in Ecs.Query(Ecs.RO<ProjectM.CastleBuilding.CastleHeartConnection>(), Ecs.RO<Translation>()))
+                var near = new List<(float Dist, string Line)>();
+                foreach (var p in Ecs.Query(Ecs.RO<CastleHeartConnection>(), Ecs.RO<Translation>()))
                 {
                     var hp = Ecs.Read<Translation>(p).Value;
                     float dist = math.distance(XZ(hp), XZ(me.Pos));
                     // Only pieces within 4 m across and 4 m up or down are listed.
                     if (dist > 4 || math.abs(hp.y - me.Pos.y) > 4) continue;
                     var seenAs = new List<string>();
-                    if (Ecs.Has<ProjectM.CastleBuilding.CastleWall>(p)) seenAs.Add("wall");
-                    if (Ecs.Has<ProjectM.Door>(p)) seenAs.Add(IsOpenDoor(p) ? "door (open)" : "door");
-                    if (Ecs.Has<ProjectM.CastleBuilding.CastleWallPillar>(p)) seenAs.Add("pillar");
-                    if (Ecs.Has<ProjectM.CastleBuilding.CastleRailing>(p)) seenAs.Add("railing");
+                    if (Ecs.Has<CastleWall>(p)) seenAs.Add("wall");
+                    if (Ecs.Has<Door>(p)) seenAs.Add(IsOpenDoor(p) ? "door (open)" : "door");
+                    if (Ecs.Has<CastleWallPillar>(p)) seenAs.Add("pillar");
+                    if (Ecs.Has<CastleRailing>(p)) seenAs.Add("railing");
                     if (IsFence(p)) seenAs.Add("fence (counts as a wall)");
                     if (IsEntrance(p)) seenAs.Add("doorway");
-                    if (Ecs.Has<ProjectM.Health>(p)) seenAs.Add("breakable");
+                    if (Ecs.Has<Health>(p)) seenAs.Add("breakable");
                     var box = Rect(p);
                     int prefab = Ecs.Has<PrefabGUID>(p) ? Ecs.Read<PrefabGUID>(p).GuidHash : 0;
-                    near.Add((dist, $"{prefab}: {(seenAs.Count > 0 ? string.Join(", ", seenAs) : "nothing the scan uses")}; {box.Item2.x - box.Item1.x:F1} x {box.Item2.y - box.Item1.y:F1} m, {dist:F1} m away"));
+                    near.Add((dist, $"{prefab}: {(seenAs.Count > 0 ? string.Join(", ", seenAs) : "nothing the scan uses")}; {box.max.x - box.min.x:F1} x {box.max.y - box.min.y:F1} m, {dist:F1} m away"));
                 }
                 if (near.Count == 0) { Say(u, "No castle pieces within 4 m of you."); continue; }
                 // Only the 12 nearest are shown.
-                foreach (var (_, line) in near.OrderBy(x => x.Item1).Take(12))
+                foreach (var (_, line) in near.OrderBy(x => x.Dist).Take(12))
                 {
                     Say(u, line);
                     Plugin.L.LogInfo($"PVESieges: [pieces] {line}");
                 }
                 continue;
             }
-            if (funWords.Length > 0 && funWords[0].Equals("vfx", StringComparison.OrdinalIgnoreCase))
+            if (parts.Length > 0 && parts[0].Equals("vfx", StringComparison.OrdinalIgnoreCase))
             {
                 if (!u.IsAdmin) { Say(u, "Only admins can preview the effect."); continue; }
                 var me = OnlinePlayers().FirstOrDefault(d => d.UserEntity == req.user);
                 if (me == null) { Say(u, "Couldn't find you."); continue; }
-                var pick = funWords.Length > 1 ? funWords[1].Trim() : "";
+                var pick = parts.Length > 1 ? parts[1].Trim() : "";
                 // An id of 0 plays the effect set in HeartLostEffect, the same one used when
                 // raiders take a heart.
                 int vfxId = 0;
@@ -204,23 +204,23 @@ public partial class SiegeDirector
                 continue;
             }
 
-            if (funWords.Length > 0 && funWords[0].Equals("all", StringComparison.OrdinalIgnoreCase))
+            if (parts.Length > 0 && parts[0].Equals("all", StringComparison.OrdinalIgnoreCase))
             {
                 if (!u.IsAdmin) { Say(u, "Only admins can call a siege on every castle (log in with adminauth first)."); continue; }
                 FactionRow? allFaction = null;
-                if (funWords.Length > 1)
+                if (parts.Length > 1)
                 {
-                    var want = funWords[1].Trim().ToLowerInvariant();
+                    var want = parts[1].Trim().ToLowerInvariant();
                     // Matches an exact id or part of a name. The first faction in sheet order
                     // wins, so a short word can pick an earlier faction.
                     var f = Sheets.Factions.FirstOrDefault(x => x.Id == want || x.Name.ToLowerInvariant().Contains(want));
                     // A null Id means nothing matched.
-                    if (f.Id == null) { Say(u, $"Unknown faction '{funWords[1]}'. Try: {string.Join(", ", Sheets.Factions.Select(x => x.Id))}."); continue; }
+                    if (f.Id == null) { Say(u, $"Unknown faction '{parts[1]}'. Try: {string.Join(", ", Sheets.Factions.Select(x => x.Id))}."); continue; }
                     allFaction = f;
                 }
                 int started = 0, already = 0, empty = 0, optout = 0;
                 var castles = FindDefendedCastles(); // the costly scan, done once
-                foreach (var heart in Ecs.Query(Ecs.RO<ProjectM.CastleBuilding.CastleHeart>(), Ecs.RO<UserOwner>(), Ecs.RO<Translation>()))
+                foreach (var heart in Ecs.Query(Ecs.RO<CastleHeart>(), Ecs.RO<UserOwner>(), Ecs.RO<Translation>()))
                 {
                     var owner = Ecs.Read<UserOwner>(heart).Owner.GetEntityOnServer();
                     // Hearts without a live owning user are skipped and counted nowhere.
@@ -243,8 +243,7 @@ public partial class SiegeDirector
             }
 
             // find the caller's castle (command must be done at home, near their own heart)
-            var castleList = FindDefendedCastles();
-            var castle = castleList.FirstOrDefault(c => c.Owner == req.user);
+            var castle = FindDefendedCastles().FirstOrDefault(c => c.Owner == req.user);
             if (castle == null)
             { Say(u, "Go home first: stand near your own castle heart, then type !siege."); continue; }
             if (_sieges.Any(s => s.Heart == castle.Heart))
@@ -315,9 +314,9 @@ public partial class SiegeDirector
         try
         {
             float reward = Settings.F("RewardRadius");
-            foreach (var tomb in Ecs.Query(Ecs.RO<ServantCoffinstation>(), Ecs.RO<ProjectM.CastleBuilding.CastleHeartConnection>()))
+            foreach (var tomb in Ecs.Query(Ecs.RO<ServantCoffinstation>(), Ecs.RO<CastleHeartConnection>()))
             {
-                var hc = Ecs.Read<ProjectM.CastleBuilding.CastleHeartConnection>(tomb);
+                var hc = Ecs.Read<CastleHeartConnection>(tomb);
                 // Only coffins tied to this siege's heart count.
                 if (hc.CastleHeartEntity.GetEntityOnServer() != s.Heart) continue;
                 var cs = Ecs.Read<ServantCoffinstation>(tomb);
@@ -367,7 +366,7 @@ public partial class SiegeDirector
         {
             if (heart != Entity.Null && Ecs.EM.Exists(heart))
             {
-                var c = Geom(heart).Item1;                       // the piece's real logic point (SortCenter)
+                var c = Geom(heart).pos;                       // the piece's real logic point (SortCenter)
                 return new float3(c.x, fallback.y, c.z);         // the origin's height: the floor the players stand on
             }
         }

@@ -30,7 +30,7 @@ public partial class SiegeDirector
     bool _nightRolled = true;
     float _dayStarted = -1;
     bool _dayRolled = true;
-    readonly Dictionary<Entity, (FactionRow fac, string hunger)> _pendingHeart = new();
+    readonly Dictionary<Entity, (FactionRow fac, string kind)> _pendingHeart = new();
     readonly Queue<SpawnJob> _spawnQueue = new(); // raider spawns are spread over several frames
 
     readonly HashSet<int> _dumped = new();
@@ -40,7 +40,7 @@ public partial class SiegeDirector
     readonly Dictionary<(int, int), List<float3>> _footGrid = new();
     int _footGridVer = -1;
     float _footGridAt = -100f;
-    readonly List<float3> _fpNear = new();
+    readonly List<float3> _nearFootprints = new();
     List<float2> _heartSpots = new(); // sample spots
     float _heartSpotsAt = -100f;
 
@@ -69,7 +69,7 @@ public partial class SiegeDirector
     readonly Dictionary<long, Entity> _allyFoe = new();
     readonly Dictionary<long, (Entity e, float at)> _giveUp = new();
     readonly Dictionary<long, float> _plotOff = new();
-    readonly List<(int seg, float cost)> _edges = new();
+    readonly List<(int to, float cost)> _edges = new();
     readonly Dictionary<long, float> _plotShort = new();
     readonly List<(float3 pos, float score)> _stepCands = new();
     readonly Dictionary<Entity, FactionRow?> _pendingRaids = new();
@@ -111,8 +111,8 @@ public partial class SiegeDirector
             }
             // Both the current and last position are set to the point, so the effect starts there.
             if (Ecs.Has<Translation>(fx)) Ecs.Write(fx, new Translation { Value = at });
-            if (Ecs.Has<ProjectM.LastTranslation>(fx))
-                Ecs.Write(fx, new ProjectM.LastTranslation { Value = at });
+            if (Ecs.Has<LastTranslation>(fx))
+                Ecs.Write(fx, new LastTranslation { Value = at });
             // the kill is deferred ten seconds, so the event machinery's closing
             // writes to the entity find it alive
             _vfxClean.Add((fx, Now + 10));
@@ -153,8 +153,8 @@ public partial class SiegeDirector
     {
         // Both tables are dropped together every 600 seconds or past 200000 entries. Cached
         // entries can outlive their entity until then.
-        if (Now - _fixedAt > 600 || _kindOf.Count > 200000) // bound it on main worlds
-        { _fixedAt = Now; _kindOf.Clear(); _ownerOf.Clear(); }
+        if (Now - _kindsClearedAt > 600 || _kindOf.Count > 200000) // bound it on main worlds
+        { _kindsClearedAt = Now; _kindOf.Clear(); _ownerOf.Clear(); }
         if (_kindOf.TryGetValue(e, out var k)) return k;
         // A missing entity returns 0 without being cached, so it is looked up again next time.
         if (!Ecs.EM.Exists(e)) return 0;
@@ -162,7 +162,7 @@ public partial class SiegeDirector
         // health and a position caches as 1|4|8 = 13.
         k = (byte)((Ecs.Has<Door>(e) ? 1 : 0) | (Ecs.Has<CastleWall>(e) ? 2 : 0)
                    | (Ecs.Has<Health>(e) ? 4 : 0) | (Ecs.Has<Translation>(e) ? 8 : 0)
-                   | (Ecs.Has<CastleHeart>(e) ? 16 : 0) | (IsEntranceRaw(e) ? 32 : 0));
+                   | (Ecs.Has<CastleHeart>(e) ? 16 : 0) | (IsEntranceRaw(e) ? Kind.Entrance : 0));
         return _kindOf[e] = k;
     }
     // the castle heart a castle piece is connected to; cached, and a cleared
@@ -172,10 +172,10 @@ public partial class SiegeDirector
         if (_ownerOf.TryGetValue(piece, out var o)) return o;
         // A missing piece is not cached either.
         if (!Ecs.EM.Exists(piece)) return Entity.Null;
-        var o2 = Ecs.Has<CastleHeartConnection>(piece)
+        var heart = Ecs.Has<CastleHeartConnection>(piece)
             ? Ecs.Read<CastleHeartConnection>(piece).CastleHeartEntity.GetEntityOnServer()
             : Entity.Null;
-        return _ownerOf[piece] = o2;
+        return _ownerOf[piece] = heart;
     }
     static bool IsDoor(Entity e) => (KindOf(e) & 1) != 0;
     static bool IsWall(Entity e) => (KindOf(e) & 2) != 0; // CastleWall is a castle's own stone

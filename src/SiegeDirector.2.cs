@@ -70,7 +70,7 @@ public partial class SiegeDirector
             if (_pendingHeart.TryGetValue(c.Heart, out var forced))   // and so does a raid rolled while nobody was home
             {
                 _pendingHeart.Remove(c.Heart);
-                StartSiege(c.Heart, c.Owner, c.Pos, c.Level, c.Defenders.Count, $"{forced.Item2}, waited for you to come home", forced.Item1);
+                StartSiege(c.Heart, c.Owner, c.Pos, c.Level, c.Defenders.Count, $"{forced.kind}, waited for you to come home", forced.fac);
                 continue;
             }
             if ((night || day) && RaidKindBusy(team, "vblood"))   // no roll while the clan has a V Blood raid waiting or under way

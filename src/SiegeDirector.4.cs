@@ -329,7 +329,7 @@ namespace CastleSieges
             WalkedGrid();
             // The same list is reused on every call, so the caller's result is overwritten by the
             // next query.
-            _fpNear.Clear();
+            _nearFootprints.Clear();
             var (cx, cz) = Col(p);
             // The search covers whole 8 m columns. For r = 20 that is rad 3, a 7x7 block, so it
             // can return points further away than r.
@@ -337,8 +337,8 @@ namespace CastleSieges
             for (int x = cx - rad; x <= cx + rad; x++)
                 for (int z = cz - rad; z <= cz + rad; z++)
                     if (_footGrid.TryGetValue((x, z), out var cell))
-                        _fpNear.AddRange(cell);
-            return _fpNear;
+                        _nearFootprints.AddRange(cell);
+            return _nearFootprints;
         }
 
         // Trails are stored per castle heart tile, so the castle a cell belongs to is simply the

@@ -101,7 +101,7 @@ public partial class SiegeDirector
     {
         // Half the square's side, at least 1: a SpawnSquare of 6 gives half 3, a 7 x 7 m block.
         int want = Math.Max(1, (int)math.round(Settings.F("SpawnSquare") / 2f));
-        if (!water0 && math.abs(h0 - p.y) <= 1.5f && OpenSquare(s, p, h0, want) && GPatch(s.Plot, p)) return p;
+        if (!water0 && math.abs(h0 - p.y) <= 1.5f && OpenSquare(s, p, h0, want) && GroundPatchClear(s.Plot, p)) return p;
         // Every ring at the full square is tried before shrinking, so a spot 20 m off with the
         // wanted square beats a near one with a smaller square. With want 3 the halves run 3, 2,
         // 1.
@@ -118,7 +118,7 @@ public partial class SiegeDirector
                     q.y = gh;
                     if (NoGo(s, q)) continue;
                     if (OnBuilding(s, q)) continue;
-                    if (!OpenSquare(s, q, gh, half) || !GPatch(s.Plot, q)) continue;
+                    if (!OpenSquare(s, q, gh, half) || !GroundPatchClear(s.Plot, q)) continue;
                     if (half < want) Plugin.Dbg($"PVESieges: no open {want * 2} x {want * 2} m patch near the form-up spot; using {half * 2} x {half * 2} m.");
                     return q;
                 }
@@ -133,7 +133,7 @@ public partial class SiegeDirector
         // No-go is checked first so it holds even with terrain off or unreadable ground; such a
         // spot then passes without its y being set.
         if (!Settings.B("PlotTerrain") || !Terrain.Ground(at, out float gh, out bool water)) return true;
-        if (water || math.abs(gh - s.FormUp.y) > 1f || !OpenAround(at, gh, 1f) || !GPatch(s.Plot, at)) return false;
+        if (water || math.abs(gh - s.FormUp.y) > 1f || !OpenAround(at, gh, 1f) || !GroundPatchClear(s.Plot, at)) return false;
         at.y = gh;
         return true;
     }

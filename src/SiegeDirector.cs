@@ -74,7 +74,7 @@ namespace CastleSieges
         private static float _nextJoinCheck;
         private static float _nextJoinTell;
         private static ComponentType[] _vfxStrip;
-        private static float _fixedAt;
+        private static float _kindsClearedAt;
         private const int CharmBuff = 1303169868;
         private const int ImprisonedBuff = 1603329680;
 
