@@ -20,9 +20,9 @@ public partial class SiegeDirector
 
     static readonly Dictionary<int, int> _prefabLevel = new();
     /// <summary>
-    /// Stores a Mod value with the Frame it was recorded on, per type and name pair.
+    /// Stores a field's component type index and byte offset, per type and field name pair.
     /// </summary>
-    static readonly Dictionary<(Type, string), (int Mod, int Frame)> _modAt = new();
+    static readonly Dictionary<(Type, string), (int TypeIndex, int Offset)> _modAt = new();
 
     static readonly Dictionary<Entity, float3> _posCache = new();
     static int _posFrame = -1;
@@ -31,7 +31,7 @@ public partial class SiegeDirector
     /// <summary>
     /// One shared empty list; anything added to it would show up for every later reader.
     /// </summary>
-    static readonly List<(float3 At, int Ver)> NoTrail = [];
+    static readonly List<(float3 At, int Seg)> NoTrail = [];
     static readonly Dictionary<Entity, (HashSet<int2> blocks, float at)> _terrBlocks = new();
     static readonly Dictionary<(int, int), bool> _insidePlot = new();
     static float _insidePlotAt = -100f;
@@ -50,8 +50,8 @@ public partial class SiegeDirector
     static readonly Dictionary<int, bool> _isTough = [];
     static readonly Dictionary<int, bool> _canSap = [];
     static float _fuseBurn = -1;
-    static readonly Dictionary<Entity, (float3 Pos, float Cap)> _geom = [];
-    static readonly Dictionary<Entity, (float2 A, float2 B, float R)> _rect = [];
+    static readonly Dictionary<Entity, (float3 Pos, float Half)> _geom = [];
+    static readonly Dictionary<Entity, (float2 Min, float2 Max, float Top)> _rect = [];
     static readonly HashSet<int> _toldGeom = [];
     static readonly Dictionary<Entity, (float3 at, float since)> _geomAt = [];
 
@@ -69,22 +69,22 @@ public partial class SiegeDirector
     static readonly HashSet<int> _toldThick = [];
 
     /// <summary>
-    /// Compares b to a, so sorting puts the highest Cap first.
+    /// Compares b to a, so sorting puts the highest Score first.
     /// </summary>
-    static readonly Comparison<(float3 Pos, float Cap)> ByScoreDesc = (a, b) => b.Cap.CompareTo(a.Cap);
+    static readonly Comparison<(float3 Pos, float Score)> ByScoreDesc = (a, b) => b.Score.CompareTo(a.Score);
 
     /// <summary>
-    /// Each kill keeps the frame it was queued on.
+    /// Each kill keeps the prefab guid of the one that died.
     /// </summary>
-    static readonly Queue<(Entity Target, Entity Killer, int Frame)> Kills = [];
+    static readonly Queue<(Entity Target, Entity Killer, int Prefab)> Kills = [];
 
-    static readonly Queue<(Entity Heart, string Clan)> SiegeRequests = [];
-    static readonly Queue<(Entity Heart, string Mode)> StopRequests = [];
+    static readonly Queue<(Entity User, string Arg)> SiegeRequests = [];
+    static readonly Queue<(Entity User, string Arg)> StopRequests = [];
     static readonly Dictionary<ulong, bool> _msgChoice = new();
     static readonly Queue<(Entity Player, string Value)> MsgRequests = [];
 
     static readonly HashSet<Entity> _optedOut = [];
-    static readonly Queue<(Entity Player, bool In)> OptRequests = [];
+    static readonly Queue<(Entity Player, bool Out)> OptRequests = [];
     static readonly Dictionary<Entity, (float Left, float At)> _joining = [];
     static readonly HashSet<Entity> _toldJoin = [];
 
@@ -204,7 +204,7 @@ public partial class SiegeDirector
         public float HeartHeldSince = -1f;
         public List<(Entity, float3, float)> Structure;
         public int TrailVer;
-        public List<(float3 At, int Ver)> TrailView;
+        public List<(float3 At, int Seg)> TrailView;
         public int TrailViewVer = -1;
         public int TrailViewPrune = -1;
         public float StructureAt;
