@@ -41,8 +41,8 @@ public partial class SiegeDirector
         var home = FindDefendedCastles();
         // Drop timers for castles nobody is near any more, so the config's TestSiege can measure
         // a fresh, unbroken siege-free stretch if someone comes home.
-        var her = new HashSet<long>(home.Select(c => Key(c.Heart)));
-        foreach (long k in _homeSince.Keys.ToList()) if (!her.Contains(k)) _homeSince.Remove(k);
+        var homeKeys = new HashSet<long>(home.Select(c => Key(c.Heart)));
+        foreach (long k in _homeSince.Keys.ToList()) if (!homeKeys.Contains(k)) _homeSince.Remove(k);
         foreach (var c in home)
         {
             long k = Key(c.Heart);
@@ -168,9 +168,9 @@ public partial class SiegeDirector
             _pendingHeart[heart] = (raid, kind);
             waiting++;
             // Tell the clan members who are online.
-            var how = new FixedString512Bytes("<color=#c0392b>[Castle Siege]</color> The " + raid.Name + " are coming for your castle. They will march on it when you return home.");
+            var notice = new FixedString512Bytes("<color=#c0392b>[Castle Siege]</color> The " + raid.Name + " are coming for your castle. They will march on it when you return home.");
             foreach (Defender d in near)
-                if (WantsMessages(d.User)) ServerChatUtils.SendSystemMessageToClient(Ecs.EM, d.User, ref how);
+                if (WantsMessages(d.User)) ServerChatUtils.SendSystemMessageToClient(Ecs.EM, d.User, ref notice);
         }
         if (waiting > 0) Plugin.L.LogInfo($"PVESieges: {waiting} raid(s) rolled for castles with nobody home; they wait until someone gets back.");
         }

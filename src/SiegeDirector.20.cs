@@ -27,7 +27,7 @@ public partial class SiegeDirector
     static readonly Dictionary<Entity, float3> _posCache = new();
     static int _posFrame = -1;
 
-    static float _wsAt = -1000f;
+    static float _workingSetAt = -1000f;
     /// <summary>
     /// One shared empty list; anything added to it would show up for every later reader.
     /// </summary>
@@ -150,7 +150,7 @@ public partial class SiegeDirector
     /// <summary>
     /// Same projection as Flat, dropping y.
     /// </summary>
-    internal static float2 ge(float3 v) => new(v.x, v.z);
+    internal static float2 ToXZ(float3 v) => new(v.x, v.z);
 
     private sealed class Siege
     {

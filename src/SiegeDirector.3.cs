@@ -60,7 +60,7 @@ public partial class SiegeDirector
 
 		            case Phase.Spawning:
 		                // keep collecting until every unit exists and the dust settles
-		                Collect(s);
+		                LogWaveStanding(s);
 		                // While units are still queued, the collection window stays open until at
 		                // least one second after the latest step, so the wave only starts fighting
 		                // a second after its last unit is created.
@@ -225,21 +225,21 @@ public partial class SiegeDirector
 	        var captainUnits = Sheets.Captains.Where(c => (!string.IsNullOrEmpty(c.Faction) ? c.Faction == s.Faction.Id : s.Faction.PrefabHighLevelCount >= 2000))
 	            .Select(c => Sheets.Units.FirstOrDefault(u => u.Id == c.Unit)).Where(u => u.Id != null).ToList();
 	        captainUnits.AddRange(factionUnits.Where(u => u.WaveMembers.Count == 0));
-	        int captains = 0; var captainNames = new List<string>();
+	        int unitsQueued = 0; var lineUpNames = new List<string>();
 	        foreach (var (u, head) in line)
 	        {
 	            var (prescribed, level) = TypedFor(u, null);
 	            // A negative level means the prefab's own level. RaidLevel keeps the highest level
 	            // seen across the siege.
-	            int swap = level >= 0 ? level : PrefabLevel(prescribed.PrefabGuid);
-	            s.RaidLevel = Math.Max(s.RaidLevel, swap);
-	            captainNames.Add($"{head}x {prescribed.PrefabName.Replace("CHAR_", "")} lvl {swap}");
+	            int unitLevel = level >= 0 ? level : PrefabLevel(prescribed.PrefabGuid);
+	            s.RaidLevel = Math.Max(s.RaidLevel, unitLevel);
+	            lineUpNames.Add($"{head}x {prescribed.PrefabName.Replace("CHAR_", "")} lvl {unitLevel}");
 	            for (int i = 0; i < head; i++)
 	            {
 	                _spawnQueue.Enqueue(new SpawnJob { S = s, Unit = prescribed, Pos = SpotNear(), HeartPos = toHome, Level = level });
 	                // Counts every queued unit, captain included, and the total is used in the
 	                // announcement.
-	                s.PendingSpawns++; captains++;
+	                s.PendingSpawns++; unitsQueued++;
 	            }
 	        }
 	        string captainWho = null;
@@ -260,7 +260,7 @@ public partial class SiegeDirector
 	                    else
 	                    {
 	                        _spawnQueue.Enqueue(new SpawnJob { S = s, Unit = unitRow, Pos = SpotNear(), HeartPos = toHome, Level = captainLevel, Captain = true });
-	                        s.PendingSpawns++; captains++;
+	                        s.PendingSpawns++; unitsQueued++;
 	                        captainWho = "Raid Captain (" + UnitName(unitRow.PrefabName) + ")";
 	                        s.RaidLevel = Math.Max(s.RaidLevel, captainLevel >= 0 ? captainLevel : PrefabLevel(unitRow.PrefabGuid));
 	                        Plugin.L.LogInfo($"PVESieges: Raid Captain {unitRow.PrefabName} leads the final wave.");
@@ -270,13 +270,13 @@ public partial class SiegeDirector
 	            catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: the Raid Captain couldn't join ({ex.Message}); the wave comes without one."); }
 	        }
 	        if (swapped > 0) Plugin.Dbg($"PVESieges: {swapped} raider type(s) above level {cap} swapped for lower ones.");
-	        Plugin.Dbg($"PVESieges: wave {s.Wave} units: {string.Join(", ", captainNames)} (strongest defender level {cap}).");
+	        Plugin.Dbg($"PVESieges: wave {s.Wave} units: {string.Join(", ", lineUpNames)} (strongest defender level {cap}).");
 	        s.NextBlockerScan = 0f;
-	        Tell(s, s.WaveCount == 1 ? $"{captains} {s.Faction.Name} march on your castle heart!"
-	            : s.Wave == s.WaveCount ? $"Final wave! {captains} {s.Faction.Name} storm the castle!"
-	            : $"Wave {s.Wave} of {s.WaveCount}: {captains} {s.Faction.Name} attack!");
+	        Tell(s, s.WaveCount == 1 ? $"{unitsQueued} {s.Faction.Name} march on your castle heart!"
+	            : s.Wave == s.WaveCount ? $"Final wave! {unitsQueued} {s.Faction.Name} storm the castle!"
+	            : $"Wave {s.Wave} of {s.WaveCount}: {unitsQueued} {s.Faction.Name} attack!");
 	        if (captainWho != null) Tell(s, $"The {captainWho} leads them in person!");
-	        Plugin.Dbg($"PVESieges: wave {s.Wave}/{s.WaveCount} spawned {captains} {s.Faction.Id} at ({s.FormUp.x:F0},{s.FormUp.y:F0},{s.FormUp.z:F0}), heart ({s.Home.x:F0},{s.Home.z:F0}).");
+	        Plugin.Dbg($"PVESieges: wave {s.Wave}/{s.WaveCount} spawned {unitsQueued} {s.Faction.Id} at ({s.FormUp.x:F0},{s.FormUp.y:F0},{s.FormUp.z:F0}), heart ({s.Home.x:F0},{s.Home.z:F0}).");
 	        s.Phase = Phase.Spawning;
 	        s.CollectUntil = Now + 0.5f;
 	        // Spawning leaves PhaseEnds untouched, so this limit becomes the Fighting timeout.

@@ -59,12 +59,12 @@ public partial class SiegeDirector
         // mark is taken off again so the walks just read aren't written straight back.
         var wasDirty = _dirtyCastles.Contains(r.key);  // what was remembered there since is newer
         var map = new Dictionary<int, int>();
-        foreach (var (pos, file) in r.trails) // the file's journeys, by their old numbers, become new ones to carry on:
+        foreach (var (pos, fileSeg) in r.trails) // the file's journeys, by their old numbers, become new ones to carry on:
         {
             // Each old journey number gets a fresh number from _nextSeg, so a loaded journey never
             // joins one recorded this session or one loaded for another castle. File order stays
             // oldest first, so the new numbers rise in the same order.
-            if (!map.TryGetValue(file, out var seg)) map[file] = seg = _nextSeg++;
+            if (!map.TryGetValue(fileSeg, out var seg)) map[fileSeg] = seg = _nextSeg++;
             AddTrailTo(r.key, pos, seg);
         }
         // If walks were recorded while the file was being read, the castle stays marked and is
@@ -200,8 +200,8 @@ public partial class SiegeDirector
             s.TerrChecked = true;
             var ter = TerritoryOf(s.Heart);
             var home = s.Home; var e = ter;
-            var tth = false; try { tth = ter != Entity.Null && CastleTerritoryExtensions.IsTileInTerritory(Ecs.EM, SpaceConversion.WorldToTile(new float2(home.x, home.z)), ref e, out _); } catch { }
-            Plugin.L.LogInfo($"PVESieges: territory: {BlocksOf(ter).Count} blocks of 5x5 m (~{BlocksOf(ter).Count * 25} m²); heart in it by blocks: {BlocksOf(ter).Contains(BlockOf(home))}, by tiles: {tth}.");
+            var heartInByTiles = false; try { heartInByTiles = ter != Entity.Null && CastleTerritoryExtensions.IsTileInTerritory(Ecs.EM, SpaceConversion.WorldToTile(new float2(home.x, home.z)), ref e, out _); } catch { }
+            Plugin.L.LogInfo($"PVESieges: territory: {BlocksOf(ter).Count} blocks of 5x5 m (~{BlocksOf(ter).Count * 25} m²); heart in it by blocks: {BlocksOf(ter).Contains(BlockOf(home))}, by tiles: {heartInByTiles}.");
         }
         var v = InTerritoryEntity(TerritoryOf(s.Heart), p);
         // Past 200,000 metres the whole cache is dropped.

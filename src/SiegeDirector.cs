@@ -42,7 +42,7 @@ namespace CastleSieges
         private const int SpawnsPerFrame = 6;
 
         private float _nextMemLog;
-        private static long _ws;
+        private static long _workingSet;
         private float _nextFootSave;
         private int _trailPrune;
         private bool _legacyChecked;
