@@ -311,7 +311,7 @@ public partial class SiegeDirector
 	        StepDumps();
 	        if (_spawnQueue.Count == 0) return;
 	        // At most 6 units are created per step, which spreads large waves over several steps.
-	        for (int n = 0; n < 6 && _spawnQueue.Count > 0; n++)
+	        for (int n = 0; n < SpawnsPerFrame && _spawnQueue.Count > 0; n++)
 	        {
 	            var job = _spawnQueue.Dequeue();
 	            // Jobs for ended or removed sieges are discarded without using the budget of 6.
