@@ -188,7 +188,7 @@ public partial class SiegeDirector
             if (ch == Entity.Null || !Ecs.EM.Exists(ch) || !Ecs.Has<Equipment>(ch)) return 0;
             var e = Ecs.Read<Equipment>(ch);
             // Math.Round rounds halves to even, so a sum of 90.5 gives 90 and 91.5 gives 92.
-            return (int)Math.Round((double)(e.ArmorLevel._Value + e.SpellLevel._Value + e.WeaponLevel._Value));
+            return (int)Math.Round(e.ArmorLevel._Value + e.SpellLevel._Value + e.WeaponLevel._Value);
         }
         catch (Exception e) { Plugin.L.LogWarning($"PVESieges: couldn't read a defender's level: {e.Message}"); return 0; }
     }

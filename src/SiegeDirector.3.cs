@@ -24,10 +24,9 @@ public partial class SiegeDirector
     // ------------------------------------------------------------------ siege state machine
 	    private void StepSiege(Siege s)
 	    {
-	        var em = Ecs.EM;
 	        // If the heart entity no longer exists the siege simply ends, with no leftover despawn
 	        // and no win or loss.
-	        if (!em.Exists(s.Heart)) { s.Phase = Phase.Done; return; }    // castle gone
+	        if (!Ecs.EM.Exists(s.Heart)) { s.Phase = Phase.Done; return; }    // castle gone
 
 	        // The castle's owner and clanmembers are all offline: there's no one to defend,
 	        // and no one on hand to win it and earn the spoils. Call it off.
@@ -175,7 +174,6 @@ public partial class SiegeDirector
 	        var p0 = Prof.Start();
 	        s.FormUp = FormUpPoint(s);
 	        Prof.Stop("wave start: form-up spot", p0, "raid upkeep");
-	        float dForm = math.distance(new float2(s.FormUp.x, s.FormUp.z), new float2(s.Home.x, s.Home.z));
 	        var p1 = Prof.Start();
 	        // The 12 ground spots closest to the form-up point, and none farther than 20 units
 	        // from it.
@@ -211,7 +209,6 @@ public partial class SiegeDirector
 	        var p2 = Prof.Start();
 	        List<(UnitRow, int)> line = PlanWave(s, waveRows, waveSize + swarm);
 	        Prof.Stop("wave start: line-up", p2, "raid upkeep");
-	        _ = Settings.F("GroupRadius");
 	        float3 toHome = s.Home;
 	        // The raiders come at the best level of the players nearby plus the offset,
 	        // unless scaling is off or the offset is negative (-1: each unit keeps its own level).

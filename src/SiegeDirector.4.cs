@@ -294,8 +294,7 @@ namespace CastleSieges
                 // The working set is re-read at most every 300 s. If the read fails, the last
                 // value is kept.
                 if (Now - _workingSetAt >= 300f) { _workingSetAt = Now; try { using var me = System.Diagnostics.Process.GetCurrentProcess(); _workingSet = me.WorkingSet64; } catch { } }
-                long host = _workingSet;
-                Plugin.Dbg($"PVESieges: memory: mod stores ~{total / 1024} KB (heart scans {routeBytes / 1024} KB, terrain cells {Terrain.CachedBlocks}, trail points {trailPoints} in {_trailsByCastle.Count} castle(s), route nodes {routed}, per-raider entries {perRaider}); {_sieges.Count} siege(s), {raiders} raider(s), {_spawnQueue.Count} queued; .NET heap (all mods) {heap / 1048576} MB; server process {host / 1048576} MB.");
+                Plugin.Dbg($"PVESieges: memory: mod stores ~{total / 1024} KB (heart scans {routeBytes / 1024} KB, terrain cells {Terrain.CachedBlocks}, trail points {trailPoints} in {_trailsByCastle.Count} castle(s), route nodes {routed}, per-raider entries {perRaider}); {_sieges.Count} siege(s), {raiders} raider(s), {_spawnQueue.Count} queued; .NET heap (all mods) {heap / 1048576} MB; server process {_workingSet / 1048576} MB.");
             }
             catch (Exception e) { Plugin.Dbg($"PVESieges: memory report failed: {e.Message}"); }
         }

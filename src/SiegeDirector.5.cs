@@ -45,8 +45,7 @@ public partial class SiegeDirector
             foreach (var l in StoreLines(tf))
             { var f = l.Split(' '); if (f.Length == 4 && float.TryParse(f[0], st, inv, out var tx) && float.TryParse(f[1], st, inv, out var ty) && float.TryParse(f[2], st, inv, out var tz) && int.TryParse(f[3], out var tseg))
                 trails.Add((new float3(tx, ty, tz), tseg)); }
-            var spots = Array.Empty<float3>();
-            _loaded.Enqueue((key, trails.ToArray(), spots));
+            _loaded.Enqueue((key, trails.ToArray(), Array.Empty<float3>()));
         });
     }
     // apply one castle whose walks have been read (on the game's main thread):
