@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using ProjectM.CastleBuilding;
 using ProjectM.Network;
 using Unity.Entities;
@@ -59,7 +60,7 @@ public partial class SiegeDirector
     /// Keyed by list identity, not contents: a rebuilt wall list gets a fresh grid, and a grid is
     /// dropped once its list is collected, so nothing here needs clearing.
     /// </summary>
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<
+    static readonly ConditionalWeakTable<
         List<(float2 A, float2 B, float R)>, WallGrid> _wallGrids = [];
 
     /// <summary>

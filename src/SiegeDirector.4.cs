@@ -300,7 +300,7 @@ namespace CastleSieges
         }
 
         private static string FootFile =>
-            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CastleSieges", "footprints.txt");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CastleSieges", "footprints.txt");
 
         // Footprints are bucketed into 8 m columns so a nearby-footprint query only touches a few cells.
         private static (int, int) Col(float3 p) => ((int)math.floor(p.x / 8f), (int)math.floor(p.z / 8f));
@@ -443,7 +443,7 @@ namespace CastleSieges
         // ---- per-castle files ----------------------------------------------------------------
 
         private static string CastleDir =>
-            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "CastleSieges", "castles");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CastleSieges", "castles");
 
         // The castle key as 16 hex digits.
         private static string CastleFile(long key, string ext)

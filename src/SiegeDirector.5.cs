@@ -131,7 +131,7 @@ public partial class SiegeDirector
     static void WriteStores(List<(long key, float3[] spots, (float3 pos, int seg)[] trails)> jobs)
     {
         var inv = CultureInfo.InvariantCulture;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         int failed = 0; string err = null;
         // If the folder can't be made, each write below fails and is counted.
         try { Directory.CreateDirectory(CastleDir); } catch (Exception e) { err = e.Message; }
@@ -161,7 +161,7 @@ public partial class SiegeDirector
     // a plot's blocks, remembered for a minute:
     static HashSet<int2> BlocksOf(Entity territory)
     {
-        var now = UnityEngine.Time.time;
+        var now = Now;
         // An empty set is cached for the minute too, so a failed read falls back to tiles until it
         // expires.
         if (_terrBlocks.TryGetValue(territory, out var cached) && now - cached.at < 60) return cached.blocks;

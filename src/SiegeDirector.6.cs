@@ -291,7 +291,7 @@ public partial class SiegeDirector
                     if (!Ecs.EM.Exists(heart)) continue;
                     try
                     {
-                        Entity territory = Ecs.Read<ProjectM.CastleBuilding.CastleHeart>(heart).CastleTerritoryEntity;
+                        Entity territory = Ecs.Read<CastleHeart>(heart).CastleTerritoryEntity;
                         if (territory != Entity.Null && Ecs.EM.Exists(territory)) s.NearTerritories.Add(territory);
                     }
                     catch { }

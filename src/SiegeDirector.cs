@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using BepInEx.Logging;
 using ProjectM;
@@ -29,7 +30,7 @@ namespace CastleSieges
 
         private float _nextMarch;
 
-        private static List<System.RuntimeMethodHandle> _warm; // the mod's own methods, to have ready first (see WarmUp)
+        private static List<RuntimeMethodHandle> _warm; // the mod's own methods, to have ready first (see WarmUp)
         private static int _warmAt, _warmFailed;
         private static double _warmMs;
 
@@ -101,14 +102,14 @@ namespace CastleSieges
 
         private static void WarmUp()
         {
-            _warm = new List<System.RuntimeMethodHandle>();
+            _warm = new List<RuntimeMethodHandle>();
             try
             {
                 foreach (var ty in typeof(SiegeDirector).Assembly.GetTypes())
                 {
                     if (ty.ContainsGenericParameters) continue;
-                    foreach (var m in ty.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic |
-                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly))
+                    foreach (var m in ty.GetMethods(BindingFlags.Public | BindingFlags.NonPublic |
+                        BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
                     {
                         // Abstract methods, open generics and methods without a body cannot be
                         // prepared, so they never enter the list.
@@ -117,7 +118,7 @@ namespace CastleSieges
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.L.LogWarning($"PVESieges: warming up skipped: {ex.Message}");
                 // A null list makes StepWarmUp do nothing, so a failed scan disables warm-up
@@ -178,7 +179,7 @@ namespace CastleSieges
             {
                 mT = Prof.Start();
                 try { StepSpawns(); }
-                catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: spawn queue: {ex.Message}"); }
+                catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: spawn queue: {ex.Message}"); }
                 Prof.Stop("spawning raiders", mT);
             }
 
@@ -188,17 +189,17 @@ namespace CastleSieges
                 PieceIndex.Step(Now, _sieges.Count > 0, Settings.F("CastleScanMsPerFrame"));
                 Prof.Stop("castle scan: piece index (spread over frames)", mT);
                 mT = Prof.Start();
-                try { ApplyLoadedWalks(); } catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: loading saved walks: {ex.Message}"); }
+                try { ApplyLoadedWalks(); } catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: loading saved walks: {ex.Message}"); }
                 Prof.Stop("castle scan: loading saved walks", mT);
                 mT = Prof.Start();
-                try { StepPlotMaps(); } catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: plot map: {ex.Message}"); }
+                try { StepPlotMaps(); } catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: plot map: {ex.Message}"); }
                 Prof.Stop("castle scan: plot walking map (spread over frames)", mT);
             }
 
             if (_ready && Settings.B("Enabled"))
             {
                 mT = Prof.Start();
-                try { RecordTrails(); } catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: trails: {ex.Message}"); }
+                try { RecordTrails(); } catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: trails: {ex.Message}"); }
                 Prof.Stop("recording trails", mT);
             }
 
@@ -228,7 +229,7 @@ namespace CastleSieges
                         ++marched;
                     }
                 }
-                catch (System.Exception ex) { Plugin.L.LogError($"PVESieges: march failed: {ex.Message}"); _nextMarch = Now + 5f; }
+                catch (Exception ex) { Plugin.L.LogError($"PVESieges: march failed: {ex.Message}"); _nextMarch = Now + 5f; }
             }
 
             if (_ready && Settings.B("Enabled"))
@@ -242,7 +243,7 @@ namespace CastleSieges
                     s.NextUpkeep = Now + 1f;
                     mT = Prof.Start();
                     try { StepSiege(s); }
-                    catch (System.Exception ex) { Plugin.L.LogError($"PVESieges: raid upkeep failed: {ex.Message}"); }
+                    catch (Exception ex) { Plugin.L.LogError($"PVESieges: raid upkeep failed: {ex.Message}"); }
                     Prof.Stop("raid upkeep (waves, doors, heart)", mT);
                     if (s.Phase != Phase.Done) break; // the next raid's turn is up next frame
                     Forget(s);
@@ -289,7 +290,7 @@ namespace CastleSieges
                 Prof.Stop("chat commands", mT);
                 mT = Prof.Start();
                 try { WelcomeJoiners(); }
-                catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: join message: {ex.Message}"); }
+                catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: join message: {ex.Message}"); }
                 Prof.Stop("join message", mT);
                 mT = Prof.Start();
                 HandleVBloodKills();
