@@ -94,11 +94,11 @@ namespace CastleSieges
 	}
 	
 	/// <summary>
-	/// The Raid Captain's weapon drops, from Shattered: Wp the common (blue) ones, Wu the unique (purple) ones.
+	/// The Raid Captain's weapon drops, from Shattered: Blue the common ones, Purple the unique ones.
 	/// </summary>
-	internal static class GearTiers
+	internal static class ShatteredWeapons
 	{
-		public static readonly PrefabGUID[] Wp = RewardItems.Shattered.Where(w => !w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
-		public static readonly PrefabGUID[] Wu = RewardItems.Shattered.Where(w => w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
+		public static readonly PrefabGUID[] Blue = RewardItems.Shattered.Where(w => !w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
+		public static readonly PrefabGUID[] Purple = RewardItems.Shattered.Where(w => w.purple).Select(w => new PrefabGUID(w.hash)).ToArray();
 	}
 }

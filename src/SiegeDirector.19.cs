@@ -368,7 +368,7 @@ public partial class SiegeDirector
         void Coin(int n) => loot.Add((-1782564447, n, "Wads of Bills"));
         void Weapon(bool unique)
         {
-            var g = unique ? Pick(GearTiers.Wu) : Pick(GearTiers.Wp);
+            var g = unique ? Pick(ShatteredWeapons.Purple) : Pick(ShatteredWeapons.Blue);
             loot.Add((g, 1, Ecs.Names.TryGetValue(g, out var t) ? t : (unique ? "Unique Weapon" : "Common Weapon")));
         }
     }
