@@ -28,16 +28,16 @@ internal static class Ecs
     }
 
     // component types are looked up by IL2CPP type; cache them so queries don't recreate them
-    private static class CT<T>
+    private static class ComponentTypeCache<T>
     {
         /// <summary>
         /// These are built once per T on first use and then shared by every query and read.
         /// </summary>
-        public static readonly ComponentType R = ComponentType.ReadOnly(Il2CppInterop.Runtime.Il2CppType.Of<T>());
-        public static readonly ComponentType W = ComponentType.ReadWrite(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+        public static readonly ComponentType ReadOnly = ComponentType.ReadOnly(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+        public static readonly ComponentType ReadWrite = ComponentType.ReadWrite(Il2CppInterop.Runtime.Il2CppType.Of<T>());
     }
-    public static ComponentType RO<T>() => CT<T>.R;
-    public static ComponentType RW<T>() => CT<T>.W;
+    public static ComponentType RO<T>() => ComponentTypeCache<T>.ReadOnly;
+    public static ComponentType RW<T>() => ComponentTypeCache<T>.ReadWrite;
 
     public static EntityManager EM => Server.EntityManager;
 
@@ -54,7 +54,7 @@ internal static class Ecs
 
     public static unsafe void Write<T>(this Entity e, T value) where T : unmanaged
     {
-        var ct = CT<T>.W;
+        var ct = ComponentTypeCache<T>.ReadWrite;
         EM.SetComponentDataRaw(e, ct.TypeIndex, &value, sizeof(T));
     }
 
@@ -62,7 +62,7 @@ internal static class Ecs
     public static unsafe void WriteField<T, TField>(this Entity e, string field, TField value)
         where T : unmanaged where TField : unmanaged
     {
-        var ct = CT<T>.W;
+        var ct = ComponentTypeCache<T>.ReadWrite;
         var p = (byte*)EM.GetComponentDataRawRW(e, ct.TypeIndex);
         // OffsetOf needs the declared field name exactly and throws if T has no such field.
         var offset = Marshal.OffsetOf<T>(field).ToInt32();
