@@ -122,7 +122,7 @@ internal static class Ecs
     private static World _queriesWorld;
     private static bool _bulkFailed;
 
-    public static EntityQuery Q(ComponentType[] types) => GetQuery(types);
+    public static EntityQuery CachedQuery(ComponentType[] types) => GetQuery(types);
 
     private static EntityQuery GetQuery(ComponentType[] types)
     {

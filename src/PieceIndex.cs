@@ -87,7 +87,7 @@ internal static class PieceIndex
         if (_versionsFailed) return -1;
         try
         {
-            var q = Ecs.Q(new[] { Marker(kind) });
+            var q = Ecs.CachedQuery(new[] { Marker(kind) });
             return q.GetCombinedComponentOrderVersion();
         }
         catch
@@ -171,7 +171,7 @@ internal static class PieceIndex
 
     private static unsafe void OpenKind()
     {
-        var q = Ecs.Q(Types(_kind));
+        var q = Ecs.CachedQuery(Types(_kind));
         // Entities and positions come out in one pass, together.
         _ents = q.ToEntityArray(Unity.Collections.Allocator.Persistent);
         _posOk = false;
