@@ -47,15 +47,12 @@ internal static class Ecs
     /// </summary>
     public static unsafe T Read<T>(this Entity e) where T : unmanaged
     {
-        var ct = RO<T>();
-        var p = (T*)EM.GetComponentDataRawRO(e, ct.TypeIndex);
-        return *p;
+        return *(T*)EM.GetComponentDataRawRO(e, RO<T>().TypeIndex);
     }
 
     public static unsafe void Write<T>(this Entity e, T value) where T : unmanaged
     {
-        var ct = ComponentTypeCache<T>.ReadWrite;
-        EM.SetComponentDataRaw(e, ct.TypeIndex, &value, sizeof(T));
+        EM.SetComponentDataRaw(e, ComponentTypeCache<T>.ReadWrite.TypeIndex, &value, sizeof(T));
     }
 
     // update one field of a component in place, leaving the rest as the game set it
