@@ -88,7 +88,7 @@ internal static class ChatCommand
     {
         // The user may have disconnected since sending the message.
         if (!Ecs.EM.Exists(user)) return;
-        var userData = Ecs.Read<ProjectM.Network.User>(user);
+        var userData = Ecs.Read<User>(user);
         bool cmd = Settings.B("ChatCommand");
         // Without the ChatCommand setting, even admins are not offered the siege commands below.
         bool canUse = cmd && (!Settings.B("ChatCommandAdminOnly")

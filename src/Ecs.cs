@@ -1,3 +1,4 @@
+using Il2CppInterop.Runtime;
 using ProjectM.Network;
 using System;
 using System.Collections.Generic;
@@ -33,8 +34,8 @@ internal static class Ecs
         /// <summary>
         /// These are built once per T on first use and then shared by every query and read.
         /// </summary>
-        public static readonly ComponentType ReadOnly = ComponentType.ReadOnly(Il2CppInterop.Runtime.Il2CppType.Of<T>());
-        public static readonly ComponentType ReadWrite = ComponentType.ReadWrite(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+        public static readonly ComponentType ReadOnly = ComponentType.ReadOnly(Il2CppType.Of<T>());
+        public static readonly ComponentType ReadWrite = ComponentType.ReadWrite(Il2CppType.Of<T>());
     }
     public static ComponentType RO<T>() => ComponentTypeCache<T>.ReadOnly;
     public static ComponentType RW<T>() => ComponentTypeCache<T>.ReadWrite;

@@ -152,8 +152,8 @@ internal static class PieceIndex
         Run(Stopwatch.GetTimestamp(), long.MaxValue / 4);
     }
 
-    private static Unity.Collections.NativeArray<Entity> _ents;
-    private static Unity.Collections.NativeArray<Translation> _pos;
+    private static NativeArray<Entity> _ents;
+    private static NativeArray<Translation> _pos;
     private static bool _bulkFailed;
     private static unsafe Entity* _ep;
     private static unsafe Translation* _pp;
@@ -173,14 +173,14 @@ internal static class PieceIndex
     {
         var q = Ecs.CachedQuery(Types(_kind));
         // Entities and positions come out in one pass, together.
-        _ents = q.ToEntityArray(Unity.Collections.Allocator.Persistent);
+        _ents = q.ToEntityArray(Allocator.Persistent);
         _posOk = false;
         // After one failed bulk read, positions are always read entity by entity.
         if (!_bulkFailed)
         {
             try
             {
-                _pos = q.ToComponentDataArray<Translation>(Unity.Collections.Allocator.Persistent);
+                _pos = q.ToComponentDataArray<Translation>(Allocator.Persistent);
                 // Bulk positions are used only when they line up one-to-one with the entities.
                 _posOk = _pos.Length == _ents.Length;
                 if (!_posOk) _pos.Dispose();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using BepInEx.Configuration;
 
 namespace CastleSieges
@@ -31,7 +32,7 @@ namespace CastleSieges
 			// These are entries read from the file that no Bind has claimed yet. If the property
 			// can't be found, orphans stays null and both the reclaim and the clean-up are
 			// skipped.
-			try { orphans = typeof(ConfigFile).GetProperty("OrphanedEntries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(cfg) as Dictionary<ConfigDefinition, string>; } catch { }
+			try { orphans = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(cfg) as Dictionary<ConfigDefinition, string>; } catch { }
 			int reclaimed = 0;
 			foreach (SettingRow s in Sheets.Settings)
 			{
