@@ -155,12 +155,12 @@ internal static class PieceIndex
     private static NativeArray<Entity> _ents;
     private static NativeArray<Translation> _pos;
     private static bool _bulkFailed;
-    private static unsafe Entity* _ep;
-    private static unsafe Translation* _pp;
+    private static unsafe Entity* _entsPtr;
+    private static unsafe Translation* _posPtr;
 
     private static unsafe void Close()
     {
-        _ep = null; _pp = null;
+        _entsPtr = null; _posPtr = null;
         if (!_open) return;
         try { _ents.Dispose(); } catch { }
         // A length-mismatched _pos was already disposed in OpenKind, and a throwing read left
@@ -187,8 +187,8 @@ internal static class PieceIndex
             }
             catch { _bulkFailed = true; }
         }
-        _ep = Ecs.Ptr(_ents);
-        _pp = _posOk ? Ecs.Ptr(_pos) : null;
+        _entsPtr = Ecs.Ptr(_ents);
+        _posPtr = _posOk ? Ecs.Ptr(_pos) : null;
         _open = true; _cursor = 0;
     }
 
@@ -226,9 +226,9 @@ internal static class PieceIndex
                 int n = _ents.Length;
                 while (_cursor < n)
                 {
-                    Entity e = _ep != null ? _ep[_cursor] : _ents[_cursor];
+                    Entity e = _entsPtr != null ? _entsPtr[_cursor] : _ents[_cursor];
                     float3 p;
-                    if (_posOk) p = _pp != null ? _pp[_cursor].Value : _pos[_cursor].Value;
+                    if (_posOk) p = _posPtr != null ? _posPtr[_cursor].Value : _pos[_cursor].Value;
                     else
                     {
                         // Without bulk positions, entities that have since vanished are skipped.
@@ -277,8 +277,8 @@ internal static class PieceIndex
         if (!Ready)
         {
             // The first lookup with no index builds the whole index synchronously.
-            long fs = Prof.Start(); BuildNow(UnityEngine.Time.time);
-            Prof.Stop("castle piece index (first, all at once)", fs);
+            long t0 = Prof.Start(); BuildNow(UnityEngine.Time.time);
+            Prof.Stop("castle piece index (first, all at once)", t0);
         }
         var result = new List<(Entity, float3)>();
         if (_live == null) return result; // BuildNow could not make one either
