@@ -106,7 +106,7 @@ internal static class PieceIndex
     public static long StructureVersion()
     {
         long v = 0;
-        for (int kind = 0; kind < 6; kind++)
+        for (int kind = 0; kind < (int)Kind.All; kind++)
         {
             int x = KindVersion(kind);
             // One unreadable kind makes the whole number unreadable.
