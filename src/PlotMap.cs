@@ -194,15 +194,15 @@ internal sealed class PlotMap
     public readonly struct WalkPoint
     {
         public readonly float3 At;
-        public readonly bool pass;
-        public WalkPoint(float3 at, bool pass) { At = at; this.pass = pass; }
+        public readonly bool Passable;
+        public WalkPoint(float3 at, bool pass) { At = at; Passable = pass; }
         public static implicit operator float3(WalkPoint w) => w.At;
     }
     /// <summary>
     /// The point at (x, z) on the node a unit at height y would stand on, at that node's height; it passes
     /// when there is such a node and it is neither blocked nor a wall. Off the map it stays at y and fails.
     /// </summary>
-    public WalkPoint Wp(float x, float z, float y)
+    public WalkPoint WalkPointAt(float x, float z, float y)
     {
         var p = new float3(x, y, z);
         int node = Node(p);

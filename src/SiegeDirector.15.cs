@@ -196,10 +196,10 @@ public partial class SiegeDirector {
       var ring = new List<int>();
       m.Mark(r with { min = r.min - 1.2f, max = r.max + 1.2f }, 0f, (i, j, lvl) => {
         if (lvl != 0 || m.Blocked[i * N + j]) return;
-        var f = m.Wp(i + 0.5f + m.O.x, j + 0.5f + m.O.y, m.Y);
+        var f = m.WalkPointAt(i + 0.5f + m.O.x, j + 0.5f + m.O.y, m.Y);
         float fromMinX = XZ(f).x - r.min.x, toMaxX = r.max.x - XZ(f).x, fromMinZ = XZ(f).y - r.min.y, toMaxZ = r.max.y - XZ(f).y;
         // Along a long stair, only cells within 0.7 m of either end count as a way on or off.
-        if (!f.pass || alongX && math.min(fromMinX, toMaxX) > 0.7f || alongZ && math.min(fromMinZ, toMaxZ) > 0.7f || !Open(m, i, j)) return;
+        if (!f.Passable || alongX && math.min(fromMinX, toMaxX) > 0.7f || alongZ && math.min(fromMinZ, toMaxZ) > 0.7f || !Open(m, i, j)) return;
         ring.Add(i * N + j);
       });
       if (ring.Count == 0) continue;
