@@ -17,7 +17,7 @@ internal sealed class PlotMap
     public int NN = 240 * 240;
     public const int Half = 120;
     public const float DoorCost = 30f;
-    public int OutSteps = 8;
+    public int OutSteps = OutsideSteps;
     public const int OutsideSteps = 8;
     public const int OutsideStepsNarrow = 20;
     public const int OutsideStepsTerrain = 75;
