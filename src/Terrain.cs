@@ -22,8 +22,8 @@ internal static class Terrain
     private sealed class Cells
     {
         /// <summary>NaN where the game has no ground there.</summary>
-        public readonly float[] H = new float[Block * Block];
-        public readonly bool[] Flag = new bool[Block * Block];
+        public readonly float[] Height = new float[Block * Block];
+        public readonly bool[] Blocked = new bool[Block * Block];
     }
 
     private static readonly Dictionary<(int, int), Cells> _blocks = new();
@@ -35,10 +35,10 @@ internal static class Terrain
     public static int CachedBlocks => _blocks.Count;
 
     /// <summary>
-    /// The ground at p's whole-metre spot: true where the ground there is known, with its height and the
-    /// flag for water or a spot that blocks. The height of p is not used.
+    /// The ground at p's whole-metre spot: true where the ground there is known, with its height and
+    /// whether it is blocked (water or a spot that blocks). The height of p is not used.
     /// </summary>
-    public static bool Ground(float3 p, out float height, out bool flag)
+    public static bool Ground(float3 p, out float height, out bool blocked)
     {
         int x = (int)math.floor(p.x), z = (int)math.floor(p.z);
         // Floor division, so -1 lies in block -1 and every block is 16 m wide across zero.
@@ -46,12 +46,12 @@ internal static class Terrain
         if (!_blocks.TryGetValue(key, out var b) && (b = Read(key)) == null)
         {
             height = 0f;
-            flag = false;
+            blocked = false;
             return false;
         }
         int i = (x - key.Item1 * Block) * Block + (z - key.Item2 * Block);
-        height = b.H[i];
-        flag = b.Flag[i];
+        height = b.Height[i];
+        blocked = b.Blocked[i];
         if (float.IsNaN(height)) { height = 0f; return false; }
         return true;
     }
@@ -68,11 +68,11 @@ internal static class Terrain
                 int c = i * Block + j;
                 if (TerrainData.TryGetGround(key.x * Block + i + 0.5f, key.z * Block + j + 0.5f, out float h, out bool blocked))
                 {
-                    b.H[c] = h;
-                    b.Flag[c] = blocked;
+                    b.Height[c] = h;
+                    b.Blocked[c] = blocked;
                     any = true;
                 }
-                else b.H[c] = float.NaN;
+                else b.Height[c] = float.NaN;
             }
         BlocksRead++;
         if (!any) return null;
