@@ -339,14 +339,15 @@ namespace Unity.Entities
     }
 }
 
-namespace ProjectM.Gameplay.Systems { public class _Gs { } }
-namespace ProjectM.CastleBuilding.Destruction { public class _Cd { } }
-namespace ProjectM.Physics { public class _Ph { } }
-namespace ProjectM.Shared.Systems { public class _Ss { } }
-namespace ProjectM.Pathfinding { public class _Pf { } }
-namespace ProjectM.Gameplay.Scripting { public class _Gsc { } }
-namespace ProjectM.CodeGeneration { public class _Cg { } }
-namespace ProjectM.Castle { public class _Ca { } }
-namespace ProjectM.Buildings { public class _Bu { } }
-namespace BepInEx.Core.Logging.Interpolation { public class _Li { } }
-namespace BepInEx.Unity.IL2CPP.Utils { public class _Ut { } }
+// These make the namespaces the plugin's usings name exist.
+namespace ProjectM.Gameplay.Systems { public class NamespaceAnchor { } }
+namespace ProjectM.CastleBuilding.Destruction { public class NamespaceAnchor { } }
+namespace ProjectM.Physics { public class NamespaceAnchor { } }
+namespace ProjectM.Shared.Systems { public class NamespaceAnchor { } }
+namespace ProjectM.Pathfinding { public class NamespaceAnchor { } }
+namespace ProjectM.Gameplay.Scripting { public class NamespaceAnchor { } }
+namespace ProjectM.CodeGeneration { public class NamespaceAnchor { } }
+namespace ProjectM.Castle { public class NamespaceAnchor { } }
+namespace ProjectM.Buildings { public class NamespaceAnchor { } }
+namespace BepInEx.Core.Logging.Interpolation { public class NamespaceAnchor { } }
+namespace BepInEx.Unity.IL2CPP.Utils { public class NamespaceAnchor { } }
