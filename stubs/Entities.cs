@@ -76,8 +76,6 @@ namespace Unity.Entities
     public struct Disabled { }
     public struct Prefab { }
 
-    public interface IBufferElementData { }
-
     public struct DynamicBuffer<T> where T : unmanaged
     {
         internal List<T> List;

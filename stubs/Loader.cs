@@ -52,9 +52,6 @@ namespace BepInEx.Logging
     }
 }
 
-namespace BepInEx.Core.Logging.Interpolation { }
-namespace BepInEx.Unity.IL2CPP.Utils { }
-
 namespace BepInEx.Unity.IL2CPP
 {
     using BepInEx.Logging;
