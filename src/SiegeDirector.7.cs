@@ -30,7 +30,7 @@ namespace CastleSieges
                 // Memoised traffic, then score the doors farthest-walked-first.
                 var door = doors.OrderByDescending(d => TrailTraffic(d, home2, spotsL, trailL, trafficMemo))
                                 .ThenByDescending(d => Unity.Mathematics.math.distance(XZ(d), XZ(s.Home))).First();
-                int bestT = TrailTraffic(door, home2, spotsL, trailL, trafficMemo);
+                int doorTraffic = TrailTraffic(door, home2, spotsL, trailL, trafficMemo);
                 float dDoor = Unity.Mathematics.math.distance(XZ(door), XZ(s.Home));
                 var walked = Ground(s);
                 // Only pieces more than 1.5 m above the heart count.
@@ -41,23 +41,23 @@ namespace CastleSieges
                 var trail = TrailOut(s, door, Settings.F("GateSpawnDistance"), out var walked0);
                 if (trail != null)
                 {
-                    Plugin.Dbg($"PVESieges: army forms up outside your territory, on the path you walk out of the gate ({walked0:F0} m walked from the door, {door.y - trail.Value.y:F1} m below it); gate chosen by {bestT} walked spot(s) of {doors.Count} door(s).");
+                    Plugin.Dbg($"PVESieges: army forms up outside your territory, on the path you walk out of the gate ({walked0:F0} m walked from the door, {door.y - trail.Value.y:F1} m below it); gate chosen by {doorTraffic} walked spot(s) of {doors.Count} door(s).");
                     return trail;
                 }
-                float2 line2 = XZ(WedOf(s, door));
+                float2 line2 = XZ(OutwardFrom(s, door));
                 // the side the built pieces above the heart lie toward, when there are any.
                 if (builts.Count > 0)
                 {
                     // This is the mean position of the raised pieces relative to the door. It only
                     // replaces the door's direction when it lies more than 0.5 m off, which also
                     // keeps normalize away from a zero vector.
-                    float2 con = builts.Aggregate(float2.zero, (acc, q) => acc + XZ(q)) / builts.Count - XZ(door);
-                    if (Unity.Mathematics.math.lengthsq(con) > 0.25f) line2 = Unity.Mathematics.math.normalize(con);
+                    float2 toRaised = builts.Aggregate(float2.zero, (acc, q) => acc + XZ(q)) / builts.Count - XZ(door);
+                    if (Unity.Mathematics.math.lengthsq(toRaised) > 0.25f) line2 = Unity.Mathematics.math.normalize(toRaised);
                 }
                 float3 out3 = new(line2.x, 0, line2.y);
-                float gout(float3 f) => Unity.Mathematics.math.dot(XZ(f) - XZ(door), line2);
+                float outAlong(float3 f) => Unity.Mathematics.math.dot(XZ(f) - XZ(door), line2);
                 // the foot of the stairs down: the lowest walked ground out from the door.
-                var outward  = walked.Where(f => MemberOf(s, f) == 0 && Unity.Mathematics.math.dot(XZ(f) - XZ(s.Home), line2) >= 0.5f).OrderBy(f => gout(f)).ToList();
+                var outward  = walked.Where(f => WhoseGround(s, f) == 0 && Unity.Mathematics.math.dot(XZ(f) - XZ(s.Home), line2) >= 0.5f).OrderBy(f => outAlong(f)).ToList();
                 float lowY   = outward.Count > 0 ? outward.Min(f => f.y) : door.y;
                 // A drop of 1.5 m or more below the door counts as stairs. When outward is empty,
                 // lowY is the door's own height, so this branch is skipped.
@@ -67,14 +67,14 @@ namespace CastleSieges
                     // outward is already ordered by distance along the line, so this keeps the
                     // spot nearest the door among those within 0.5 m of foot0's height, which is
                     // the first step of the bottom level.
-                    var steps  = outward.OrderBy(f => gout(f)).Where(f => f.y <= foot0.y + 0.5f).ToList();
+                    var steps  = outward.OrderBy(f => outAlong(f)).Where(f => f.y <= foot0.y + 0.5f).ToList();
                     foot = steps.Count > 0 ? steps[0] : foot0;
-                    how = $"the foot of the stairs ({door.y - foot.y:F1} m below the gate, {gout(foot):F0} m out, {outward.Count} walked spots in line)";
+                    how = $"the foot of the stairs ({door.y - foot.y:F1} m below the gate, {outAlong(foot):F0} m out, {outward.Count} walked spots in line)";
                 }
                 else if (outward.Count == 0 && builts.Count > 0)
                 {
                     // nothing walked out there: step past the bottom of the stairs and look at the ground there.
-                    var step   = door + out3 * (builts.Max(gout) + 5);
+                    var step   = door + out3 * (builts.Max(outAlong) + 5);
                     var lower  = GroundAt(step, door.y);
                     if (lower.n > 0 && door.y - lower.h >= 1.5f)
                     {
@@ -89,15 +89,15 @@ namespace CastleSieges
                     // Walked spots between 6 m and the gate distance plus 6 m out, closest to that
                     // distance first. With 20 m, spots from 6 to 26 m out qualify, and one at 19 m
                     // beats one at 24 m.
-                    var ordering = outward.Where(f => gout(f) >= 6f && gout(f) <= want + 6f)
-                                          .OrderBy(f => Unity.Mathematics.math.abs(gout(f) - want)).ToList();
-                    if (ordering.Count > 0) foot = ordering[0];
+                    var inFront = outward.Where(f => outAlong(f) >= 6f && outAlong(f) <= want + 6f)
+                                          .OrderBy(f => Unity.Mathematics.math.abs(outAlong(f) - want)).ToList();
+                    if (inFront.Count > 0) foot = inFront[0];
                     else
                     {
                         foot = door + out3 * want;
                         foot = OffBuildings(s, foot, out3);
                     }
-                    how = $"{Unity.Mathematics.math.distance(XZ(foot), XZ(door)):F0} m in front of the gate door{(ordering.Count > 0 ? " (walked ground)" : "")}";
+                    how = $"{Unity.Mathematics.math.distance(XZ(foot), XZ(door)):F0} m in front of the gate door{(inFront.Count > 0 ? " (walked ground)" : "")}";
                 }
                 // still inside the territory: keep going out from the door until it isn't.
                 if (NoGo(s, foot))
@@ -105,7 +105,7 @@ namespace CastleSieges
                     float3 away = new(foot.x - door.x, 0, foot.z - door.z);
                     // When foot is within 0.1 m of the door there is no direction to normalise, so
                     // the door's own direction is used.
-                    away = Unity.Mathematics.math.lengthsq(away) < 0.01f ? WedOf(s, door) : Unity.Mathematics.math.normalize(away);
+                    away = Unity.Mathematics.math.lengthsq(away) < 0.01f ? OutwardFrom(s, door) : Unity.Mathematics.math.normalize(away);
                     float3 start = foot;
                     // Walks out in 2 m steps up to 150 m. The first clear point is pushed 4 m
                     // further and snapped to a clear walked spot within 6 m, or else to the
@@ -128,7 +128,7 @@ namespace CastleSieges
                         break;
                     }
                 }
-                Plugin.Dbg($"PVESieges: army forms up at {how}; gate chosen by {bestT} walked spot(s) of {doors.Count} door(s).");
+                Plugin.Dbg($"PVESieges: army forms up at {how}; gate chosen by {doorTraffic} walked spot(s) of {doors.Count} door(s).");
                 return foot;
             }
             catch (System.Exception ex)
@@ -160,7 +160,7 @@ namespace CastleSieges
 
         /// The way out through a door: flat, from the heart through the door's spot, or along +x for a door
         /// standing within 0.1 m of the heart.
-        private static float3 WedOf(Siege s, float3 door)
+        private static float3 OutwardFrom(Siege s, float3 door)
         {
             float3 o = new(door.x - s.Home.x, 0, door.z - s.Home.z);
             return math.lengthsq(o) < 0.01f ? new float3(1, 0, 0) : math.normalize(o);
@@ -168,7 +168,7 @@ namespace CastleSieges
 
         /// Whose ground a point is on: 0 for nobody's, 1 for this castle's territory, 2 for another castle's
         /// (or a pocket hemmed in by territories).
-        private int MemberOf(Siege s, float3 p) => !NoGo(s, p) ? 0 : InTerritory(s, p) ? 1 : 2;
+        private int WhoseGround(Siege s, float3 p) => !NoGo(s, p) ? 0 : InTerritory(s, p) ? 1 : 2;
 
         private enum Mat { No, Ground }
 
@@ -176,8 +176,8 @@ namespace CastleSieges
         /// anywhere else, also where the terrain is not read or not known.
         private static Mat MaterialAt(float3 p)
         {
-            if (!Settings.B("PlotTerrain") || !Terrain.Ground(p, out _, out bool flag)) return Mat.Ground;
-            return flag ? Mat.No : Mat.Ground;
+            if (!Settings.B("PlotTerrain") || !Terrain.Ground(p, out _, out bool blocked)) return Mat.Ground;
+            return blocked ? Mat.No : Mat.Ground;
         }
 
         private System.Nullable<float3> WalkedFormUp(Siege s)
@@ -189,7 +189,7 @@ namespace CastleSieges
                 var doors = s.Blockers.Where(b => IsDoor(b)).Select(b => PiecePos(b)).ToList();
                 float3? gate = doors.Count > 0 ? doors.OrderByDescending(g => Unity.Mathematics.math.distancesq(XZ(g), XZ(s.Home))).First() : (float3?)null;
                 var walked  = Ground(s).Where(f => MaterialAt(f) != Mat.No).ToList();
-                var outward = walked.Where(f => MemberOf(s, f) == 0).ToList();
+                var outward = walked.Where(f => WhoseGround(s, f) == 0).ToList();
                 if (outward.Count > 0)
                 {
                     // The five walked spots nearest the farthest door, with one picked at random.
@@ -226,10 +226,10 @@ namespace CastleSieges
             ScanBlockers(s);
             // Farthest doors first (or any blocker when there is no door).
             var doors = s.Blockers.Where(b => IsDoor(b)).ToList();
-            var anyd  = doors.Count > 0 ? doors : s.Blockers;
+            var candidates  = doors.Count > 0 ? doors : s.Blockers;
             // With no blockers at all, a random direction is tried. RingPoint is used when no
             // territory edge is found that way.
-            if (anyd.Count == 0)
+            if (candidates.Count == 0)
             {
                 double a = _rng.NextDouble() * Math.PI * 2;
                 float3 dir  = new((float)Math.Cos(a), 0, (float)Math.Sin(a));
@@ -237,15 +237,15 @@ namespace CastleSieges
             }
             // The three pieces farthest from the heart, counting height, with one chosen at
             // random.
-            var top = anyd.Select(b => PiecePos(b)).OrderByDescending(p => Unity.Mathematics.math.distance(p, s.Home)).Take(3).ToList();
-            var near = top[_rng.Next(top.Count)];
-            float3 o = new(near.x - s.Home.x, 0, near.z - s.Home.z);
+            var top = candidates.Select(b => PiecePos(b)).OrderByDescending(p => Unity.Mathematics.math.distance(p, s.Home)).Take(3).ToList();
+            var farPiece = top[_rng.Next(top.Count)];
+            float3 o = new(farPiece.x - s.Home.x, 0, farPiece.z - s.Home.z);
             // A piece straight above or below the heart has no horizontal direction, so +x is
             // used.
             if (Unity.Mathematics.math.lengthsq(o) < 0.01f) o = new float3(1, 0, 0);
             else o = Unity.Mathematics.math.normalize(o);
             Plugin.Dbg("PVESieges: no walked ground known; forming up just outside the gate.");
-            return OffBuildings(s, near + o * Settings.F("FormUpOutsideWall"), o);
+            return OffBuildings(s, farPiece + o * Settings.F("FormUpOutsideWall"), o);
         }
 
         /// The castle's built pieces near the heart (no walls, doors or hearts), below the cut and within
@@ -331,20 +331,20 @@ namespace CastleSieges
 
         /// Ground reads at a spot and 2 m either side of it along x and z:
         /// (height, the steepest drop seen, reads answered).
-        private static (float h, float gd, int n) GroundAt(float3 at, float fallback)
+        private static (float h, float drop, int n) GroundAt(float3 at, float fallback)
         {
             // When the centre read fails, the fallback height comes back with n = 0, which callers
             // take as no ground found.
-            if (!Terrain.Ground(at, out float h0, out bool m0)) return (fallback, 0, 0);
-            // A read flagged by m counts as a 3 m drop. A side read that fails is ignored, and n
+            if (!Terrain.Ground(at, out float h0, out bool centreBlocked)) return (fallback, 0, 0);
+            // A read flagged as blocked counts as a 3 m drop. A side read that fails is ignored, and n
             // is 5 whenever the centre read answered.
-            float gd = m0 ? 3f : 0f;
+            float drop = centreBlocked ? 3f : 0f;
             for (int i = 0; i < 4; i++)
             {
                 float3 o = new(i == 0 ? 2f : i == 1 ? -2f : 0, 0, i == 2 ? 2f : i == 3 ? -2f : 0);
-                if (Terrain.Ground(at + o, out float h, out bool m)) gd = Unity.Mathematics.math.max(gd, m ? 3f : Unity.Mathematics.math.abs(h - h0));
+                if (Terrain.Ground(at + o, out float h, out bool blocked)) drop = Unity.Mathematics.math.max(drop, blocked ? 3f : Unity.Mathematics.math.abs(h - h0));
             }
-            return (h0, gd, 5);
+            return (h0, drop, 5);
         }
 
         /// The form-up just past the territory edge, scored over 32 directions by how level it is with the
@@ -373,11 +373,11 @@ namespace CastleSieges
                     // of it (cos 0.9). The farthest such spot sets the height to match. With none,
                     // the heart's height is used.
                     if (math.dot(off / len, XZ(dir)) >= 0.9f && len > far) { far = len; foot = wq.y; }
-                    float dx = math.distance(XZ(wq), XZ(outside));
-                    if (dx < reach) reach = dx;
+                    float dist = math.distance(XZ(wq), XZ(outside));
+                    if (dist < reach) reach = dist;
                 }
                 // Directions where the terrain read at the spot comes back flagged are skipped.
-                if (Terrain.Ground(outside, out _, out bool miss) && miss) continue;
+                if (Terrain.Ground(outside, out _, out bool blocked) && blocked) continue;
                 float rise, drop;
                 var (gr, gd, gn) = GroundAt(outside, foot);
                 if (gn > 0) { outside.y = gr; rise = Unity.Mathematics.math.abs(gr - foot); drop = gd; }
