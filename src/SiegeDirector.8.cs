@@ -134,16 +134,16 @@ public partial class SiegeDirector
             foreach (var (spot, cut) in cuts) if (math.distancesq(at, spot) <= 170f * 170f && pos.y <= cut) return true;
             return false;
         };
-        var anchorsXZ = anchorXZ.Select(a => a.xz).ToList();
-        foreach (var w in StructuralPiecesPos(false, anchorsXZ, 170f, keep, false))
+        var centres = anchorXZ.Select(a => a.xz).ToList();
+        foreach (var w in StructuralPiecesPos(false, centres, 170f, keep, false))
         {
             var e = w.e;
             var p = w.pos;
             pieces++;
             var xz = XZ(p);
-            bool curtain = false;
-            foreach (var (_, raidXZ) in anchorXZ) if (math.distancesq(xz, raidXZ) <= 170f * 170f) { curtain = true; break; }
-            if (curtain)
+            bool nearAnchor = false;
+            foreach (var (_, raidXZ) in anchorXZ) if (math.distancesq(xz, raidXZ) <= 170f * 170f) { nearAnchor = true; break; }
+            if (nearAnchor)
             {
                 var owner = OwnerOf(e);
                 // Pieces without health are left out unless they are fences.
@@ -232,9 +232,9 @@ public partial class SiegeDirector
     {
         if (door == Entity.Null || !IsDoor(door)) return false;
         if (Ecs.Has<PrefabGUID>(door) && WideDoors.Contains(Ecs.Read<PrefabGUID>(door).GuidHash)) return true;
-        var (_, a) = Geom(door);
-        // a is half the width. For example a = 4.5 gives 9 m, which counts as wide.
-        return a * 2 >= 9f; // nine metres across or wider
+        var (_, half) = Geom(door);
+        // half is half the width. For example half = 4.5 gives 9 m, which counts as wide.
+        return half * 2 >= 9f; // nine metres across or wider
     }
 
     static bool IsTough(Entity e)
@@ -295,8 +295,8 @@ public partial class SiegeDirector
     {
         try
         {
-            var smallScripting = Ecs.Server.GetExistingSystemManaged<ServerScriptMapper>();
-            var server = smallScripting.GetServerGameManager();
+            var scriptMapper = Ecs.Server.GetExistingSystemManaged<ServerScriptMapper>();
+            var server = scriptMapper.GetServerGameManager();
             var barrel = server.InstantiateEntityImmediate(Entity.Null, new PrefabGUID(BarrelGuid));
             if (barrel == Entity.Null || !Ecs.EM.Exists(barrel))
             { Plugin.L.LogWarning("PVESieges: couldn't place the sapper's barrel."); return Entity.Null; }
