@@ -70,16 +70,16 @@ namespace CastleSieges
             {
                 // bomb the door that most raiders close to it are heading for
                 var doorByE = gates.ToDictionary(g => g.door, g => g.p);
-                Dictionary<Entity, int> moving = new();
+                Dictionary<Entity, int> raidersAt = new();
                 foreach (Entity e in alive)
                     if (_unitDoor.TryGetValue(Key(e), out Entity dd) && doorByE.TryGetValue(dd, out float3 dp)
                         && math.distance(XZ(Pos(e)), XZ(dp)) <= 12f)
-                        moving[dd] = moving.TryGetValue(dd, out int n) ? n + 1 : 1;
+                        raidersAt[dd] = raidersAt.TryGetValue(dd, out int n) ? n + 1 : 1;
                 // No raider within 12 of its assigned door, so look for a sealed-plot breach
                 // instead.
-                if (moving.Count == 0) { WallBreach(s, alive); return; }
+                if (raidersAt.Count == 0) { WallBreach(s, alive); return; }
                 // Ties between doors go to whichever entry the dictionary yields first.
-                Entity door = moving.OrderByDescending(x => x.Value).First().Key;
+                Entity door = raidersAt.OrderByDescending(x => x.Value).First().Key;
                 float3 dpos = PiecePos(door);
                 List<float2> close = alive.Select(e => XZ(Pos(e))).Where(q => math.distance(q, XZ(dpos)) <= 14f).ToList();
                 // Out points from the door toward the mean of raiders within 14 of it. With
@@ -100,13 +100,13 @@ namespace CastleSieges
                 float doorToHeart = math.distance(XZ(b.DoorPos), XZ(s.Home));
                 // Only raiders at least as far from the heart as the door, less 0.5, can carry the
                 // bomb; with the door 10 from the heart, a raider must stand 9.5 or more away.
-                List<Entity> light = alive.Where(e => math.distance(XZ(Pos(e)), XZ(s.Home)) >= doorToHeart - 0.5f).ToList();
+                List<Entity> outside = alive.Where(e => math.distance(XZ(Pos(e)), XZ(s.Home)) >= doorToHeart - 0.5f).ToList();
                 // Tough raiders are drafted only when no non-captain raider anywhere in the wave
                 // can sap, not just when none stands outside the door.
                 bool fodderLeft = alive.Any(e => e != s.Captain && CanSap(e));
-                List<Entity> eligible = light.Where(e => e != s.Captain && (CanSap(e) || (!fodderLeft && IsTough(e)))).ToList();
+                List<Entity> eligible = outside.Where(e => e != s.Captain && (CanSap(e) || (!fodderLeft && IsTough(e)))).ToList();
                 // nobody else outside the door: the captain carries it himself
-                if (eligible.Count == 0 && s.Captain != Entity.Null && light.Contains(s.Captain))
+                if (eligible.Count == 0 && s.Captain != Entity.Null && outside.Contains(s.Captain))
                     eligible.Add(s.Captain);
                 if (!fodderLeft && eligible.Count > 0 && !s.ToldToughSapper)
                 {
@@ -207,12 +207,12 @@ namespace CastleSieges
 
         // Follows the distance field downhill from p; a wall entered from open ground or a standing door
         // on the way means the heart cannot be reached from there.
-        private bool ReachesHeart(Siege s, float3 p, int maxSteps = int.MaxValue)
+        private bool ReachesHeart(Siege s, float3 p, int maxDist = int.MaxValue)
         {
             PlotMap map = s.Plot;
             int node = PlotNode(s, map, p);
-            // maxSteps is compared against the distance value, not a count of steps.
-            if (node < 0 || map.Dist[node] > maxSteps) return false;
+            // maxDist is compared against the distance value, not a count of steps.
+            if (node < 0 || map.Dist[node] > maxDist) return false;
             for (int step = 0; step < TrailPerCastle && map.Dist[node] > 0f; step++)
             {
                 int next = Downhill(map, node);
@@ -295,18 +295,18 @@ namespace CastleSieges
                 var frames = new HashSet<Entity>();
                 for (int x = 0; x < all.Count; x++)
                 {
-                    var y = all[x];
+                    var entry = all[x];
                     if (!isDoor[x])
                     {
-                        var rect = Rect(y.piece);
+                        var rect = Rect(entry.piece);
                         bool frame = false;
                         foreach (var d in doors)
                         {
-                            if (math.abs(d.pos.y - y.pos.y) >= 3f) continue;
+                            if (math.abs(d.pos.y - entry.pos.y) >= 3f) continue;
                             // A piece frames a door when, on the same floor, it lies within 1.8 of
                             // the door, its rectangle grown by 0.5 holds the door centre, or the
                             // two rectangles overlap.
-                            if (math.distance(XZ(d.pos), XZ(y.pos)) < 1.8f
+                            if (math.distance(XZ(d.pos), XZ(entry.pos)) < 1.8f
                                 || math.all(XZ(d.pos) >= rect.Item1 - 0.5f & XZ(d.pos) <= rect.Item2 + 0.5f)
                                 || Overlap(rect, d.rect))
                             {
@@ -314,10 +314,10 @@ namespace CastleSieges
                                 break;
                             }
                         }
-                        if (frame) frames.Add(y.piece);
-                        else if (s.Frames.Contains(y.piece) || IsEntrance(y.piece)) continue;
+                        if (frame) frames.Add(entry.piece);
+                        else if (s.Frames.Contains(entry.piece) || IsEntrance(entry.piece)) continue;
                     }
-                    kept.Add(y);
+                    kept.Add(entry);
                 }
                 s.DoorFrames = frames;
                 return s.Structure = kept;
