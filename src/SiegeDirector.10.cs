@@ -291,16 +291,16 @@ namespace CastleSieges
         static void Restore(Entity heart, CastleHeartEvent before)
         {
             if (!Ecs.EM.Exists(heart)) return;
-            var now = Ecs.Read<CastleHeart>(heart).ActiveEvent;
+            var current = Ecs.Read<CastleHeart>(heart).ActiveEvent;
             // Only event values 2 through 4 are reverted. Any other event, or one already equal to
             // the saved value, is left as it is.
-            if (now == before || (int)now is < 2 or > 4) return;
+            if (current == before || (int)current is < 2 or > 4) return;
             try
             {
                 Ecs.WriteField<CastleHeart, CastleHeartEvent>(heart, "ActiveEvent", before);
                 // Clearing EventEndTime keeps an end time from the raid event from lingering.
                 Ecs.WriteField<CastleHeart, double>(heart, "EventEndTime", 0.0);
-                Plugin.Dbg($"PVESieges: castle heart was set to {now}; restored to {before}.");
+                Plugin.Dbg($"PVESieges: castle heart was set to {current}; restored to {before}.");
             }
             catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: couldn't reset the castle heart state: {ex.Message}"); }
         }
