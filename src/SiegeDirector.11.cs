@@ -45,39 +45,39 @@ namespace CastleSieges
 
             _walls = WallRects(s);
 
-            var sequence = WalksFor(s);
-            s.HeartRoute = HeartWay(sequence, s);
+            var walks = WalksFor(s);
+            s.HeartRoute = HeartWay(walks, s);
 
             // The only candidates are players whose height is between 500 and 1500 and within 35
             // of the home's height. Of these, the one nearest home on the ground plane is picked.
-            var hunter = Now < s.HuntUntil && Settings.B("HuntWhenIdle")
+            var hunted = Now < s.HuntUntil && Settings.B("HuntWhenIdle")
                 ? online.Where(d => d.Pos.y > 500f && d.Pos.y < 1500f && d.Pos.y > s.Home.y - 35f && d.Pos.y < s.Home.y + 35f)
                         .OrderBy(d => math.distancesq(XZ(d.Pos), XZ(s.Home))).FirstOrDefault()
                 : null;
 
             // Only the hunted player gets a route of his own.
             var defRoutes = new Dictionary<Entity, Route>();
-            // Only the hunter's route is rebuilt, starting from last tick's route. Every other
+            // Only the hunted player's route is rebuilt, starting from last tick's route. Every other
             // player's route is dropped when the map is replaced.
             foreach (var d in online)
-                if (d == hunter)
-                    defRoutes[d.Character] = RouteTo(sequence,
+                if (d == hunted)
+                    defRoutes[d.Character] = RouteTo(walks,
                         s.DefRoutes.TryGetValue(d.Character, out var last) ? last : null, d.Pos, 4f);
             s.DefRoutes = defRoutes;
-            var hunterRoute = hunter != null && defRoutes.TryGetValue(hunter.Character, out var hr) ? hr : null;
+            var huntedRoute = hunted != null && defRoutes.TryGetValue(hunted.Character, out var hr) ? hr : null;
 
             // The way doors and the route flag are rebuilt from scratch every tick.
             s.WayDoors.Clear();
             s.RouteKnown = false;
-            var closest = new Dictionary<Entity, int>();
+            var doorVotes = new Dictionary<Entity, int>();
 
             // Gates also drop entities carrying Dead or with index -1.
             var tickGates = blockers
                 .Where(b => !Ecs.Has<Dead>(b.Item1) && b.Item1.Index != -1)
                 .ToList();
 
-            var wayFromWall = new Dictionary<int, Entity>();
-            Dictionary<int, Entity> plotFromWall;
+            var routeDoorMemo = new Dictionary<int, Entity>();
+            Dictionary<int, Entity> plotDoorMemo;
             HashSet<Entity> doorSet;
 
             // The plot's door memo is kept between ticks only while the door state stays the same.
@@ -97,12 +97,12 @@ namespace CastleSieges
                 }
                 // With a plot, door lookups share the plot's memo, which is merged into WayDoors
                 // below. Without one, doors go straight into WayDoors.
-                plotFromWall = plot0.DoorMemo;
+                plotDoorMemo = plot0.DoorMemo;
                 doorSet = plot0.DoorMemoAll;
             }
             else
             {
-                plotFromWall = new Dictionary<int, Entity>();
+                plotDoorMemo = new Dictionary<int, Entity>();
                 doorSet = s.WayDoors;
             }
 
@@ -112,20 +112,20 @@ namespace CastleSieges
                 if (PlotNode(s, s.Plot, p) >= 0)
                 {
                     s.RouteKnown = true;
-                    var door = PlotDoorsFrom(s, p, doorSet, plotFromWall);
-                    if (door != Entity.Null) closest[door] = closest.TryGetValue(door, out var n) ? n + 1 : 1;
+                    var door = PlotDoorsFrom(s, p, doorSet, plotDoorMemo);
+                    if (door != Entity.Null) doorVotes[door] = doorVotes.TryGetValue(door, out var n) ? n + 1 : 1;
                 }
                 else
                 {
                     // Off the plot, a raider counts toward a door only within 5 of the heart
                     // route.
-                    var frac = OnRoute(sequence, s.HeartRoute, p, 5f, null);
+                    var frac = OnRoute(walks, s.HeartRoute, p, 5f, null);
                     if (frac >= 0)
                     {
                         s.RouteKnown = true;
-                        var node = DoorsAlong(sequence, s.HeartRoute, frac, tickGates, wayFromWall, s.WayDoors,
+                        var door = DoorsAlong(walks, s.HeartRoute, frac, tickGates, routeDoorMemo, s.WayDoors,
                             s.HeartRoute.Plot != null ? idx => WayDoor(s, idx) : (Func<int, Entity>)null);
-                        if (node != Entity.Null) closest[node] = closest.TryGetValue(node, out var n) ? n + 1 : 1;
+                        if (door != Entity.Null) doorVotes[door] = doorVotes.TryGetValue(door, out var n) ? n + 1 : 1;
                     }
                 }
             }
@@ -133,8 +133,8 @@ namespace CastleSieges
             // The main door is the one most raiders are headed for; lacking that, a live door near the raiders.
             UpdateBomb(s, tracked, tickGates);
             // Ties go to whichever door the dictionary yields first.
-            if (closest.Count > 0)
-                s.MainDoor = closest.OrderByDescending(kv => kv.Value).First().Key;
+            if (doorVotes.Count > 0)
+                s.MainDoor = doorVotes.OrderByDescending(kv => kv.Value).First().Key;
             else if (tracked.Count > 0 && (s.MainDoor == Entity.Null || !blockers.Any(b => b.e == s.MainDoor)))
             {
                 // Doors are scored by min(distance to home, distance to the raiders' centre + 0.4
@@ -150,15 +150,15 @@ namespace CastleSieges
             if (s.PlotDoors.Count > 0)
             {
                 s.WayDoors.UnionWith(s.PlotDoors);
-                if (closest.Count == 0)
+                if (doorVotes.Count == 0)
                     foreach (var g in s.PlotDoors)
                         if (tickGates.Any(b => b.e == g))
-                            closest[g] = 1;
+                            doorVotes[g] = 1;
             }
             // A main door that is dead or gone this tick is cleared.
             if (s.MainDoor != Entity.Null && !blockers.Any(b => b.e == s.MainDoor)) s.MainDoor = Entity.Null;
 
-            var inReach = s.MainDoor != Entity.Null ? (float3?)PiecePos(s.MainDoor) : null;
+            var mainDoorPos = s.MainDoor != Entity.Null ? (float3?)PiecePos(s.MainDoor) : null;
             Prof.Stop("steering setup (doors, routes, bomb)", prof, "steering raiders");
 
             _stepDoor.Clear();
@@ -211,13 +211,13 @@ namespace CastleSieges
 
                 // Servants and creatures in sight are fought too.
                 var allyProf = Prof.Start();
-                var carrier = AllyFoe(s, key, p, aggroRange, chase, blockers);
+                var ally = AllyFoe(s, key, p, aggroRange, chase, blockers);
                 Prof.Stop("steering: servants and creatures in sight", allyProf, "steering raiders");
-                if (carrier != Entity.Null && !GoodFight(e, key, carrier, math.distance(Ecs.Read<Translation>(carrier).Value, p), wedged, st.t, idleSec))
-                { _allyFoe.Remove(key); carrier = Entity.Null; }
-                if (carrier != Entity.Null)
+                if (ally != Entity.Null && !GoodFight(e, key, ally, math.distance(Ecs.Read<Translation>(ally).Value, p), wedged, st.t, idleSec))
+                { _allyFoe.Remove(key); ally = Entity.Null; }
+                if (ally != Entity.Null)
                 {
-                    SetHome(e, p); Leash(e, chase); AnchorFight(e, p); Hurry(e); PointAt(e, carrier); fighting++;
+                    SetHome(e, p); Leash(e, chase); AnchorFight(e, p); Hurry(e); PointAt(e, ally); fighting++;
                     continue;
                 }
                 // Reaching here means no fight this tick.
@@ -253,7 +253,7 @@ namespace CastleSieges
                 // A stuck raider starts a 30 s hunt for a player.
                 if (wedged && Now >= s.HuntUntil && Settings.B("HuntWhenIdle"))
                 {
-                    // The hunter was picked at the top of this tick, so raiders start following a
+                    // The hunted player was picked at the top of this tick, so raiders start following a
                     // newly begun hunt only from the next tick.
                     s.HuntUntil = Now + 30f;
                     huntsStarted++;
@@ -262,42 +262,42 @@ namespace CastleSieges
                     foreach (var t in s.Tracked) _stuck.Remove(Key(t));
                 }
 
-                if (Now < s.HuntUntil && hunter != null)
+                if (Now < s.HuntUntil && hunted != null)
                 {
-                    var lead = Follow(e, p, key, sequence, hunterRoute, blockers, online, 5f, false);
+                    var lead = Follow(e, p, key, walks, huntedRoute, blockers, online, 5f, false);
                     if (lead == Lead.AtDoor) { standing++; walked++; continue; }
                     if (lead == Lead.Moving) { hunting++; walked++; continue; }
                     // With no lead and off the heart route, the raider makes straight for the
                     // hunted player.
-                    if (lead == null && OnRoute(sequence, s.HeartRoute, p, 5f, null) < 0)
+                    if (lead == null && OnRoute(walks, s.HeartRoute, p, 5f, null) < 0)
                     {
-                        var host = hunter.Pos;
-                        if (inReach is float3 rings)
+                        var chaseTo = hunted.Pos;
+                        if (mainDoorPos is float3 doorSpot)
                         {
-                            var dr = math.distance(XZ(rings), XZ(s.Home));
+                            var dr = math.distance(XZ(doorSpot), XZ(s.Home));
                             if (math.distance(XZ(p), XZ(s.Home)) > dr
-                                && math.distance(XZ(hunter.Pos), XZ(s.Home)) < dr + 2f)
+                                && math.distance(XZ(hunted.Pos), XZ(s.Home)) < dr + 2f)
                             {
                                 // The player is inside the main door: go for the door first.
                                 _unitDoor[key] = s.MainDoor;
-                                if (math.distance(XZ(p), XZ(rings)) <= reach)
+                                if (math.distance(XZ(p), XZ(doorSpot)) <= reach)
                                 {
                                     SetHome(e, p); standing++;
                                     continue;
                                 }
                                 // The small nudge keeps the vector non-zero when the raider stands
                                 // on the door point.
-                                var outward = math.normalize(XZ(p) - XZ(rings) + new float2(1e-3f, 0f));
+                                var outward = math.normalize(XZ(p) - XZ(doorSpot) + new float2(1e-3f, 0f));
                                 // The target is 2 outside the main door on the raider's side, used
                                 // while the raider is outside the door's ring and the player is
                                 // inside it.
-                                host = new float3(rings.x + outward.x * 2f, rings.y, rings.z + outward.y * 2f);
+                                chaseTo = new float3(doorSpot.x + outward.x * 2f, doorSpot.y, doorSpot.z + outward.y * 2f);
                             }
                         }
-                        var hostStep = StepToward(s, e, p, host, key, blockers, online);
-                        if (hostStep == Step.NoWay && ThroughOpening(s, e, p, online)) hostStep = Step.Moving;
-                        if (hostStep == Step.AtDoor) { standing++; continue; }
-                        if (hostStep == Step.Moving) { hunting++; continue; }
+                        var chaseStep = StepToward(s, e, p, chaseTo, key, blockers, online);
+                        if (chaseStep == Step.NoWay && ThroughOpening(s, e, p, online)) chaseStep = Step.Moving;
+                        if (chaseStep == Step.AtDoor) { standing++; continue; }
+                        if (chaseStep == Step.Moving) { hunting++; continue; }
                         SetHome(e, p); noWay++;
                         continue;
                     }
@@ -307,19 +307,19 @@ namespace CastleSieges
                 var dHeart = math.distance(XZ(p), XZ(s.Home));
                 if (dHeart > heartStandOff + 3f)
                 {
-                    var lost = Prof.Start();
-                    var follow = Follow(e, p, key, sequence, s.HeartRoute, blockers, online, 30f, far);
-                    Prof.Stop("steering: following the walked way", lost, "steering raiders");
+                    var followProf = Prof.Start();
+                    var follow = Follow(e, p, key, walks, s.HeartRoute, blockers, online, 30f, far);
+                    Prof.Stop("steering: following the walked way", followProf, "steering raiders");
                     if (follow == Lead.AtDoor) { standing++; walked++; _stuck.Remove(key); continue; }
                     if (follow == Lead.Moving) { marching++; walked++; continue; }
                 }
 
                 // Off the walked way and away from the heart: the main door if it lies ahead, else the nearest one.
-                var roundHeart = blockers.Where(b => math.distance(XZ(b.p), XZ(s.Home)) < dHeart).ToList();
-                (Entity e, float3 p)? entry = roundHeart.Count != 0 && dHeart > heartStandOff + 3f
-                    ? (roundHeart.Any(b => b.e == s.MainDoor)
-                        ? roundHeart.First(b => b.e == s.MainDoor)
-                        : roundHeart.OrderBy(b => math.distancesq(XZ(b.p), XZ(p))).First())
+                var doorsInward = blockers.Where(b => math.distance(XZ(b.p), XZ(s.Home)) < dHeart).ToList();
+                (Entity e, float3 p)? entry = doorsInward.Count != 0 && dHeart > heartStandOff + 3f
+                    ? (doorsInward.Any(b => b.e == s.MainDoor)
+                        ? doorsInward.First(b => b.e == s.MainDoor)
+                        : doorsInward.OrderBy(b => math.distancesq(XZ(b.p), XZ(p))).First())
                     : null;
                 if (entry.HasValue) _unitDoor[key] = entry.Value.e;
                 else _unitDoor.Remove(key);
@@ -361,9 +361,9 @@ namespace CastleSieges
                     if (!entry.HasValue) HeartSwing(s, e, key);
                     continue;
                 }
-                var stepTo = Prof.Start();
+                var stepProf = Prof.Start();
                 var step = StepToward(s, e, p, stand, key, blockers, online);
-                Prof.Stop("steering: stepping toward a door or the heart", stepTo, "steering raiders");
+                Prof.Stop("steering: stepping toward a door or the heart", stepProf, "steering raiders");
                 // When no step is found, the raider may still get through an opening.
                 if (step == Step.NoWay && ThroughOpening(s, e, p, online)) step = Step.Moving;
                 if (step == Step.AtDoor) standing++;
@@ -381,7 +381,7 @@ namespace CastleSieges
                 Plugin.Dbg($"PVESieges: march: {marching} marching, {hunting} hunting, {fighting} fighting, {closing} closing on a door, "
                     + $"{standing} at a door, {steered} at the heart, {noWay} with no known way on, "
                     + $"{huntsStarted} started a hunt; {walked} on a walked way "
-                    + $"({sequence.N.Count} walked spots), {s.WayDoors.Count} door(s) on the way in.");
+                    + $"({walks.N.Count} walked spots), {s.WayDoors.Count} door(s) on the way in.");
             }
         }
 
