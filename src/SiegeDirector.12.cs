@@ -16,7 +16,7 @@ public partial class SiegeDirector
     // its first slot itself. If that throws, it is said once and the raiders just stand there.
     void HeartSwing(Siege s, Entity e, long k)
     {
-        long p = Prof.Start();
+        long prof = Prof.Start();
         try
         {
             if (!Settings.B("HeartAttackAnimations")) return;
@@ -59,7 +59,7 @@ public partial class SiegeDirector
                 }
             }
         }
-        finally { Prof.Stop("heart swings", p, "steering raiders"); }
+        finally { Prof.Stop("heart swings", prof, "steering raiders"); }
     }
 
     static bool AnyWithin(List<Defender> defs, float3 p, float r)
@@ -165,13 +165,13 @@ public partial class SiegeDirector
         const float lingerSeconds = 8f;
         float reachPad = Settings.F("WallReach");
         float loseSeconds = Settings.F("StragglerSeconds");
-        float sleepRange = Settings.F("RaiderAggroRange");
+        float aggroRange = Settings.F("RaiderAggroRange");
         float standOff = Settings.F("HeartStandOff");
         // Standing blockers with their widths; a raider near one still has something to hit, so it
         // is neither put back nor called idle.
         var standing = s.Blockers.Where(b => Ecs.EM.Exists(b) && !Ecs.Has<Dead>(b)).Select(b => (XZ(PiecePos(b)), WideBy(b))).ToList();
         // Where raiders are on the move: a raider put back is set down beside one of them.
-        var plots = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.Item2 < 8f).Select(Pos).ToList();
+        var movers = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.Item2 < 8f).Select(Pos).ToList();
         int parked = 0; int kept = 0; int far = 0; int dug = 0; int idle = 0; int off = 0;
         List<(float2, float2, float)>? walls = null;
         List<(Entity, float3)>? doors = null;
@@ -190,19 +190,19 @@ public partial class SiegeDirector
             // it was last seen.
             if (!_still.TryGetValue(k, out var st) || math.distance(st.Item1, p) > 1.5f) { _still[k] = (p, Now); st = _still[k]; }
             // No player within 60 m.
-            bool empty = !AnyWithin(defs, p, 60f);
+            bool alone = !AnyWithin(defs, p, 60f);
             // Alone and standing still: set down beside a raider on the move that is no further in,
             // not behind a wall or a closed gate, and on the same side of the bombed gate; else back
             // at the form-up point. The sapper and raiders at the bombed gate stay where they are.
             _rescues.TryGetValue(k, out int tries);
             // It must also be 8 s into the wave, not fighting, not at a blocker, and more than 3 m
             // beyond the heart stand-off.
-            bool digup = empty && tries < maxRescues && Now - st.Item2 >= lingerSeconds
+            bool putBack = alone && tries < maxRescues && Now - st.Item2 >= lingerSeconds
                 && Now - s.WaveStartedAt >= 8f
                 && !_engaged.Contains(k) && !NearStanding(standing, XZ(p), reachPad + 0.5f)
                 && math.distance(XZ(p), XZ(s.Home)) > standOff + 3f
                 && !(s.Bomb != null && (e == s.Bomb.Sapper || math.distance(XZ(p), XZ(s.Bomb.DoorPos)) <= 14f));
-            if (digup)
+            if (putBack)
             {
                 // With no bombed gate, gateR is -1. That makes inside false and drops the
                 // same-side test below.
@@ -213,7 +213,7 @@ public partial class SiegeDirector
                 // put back, and then once per pass.
                 doors ??= s.Obstacles.Where(b => Ecs.EM.Exists(b) && IsDoor(b) && !IsOpenDoor(b) && DoorStands(b)).Select(b => (b, PiecePos(b))).ToList();
                 float myToHeart = math.distance(XZ(p), XZ(s.Home));
-                var cp = plots.Where(m =>
+                var candidates = movers.Where(m =>
                     math.distance(m, p) > 3f &&
                     !defs.Any(d => math.distance(d.Pos, m) <= GateApproachRange) &&
                     (gateR < 0f || math.distance(XZ(m), XZ(s.Home)) < gateR == inside) &&
@@ -221,7 +221,7 @@ public partial class SiegeDirector
                     !WallBetween(p, m, walls) &&
                     DoorOn(p, m, doors) == Entity.Null
                 ).OrderBy(m => math.distance(m, p)).ToList();
-                float3 target = cp.Count > 0 ? cp[0] : s.FormUp;
+                float3 target = candidates.Count > 0 ? candidates[0] : s.FormUp;
                 Place(e, RingPoint(target, 0.5f, 1.5f));
                 // Its timers are cleared so the jump is not read as standing still or being stuck.
                 _rescues[k] = tries + 1; _still.Remove(k); _stuck.Remove(k); _lastNearDefender.Remove(k);
@@ -231,15 +231,15 @@ public partial class SiegeDirector
             // one spot, or one under the ground is removed; the captain is walked back instead.
             if (Now - s.WaveStartedAt >= 30f)
             {
-                bool goHome = !AnyWithin(defs, p, 70f) && math.distance(p, s.Home) > 40f;
+                bool farFromAll = !AnyWithin(defs, p, 70f) && math.distance(p, s.Home) > 40f;
                 // While far from everyone, the first moment it went far is kept; being near anyone
                 // resets it to now.
-                if (goHome) { if (!_lastNearDefender.TryGetValue(k, out _)) _lastNearDefender[k] = Now; }
+                if (farFromAll) { if (!_lastNearDefender.TryGetValue(k, out _)) _lastNearDefender[k] = Now; }
                 else _lastNearDefender[k] = Now;
                 // Both conditions are needed: far from every defender for StragglerSeconds, and
                 // stuck for as long. A raider with no stuck entry is never a stray.
-                bool stray = goHome && Now - _lastNearDefender[k] >= loseSeconds && _stuck.TryGetValue(k, out var sk) && Now - sk.Item2 >= loseSeconds;
-                bool leftIdle = !_engaged.Contains(k) && !AnyWithin(defs, p, sleepRange)
+                bool stray = farFromAll && Now - _lastNearDefender[k] >= loseSeconds && _stuck.TryGetValue(k, out var sk) && Now - sk.Item2 >= loseSeconds;
+                bool leftIdle = !_engaged.Contains(k) && !AnyWithin(defs, p, aggroRange)
                     && math.distance(XZ(p), XZ(s.Home)) > standOff + 3f
                     && !NearStanding(standing, XZ(p), reachPad + 0.5f)
                     && math.distance(XZ(p), XZ(s.FormUp)) > 15f
@@ -385,7 +385,7 @@ public partial class SiegeDirector
             var nearWall = new bool[g.N.Count];
             // The costly wall test runs only when one end lies within 2 m of a wall. Pairs far
             // from walls are linked without it.
-            bool Crosses(int u, int v) => (nearWall[u] || nearWall[v]) && WallBetween(g.N[u], g.N[v], wallList);
+            bool CrossesWall(int u, int v) => (nearWall[u] || nearWall[v]) && WallBetween(g.N[u], g.N[v], wallList);
             if (wallList.Count > 0)
             {
                 var wallGrid = GridOf(wallList);
@@ -419,7 +419,7 @@ public partial class SiegeDirector
                 if (trail[t].Item2 != trail[t - 1].Item2 || !nodeOf.TryGetValue(t, out int a) || !nodeOf.TryGetValue(t - 1, out int b)) continue;
                 // Steps longer than 8 m, or more than 2.5 m in height, are not linked.
                 if (math.distance(XZ(g.N[a]), XZ(g.N[b])) > 8f || math.abs(g.N[a].y - g.N[b].y) > 2.5f) continue;
-                if (Crosses(a, b)) cut++;
+                if (CrossesWall(a, b)) cut++;
                 else { g.Adj[a].Add(b); g.Adj[b].Add(a); }
             }
             // Between close spots of any walk.
@@ -440,7 +440,7 @@ public partial class SiegeDirector
                                 // 1.44 is 1.2 squared: spots within 1.2 m flat and 1 m in height
                                 // are linked.
                                 if (math.abs(o.y - q.y) > 1f || math.distancesq(XZ(o), XZ(q)) > 1.44f) continue;
-                                if (Crosses(a, b)) cut++;
+                                if (CrossesWall(a, b)) cut++;
                                 else { g.Adj[a].Add(b); g.Adj[b].Add(a); }
                             }
             }
