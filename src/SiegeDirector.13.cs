@@ -349,10 +349,10 @@ public partial class SiegeDirector
                 // Half is half the longer side. Corners (0,0) and (5,2.5) give a centre of
                 // (2.5,1.25) and a half of 2.5. Sizes outside 0.2–12 m, or centres more than 10 m
                 // from the pivot, keep the 0.9 m default.
-                float w = math.max(wdt.x, wdt.y) / 2f;
-                if (w > 0.2f && w < 12f && math.distance(c, XZ(pos)) < 10f)
+                float half = math.max(wdt.x, wdt.y) / 2f;
+                if (half > 0.2f && half < 12f && math.distance(c, XZ(pos)) < 10f)
                 {
-                    g = (new float3(c.x, pos.y, c.y), w);
+                    g = (new float3(c.x, pos.y, c.y), half);
                     _rect[b] = (math.min(a2, b2), math.max(a2, b2), pos.y);
 
                     float2 wd = math.abs(b2 - a2);
@@ -360,17 +360,17 @@ public partial class SiegeDirector
                     // against it holds them outside.
                     if (!IsDoor(b) && math.min(wd.x, wd.y) > 2.5f && Ecs.Has<CastleWall>(b))
                     {
-                        var w2 = WallLine(b, pos);
-                        if (w2 != null) { _rect[b] = w2.Value; g = (pos, 2.5f); }
+                        var line = WallLine(b, pos);
+                        if (line != null) { _rect[b] = line.Value; g = (pos, 2.5f); }
                     }
                 }
 
-                // Logged once per sort.
-                int sort = Ecs.Has<PrefabGUID>(b) ? Ecs.Read<PrefabGUID>(b).GuidHash : 0;
+                // Logged once per prefab.
+                int prefab = Ecs.Has<PrefabGUID>(b) ? Ecs.Read<PrefabGUID>(b).GuidHash : 0;
                 // The key -1 is used for the failure log, so each warning kind is printed once.
-                if (IsDoor(b) && _toldGeom.Add(sort))
+                if (IsDoor(b) && _toldGeom.Add(prefab))
                 {
-                    Plugin.Dbg($"PVESieges: door {sort}: {w * 2:F1} m wide, middle {math.distance(c, XZ(pos)):F1} m off its pivot.");
+                    Plugin.Dbg($"PVESieges: door {prefab}: {half * 2:F1} m wide, middle {math.distance(c, XZ(pos)):F1} m off its pivot.");
                 }
             }
         }
@@ -381,14 +381,14 @@ public partial class SiegeDirector
 
     static float3 PiecePos(Entity b) => Geom(b).pos;
     // Which way a wall piece runs. Where there is floor to learn the run from, that answers first.
-    static (float2 lo, float2 hi, float floor)? WallLine(Entity b, float3 t)
+    static (float2 lo, float2 hi, float floor)? WallLine(Entity b, float3 pos)
     {
-        var fl = PieceIndex.Near(PieceIndex.Kind.Floor, XZ(t), 6f, p => math.abs(p.y - t.y) <= 2f, true);
+        var floors = PieceIndex.Near(PieceIndex.Kind.Floor, XZ(pos), 6f, p => math.abs(p.y - pos.y) <= 2f, true);
         bool across;
-        if (fl.Count > 0)
+        if (floors.Count > 0)
         {
-            float2 near = XZ(Geom(fl.OrderBy(x => math.distancesq(XZ(x.pos), XZ(t))).First().e).pos);
-            float2 d = XZ(t) - near;
+            float2 near = XZ(Geom(floors.OrderBy(x => math.distancesq(XZ(x.pos), XZ(pos))).First().e).pos);
+            float2 d = XZ(pos) - near;
             // Off is how far an offset sits from a 5 m tile edge. The double modulo keeps negative
             // offsets in 0–5, so -2.4 gives 2.6 and an Off of 0.1.
             float Off(float a) => math.abs(((a % 5f) + 5f) % 5f - 2.5f);
@@ -403,9 +403,9 @@ public partial class SiegeDirector
             across = math.abs(n.z) > math.abs(n.x);
         }
         else return null;
-        float2 c = XZ(t);
+        float2 c = XZ(pos);
         float2 e = across ? new float2(0.35f, 2.5f) : new float2(2.5f, 0.35f);
-        return (c - e, c + e, t.y);
+        return (c - e, c + e, pos.y);
     }
     static (float2 min, float2 max, float top) Rect(Entity b)
     {
