@@ -416,7 +416,7 @@ namespace CastleSieges
         }
 
         // Every trail point of the castles within 300 m of this siege's heart, with its segment key.
-        private List<(float3 P, int K)> SiegeTrail(Siege s)
+        private List<(float3 P, int Seg)> SiegeTrail(Siege s)
         {
             if (!Settings.B("Trails")) return NoTrail;
 

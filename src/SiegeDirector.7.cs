@@ -141,7 +141,7 @@ namespace CastleSieges
         /// How much a door is walked: the walked spots within 3 m across and 2.5 m in height of it, and one for
         /// each journey that passes there and goes on out past the door (3 m further from the heart than it is).
         /// Remembered per door spot in the memo.
-        private static int TrailTraffic(float3 door, float2 home, List<float3> spots, List<(float3 P, int K)> trail, Dictionary<float3, int> memo)
+        private static int TrailTraffic(float3 door, float2 home, List<float3> spots, List<(float3 P, int Seg)> trail, Dictionary<float3, int> memo)
         {
             if (memo.TryGetValue(door, out int known)) return known;
             bool AtDoor(float3 p) => math.distance(XZ(p), XZ(door)) <= 3f && math.abs(p.y - door.y) <= 2.5f;
