@@ -355,10 +355,9 @@ public partial class SiegeDirector
                     g = (new float3(c.x, pos.y, c.y), half);
                     _rect[b] = (math.min(a2, b2), math.max(a2, b2), pos.y);
 
-                    float2 wd = math.abs(b2 - a2);
                     // A doorway is open ground: someone in it is through the wall, and holding them
                     // against it holds them outside.
-                    if (!IsDoor(b) && math.min(wd.x, wd.y) > 2.5f && Ecs.Has<CastleWall>(b))
+                    if (!IsDoor(b) && math.min(wdt.x, wdt.y) > 2.5f && Ecs.Has<CastleWall>(b))
                     {
                         var line = WallLine(b, pos);
                         if (line != null) { _rect[b] = line.Value; g = (pos, 2.5f); }

@@ -31,7 +31,6 @@ namespace CastleSieges
                 var door = doors.OrderByDescending(d => TrailTraffic(d, home2, spotsL, trailL, trafficMemo))
                                 .ThenByDescending(d => Unity.Mathematics.math.distance(XZ(d), XZ(s.Home))).First();
                 int doorTraffic = TrailTraffic(door, home2, spotsL, trailL, trafficMemo);
-                float dDoor = Unity.Mathematics.math.distance(XZ(door), XZ(s.Home));
                 var walked = Ground(s);
                 // Only pieces more than 1.5 m above the heart count.
                 var builts  = Built(s).Where(q => q.y > s.Home.y + 1.5f).ToList();
