@@ -171,7 +171,7 @@ public partial class SiegeDirector
         // is neither put back nor called idle.
         var standing = s.Blockers.Where(b => Ecs.EM.Exists(b) && !Ecs.Has<Dead>(b)).Select(b => (XZ(PiecePos(b)), WideBy(b))).ToList();
         // Where raiders are on the move: a raider put back is set down beside one of them.
-        var movers = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.Item2 < 8f).Select(Pos).ToList();
+        var movers = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.Item2 < lingerSeconds).Select(Pos).ToList();
         int parked = 0; int kept = 0; int far = 0; int dug = 0; int idle = 0; int off = 0;
         List<(float2, float2, float)>? walls = null;
         List<(Entity, float3)>? doors = null;
