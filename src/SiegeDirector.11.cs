@@ -167,7 +167,7 @@ namespace CastleSieges
                 var p = Pos(e);
                 var key = Key(e);
                 if (IsTreantRaid(s)) KeepTreantAwake(e);
-                SiegeDirector.Defender near = null; float nd = float.MaxValue;
+                Defender near = null; float nd = float.MaxValue;
                 foreach (var d in online) { var dd = math.distancesq(d.Pos, p); if (dd < nd) { nd = dd; near = d; } }
                 var dNear = near != null ? math.distance(near.Pos, p) : float.MaxValue;
 

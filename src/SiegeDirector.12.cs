@@ -6,6 +6,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using ProjectM;
 using ProjectM.Network;
+using ProjectM.Shared;
 
 namespace CastleSieges;
 
@@ -183,7 +184,7 @@ public partial class SiegeDirector
             if (KeepAwake(e)) { kept++; continue; }
             // Still disabled after KeepAwake returned false means the game turned it off for
             // another reason, and it is destroyed.
-            if (Ecs.Has<Unity.Entities.Disabled>(e)) { ProjectM.Shared.DestroyUtility.Destroy(Ecs.EM, e); _aliveNow[e] = false; removed++; off++; continue; }
+            if (Ecs.Has<Disabled>(e)) { DestroyUtility.Destroy(Ecs.EM, e); _aliveNow[e] = false; removed++; off++; continue; }
             if (!Ecs.Has<Translation>(e) || !IsAlive(e)) continue;
             float3 p = Pos(e);
             // The still timer restarts whenever the raider has drifted more than 1.5 m from where
@@ -256,7 +257,7 @@ public partial class SiegeDirector
                     // The captain is moved back to the form-up point instead. It is not counted as
                     // removed, but its tally above still grows.
                     if (e == s.Captain) { Place(e, RingPoint(s.FormUp, 0.5f, 2f)); _still.Remove(k); _stuck.Remove(k); continue; } // can't vanish; walks back
-                    ProjectM.Shared.DestroyUtility.Destroy(Ecs.EM, e);
+                    DestroyUtility.Destroy(Ecs.EM, e);
                     _aliveNow[e] = false; _still.Remove(k); removed++;
                     continue;
                 }
@@ -298,8 +299,8 @@ public partial class SiegeDirector
                 Ecs.EM.RemoveComponent(e, Ecs.RO<DisabledDueToNoPlayersInRange>());
                 // Disabled is lifted only when the no-players marker was present; other disables
                 // are left alone.
-                if (Ecs.Has<Unity.Entities.Disabled>(e))
-                    Ecs.EM.RemoveComponent(e, Ecs.RO<Unity.Entities.Disabled>());
+                if (Ecs.Has<Disabled>(e))
+                    Ecs.EM.RemoveComponent(e, Ecs.RO<Disabled>());
                 woke = true;
             }
         }

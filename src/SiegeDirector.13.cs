@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using ProjectM;
 using ProjectM.CastleBuilding;
 using ProjectM.Shared;
+using ProjectM.Tiles;
 using Stunlock.Core;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -342,8 +343,8 @@ public partial class SiegeDirector
             if (Ecs.Has<TileBounds>(b))
             {
                 var t = Ecs.Read<TileBounds>(b).Value;
-                float2 a2 = ProjectM.Tiles.SpaceConversion.TileToWorld(t.Min);
-                float2 b2 = ProjectM.Tiles.SpaceConversion.TileToWorld(t.Max);
+                float2 a2 = SpaceConversion.TileToWorld(t.Min);
+                float2 b2 = SpaceConversion.TileToWorld(t.Max);
                 float2 c = (a2 + b2) / 2f;
                 float2 wdt = math.abs(b2 - a2);
                 // Half is half the longer side. Corners (0,0) and (5,2.5) give a centre of

@@ -13,7 +13,7 @@ namespace CastleSieges
         /// The gate form-up. It takes the trail out of the door when there is one. Otherwise it takes the foot
         /// of the stairs down, or the ground past the bottom of the stairs, or ground in front of the gate door.
         /// A spot that is still inside the territory is then walked further out until it isn't.
-        private System.Nullable<float3> GateFormUp(Siege s)
+        private float3? GateFormUp(Siege s)
         {
             // Any exception is logged and turns into null.
             try
@@ -29,7 +29,7 @@ namespace CastleSieges
                 var trafficMemo = new Dictionary<float3, int>();
                 // Memoised traffic, then score the doors farthest-walked-first.
                 var door = doors.OrderByDescending(d => TrailTraffic(d, home2, spotsL, trailL, trafficMemo))
-                                .ThenByDescending(d => Unity.Mathematics.math.distance(XZ(d), XZ(s.Home))).First();
+                                .ThenByDescending(d => math.distance(XZ(d), XZ(s.Home))).First();
                 int doorTraffic = TrailTraffic(door, home2, spotsL, trailL, trafficMemo);
                 var walked = Ground(s);
                 // Only pieces more than 1.5 m above the heart count.
@@ -51,12 +51,12 @@ namespace CastleSieges
                     // replaces the door's direction when it lies more than 0.5 m off, which also
                     // keeps normalize away from a zero vector.
                     float2 toRaised = builts.Aggregate(float2.zero, (acc, q) => acc + XZ(q)) / builts.Count - XZ(door);
-                    if (Unity.Mathematics.math.lengthsq(toRaised) > 0.25f) line2 = Unity.Mathematics.math.normalize(toRaised);
+                    if (math.lengthsq(toRaised) > 0.25f) line2 = math.normalize(toRaised);
                 }
                 float3 out3 = new(line2.x, 0, line2.y);
-                float outAlong(float3 f) => Unity.Mathematics.math.dot(XZ(f) - XZ(door), line2);
+                float outAlong(float3 f) => math.dot(XZ(f) - XZ(door), line2);
                 // the foot of the stairs down: the lowest walked ground out from the door.
-                var outward  = walked.Where(f => WhoseGround(s, f) == 0 && Unity.Mathematics.math.dot(XZ(f) - XZ(s.Home), line2) >= 0.5f).OrderBy(f => outAlong(f)).ToList();
+                var outward  = walked.Where(f => WhoseGround(s, f) == 0 && math.dot(XZ(f) - XZ(s.Home), line2) >= 0.5f).OrderBy(f => outAlong(f)).ToList();
                 float lowY   = outward.Count > 0 ? outward.Min(f => f.y) : door.y;
                 // A drop of 1.5 m or more below the door counts as stairs. When outward is empty,
                 // lowY is the door's own height, so this branch is skipped.
@@ -89,14 +89,14 @@ namespace CastleSieges
                     // distance first. With 20 m, spots from 6 to 26 m out qualify, and one at 19 m
                     // beats one at 24 m.
                     var inFront = outward.Where(f => outAlong(f) >= 6f && outAlong(f) <= want + 6f)
-                                          .OrderBy(f => Unity.Mathematics.math.abs(outAlong(f) - want)).ToList();
+                                          .OrderBy(f => math.abs(outAlong(f) - want)).ToList();
                     if (inFront.Count > 0) foot = inFront[0];
                     else
                     {
                         foot = door + out3 * want;
                         foot = OffBuildings(s, foot, out3);
                     }
-                    how = $"{Unity.Mathematics.math.distance(XZ(foot), XZ(door)):F0} m in front of the gate door{(inFront.Count > 0 ? " (walked ground)" : "")}";
+                    how = $"{math.distance(XZ(foot), XZ(door)):F0} m in front of the gate door{(inFront.Count > 0 ? " (walked ground)" : "")}";
                 }
                 // still inside the territory: keep going out from the door until it isn't.
                 if (NoGo(s, foot))
@@ -104,7 +104,7 @@ namespace CastleSieges
                     float3 away = new(foot.x - door.x, 0, foot.z - door.z);
                     // When foot is within 0.1 m of the door there is no direction to normalise, so
                     // the door's own direction is used.
-                    away = Unity.Mathematics.math.lengthsq(away) < 0.01f ? OutwardFrom(s, door) : Unity.Mathematics.math.normalize(away);
+                    away = math.lengthsq(away) < 0.01f ? OutwardFrom(s, door) : math.normalize(away);
                     float3 start = foot;
                     // Walks out in 2 m steps up to 150 m. The first clear point is pushed 4 m
                     // further and snapped to a clear walked spot within 6 m, or else to the
@@ -114,8 +114,8 @@ namespace CastleSieges
                         float3 q = start + away * ahead;
                         if (NoGo(s, q)) continue;
                         q += away * 4;
-                        var spots = SiegeSpots(s).Where(p => !NoGo(s, p) && Unity.Mathematics.math.distance(XZ(p), XZ(q)) <= 6f)
-                                                 .OrderBy(p => Unity.Mathematics.math.distancesq(p, q)).ToList();
+                        var spots = SiegeSpots(s).Where(p => !NoGo(s, p) && math.distance(XZ(p), XZ(q)) <= 6f)
+                                                 .OrderBy(p => math.distancesq(p, q)).ToList();
                         if (spots.Count > 0) q = spots[0];
                         else
                         {
@@ -130,7 +130,7 @@ namespace CastleSieges
                 Plugin.Dbg($"PVESieges: army forms up at {how}; gate chosen by {doorTraffic} walked spot(s) of {doors.Count} door(s).");
                 return foot;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.L.LogWarning($"PVESieges: gate form-up failed: {ex.Message}");
                 return null;
@@ -179,39 +179,39 @@ namespace CastleSieges
             return blocked ? Mat.No : Mat.Ground;
         }
 
-        private System.Nullable<float3> WalkedFormUp(Siege s)
+        private float3? WalkedFormUp(Siege s)
         {
             try
             {
                 ScanBlockers(s);
                 // The farthest door is the one the walk down runs through.
                 var doors = s.Blockers.Where(b => IsDoor(b)).Select(b => PiecePos(b)).ToList();
-                float3? gate = doors.Count > 0 ? doors.OrderByDescending(g => Unity.Mathematics.math.distancesq(XZ(g), XZ(s.Home))).First() : (float3?)null;
+                float3? gate = doors.Count > 0 ? doors.OrderByDescending(g => math.distancesq(XZ(g), XZ(s.Home))).First() : (float3?)null;
                 var walked  = Ground(s).Where(f => MaterialAt(f) != Mat.No).ToList();
                 var outward = walked.Where(f => WhoseGround(s, f) == 0).ToList();
                 if (outward.Count > 0)
                 {
                     // The five walked spots nearest the farthest door, with one picked at random.
                     // With no door every key is 0, so the first five in Ground order are taken.
-                    var picks = outward.OrderBy(f => gate.HasValue ? Unity.Mathematics.math.distancesq(XZ(f), XZ(gate.Value)) : 0f).Take(5).ToList();
+                    var picks = outward.OrderBy(f => gate.HasValue ? math.distancesq(XZ(f), XZ(gate.Value)) : 0f).Take(5).ToList();
                     float3 from = picks[_rng.Next(picks.Count)];
-                    Plugin.Dbg($"PVESieges: army forms up on walked ground outside the territory, {Unity.Mathematics.math.distance(from, s.Home):F0} m from the heart ({outward.Count} spots known).");
+                    Plugin.Dbg($"PVESieges: army forms up on walked ground outside the territory, {math.distance(from, s.Home):F0} m from the heart ({outward.Count} spots known).");
                     return from;
                 }
                 if (walked.Count > 0)
                 {
                     // ground was walked but none of it lies outside the territory: the edge spot most like it
                     // that way, toward the farthest door, comes first
-                    var gateDir = gate.HasValue && Unity.Mathematics.math.lengthsq(XZ(gate.Value) - XZ(s.Home)) > 0.01f ? Unity.Mathematics.math.normalize(XZ(gate.Value) - XZ(s.Home)) : default;
+                    var gateDir = gate.HasValue && math.lengthsq(XZ(gate.Value) - XZ(s.Home)) > 0.01f ? math.normalize(XZ(gate.Value) - XZ(s.Home)) : default;
                     if (EdgeFormUp(s, gateDir, walked) is { } edge) return edge;
                     // else fall back to the
                     // farthest point walked, which at worst is a little way inside, and say so.
-                    float3 far = walked.OrderByDescending(f => Unity.Mathematics.math.distancesq(XZ(f), XZ(s.Home))).First();
-                    Plugin.Dbg($"PVESieges: no walked ground outside the territory yet; forming up at the farthest walked spot, {Unity.Mathematics.math.distance(far, s.Home):F0} m from the heart.");
+                    float3 far = walked.OrderByDescending(f => math.distancesq(XZ(f), XZ(s.Home))).First();
+                    Plugin.Dbg($"PVESieges: no walked ground outside the territory yet; forming up at the farthest walked spot, {math.distance(far, s.Home):F0} m from the heart.");
                     return far;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Plugin.L.LogWarning($"PVESieges: walked form-up failed: {ex.Message}");
             }
@@ -236,13 +236,13 @@ namespace CastleSieges
             }
             // The three pieces farthest from the heart, counting height, with one chosen at
             // random.
-            var top = candidates.Select(b => PiecePos(b)).OrderByDescending(p => Unity.Mathematics.math.distance(p, s.Home)).Take(3).ToList();
+            var top = candidates.Select(b => PiecePos(b)).OrderByDescending(p => math.distance(p, s.Home)).Take(3).ToList();
             var farPiece = top[_rng.Next(top.Count)];
             float3 o = new(farPiece.x - s.Home.x, 0, farPiece.z - s.Home.z);
             // A piece straight above or below the heart has no horizontal direction, so +x is
             // used.
-            if (Unity.Mathematics.math.lengthsq(o) < 0.01f) o = new float3(1, 0, 0);
-            else o = Unity.Mathematics.math.normalize(o);
+            if (math.lengthsq(o) < 0.01f) o = new float3(1, 0, 0);
+            else o = math.normalize(o);
             Plugin.Dbg("PVESieges: no walked ground known; forming up just outside the gate.");
             return OffBuildings(s, farPiece + o * Settings.F("FormUpOutsideWall"), o);
         }
@@ -273,7 +273,7 @@ namespace CastleSieges
                     set.All.Add(p);
                     // floor is used rather than a cast, so a spot at x = -0.5 lands in cell -1,
                     // not 0, and every cell stays 4 m wide across zero.
-                    var cell = ((int)Unity.Mathematics.math.floor(p.x / 4), (int)Unity.Mathematics.math.floor(p.z / 4));
+                    var cell = ((int)math.floor(p.x / 4), (int)math.floor(p.z / 4));
                     if (!set.Cells.TryGetValue(cell, out var l)) set.Cells[cell] = l = [];
                     l.Add(p);
                 }
@@ -289,14 +289,14 @@ namespace CastleSieges
 
         private static bool OnBuilt(BuiltSet bs, float3 p)
         {
-            int gx = (int)Unity.Mathematics.math.floor(p.x / 4), gz = (int)Unity.Mathematics.math.floor(p.z / 4);
+            int gx = (int)math.floor(p.x / 4), gz = (int)math.floor(p.z / 4);
             // The 3x3 block of 4 m cells covers every piece within the 3.6 m reach. A piece only
             // counts when it is within 4 m above or below.
             for (int x = gx - 1; x <= gx + 1; x++)
             for (int z = gz - 1; z <= gz + 1; z++)
                 if (bs.Cells.TryGetValue((x, z), out var l))
                     foreach (var q in l)
-                        if (Unity.Mathematics.math.abs(q.y - p.y) <= 4 && Unity.Mathematics.math.distancesq(XZ(q), XZ(p)) <= 3.6f * 3.6f) return true;
+                        if (math.abs(q.y - p.y) <= 4 && math.distancesq(XZ(q), XZ(p)) <= 3.6f * 3.6f) return true;
             return false;
         }
 
@@ -341,16 +341,16 @@ namespace CastleSieges
             for (int i = 0; i < 4; i++)
             {
                 float3 o = new(i == 0 ? 2f : i == 1 ? -2f : 0, 0, i == 2 ? 2f : i == 3 ? -2f : 0);
-                if (Terrain.Ground(at + o, out float h, out bool blocked)) drop = Unity.Mathematics.math.max(drop, blocked ? 3f : Unity.Mathematics.math.abs(h - h0));
+                if (Terrain.Ground(at + o, out float h, out bool blocked)) drop = math.max(drop, blocked ? 3f : math.abs(h - h0));
             }
             return (h0, drop, 5);
         }
 
         /// The form-up just past the territory edge, scored over 32 directions by how level it is with the
         /// walked ground that way, how close walked ground is, and how well it lines up with the gate.
-        private System.Nullable<float3> EdgeFormUp(Siege s, float2 gateDir, List<float3> walked)
+        private float3? EdgeFormUp(Siege s, float2 gateDir, List<float3> walked)
         {
-            System.ValueTuple<float3, float, float>? best = null;   // the spot, its score, its height above or below the walked ground
+            (float3 Spot, float Score, float Rise)? best = null;   // the spot, its score, its height above or below the walked ground
             int hit = 0;
             for (int i = 0; i < 32; i++)
             {
@@ -379,30 +379,30 @@ namespace CastleSieges
                 if (Terrain.Ground(outside, out _, out bool blocked) && blocked) continue;
                 float rise, drop;
                 var (gr, gd, gn) = GroundAt(outside, foot);
-                if (gn > 0) { outside.y = gr; rise = Unity.Mathematics.math.abs(gr - foot); drop = gd; }
+                if (gn > 0) { outside.y = gr; rise = math.abs(gr - foot); drop = gd; }
                 else { outside.y = foot; rise = 1.5f; drop = 2f; }
                 // Lower scores are better. A 1 m rise, a 2 m drop and walked ground 30 m away,
                 // facing the gate, score 3 + 2 + 3 + 0 = 8. Facing away from the gate adds up to
                 // 4.
-                float sc = rise * 3 + Unity.Mathematics.math.min(drop, 6) + Unity.Mathematics.math.min(reach, 60) / 10 + (1f - Unity.Mathematics.math.dot(XZ(dir), gateDir)) * 2;
+                float sc = rise * 3 + math.min(drop, 6) + math.min(reach, 60) / 10 + (1f - math.dot(XZ(dir), gateDir)) * 2;
                 if (rise >= 2) sc += 50;        // well above or below the walked ground is a run of stairs, not a place to stand
                 if (OnBuilding(s, outside)) sc += 20;
-                if (best == null || sc < best.Value.Item2) best = (outside, sc, rise);
+                if (best == null || sc < best.Value.Score) best = (outside, sc, rise);
             }
             if (best == null) return null;
-            Plugin.Dbg($"PVESieges: no walked ground outside your territory; forming up just past its edge on the side most like the ground you walk ({best.Value.Item3:F1} m above or below it; {hit} of 32 directions looked at).");
-            return best.Value.Item1;
+            Plugin.Dbg($"PVESieges: no walked ground outside your territory; forming up just past its edge on the side most like the ground you walk ({best.Value.Rise:F1} m above or below it; {hit} of 32 directions looked at).");
+            return best.Value.Spot;
         }
 
         /// The point outward along `dir` past the territory edge, or null when the heart has no territory
         /// or no edge is found within 300 m.
-        private System.Nullable<float3> OutsideTerritory(Siege s, float3 dir, float y, bool quiet = false)
+        private float3? OutsideTerritory(Siege s, float3 dir, float y, bool quiet = false)
         {
             try
             {
                 var owner = TerritoryOf(s.Heart);
                 // A heart with no live territory entity gives null.
-                if (owner == Unity.Entities.Entity.Null || !Ecs.EM.Exists(owner)) return null;
+                if (owner == Entity.Null || !Ecs.EM.Exists(owner)) return null;
                 int clear = 0;
                 for (float d = 4; d <= 300; d += 2)
                 {
@@ -421,7 +421,7 @@ namespace CastleSieges
                     }
                 }
             }
-            catch (System.Exception ex) { Plugin.L.LogWarning($"PVESieges: couldn't find the territory edge ({ex.Message})."); }
+            catch (Exception ex) { Plugin.L.LogWarning($"PVESieges: couldn't find the territory edge ({ex.Message})."); }
             return null;
         }
 
