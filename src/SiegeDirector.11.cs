@@ -73,7 +73,7 @@ namespace CastleSieges
 
             // Gates also drop entities carrying Dead or with index -1.
             var tickGates = blockers
-                .Where(b => !Ecs.Has<Dead>(b.Item1) && b.Item1.Index != -1)
+                .Where(b => !Ecs.Has<Dead>(b.e) && b.e.Index != -1)
                 .ToList();
 
             var routeDoorMemo = new Dictionary<int, Entity>();

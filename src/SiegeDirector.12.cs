@@ -75,7 +75,7 @@ public partial class SiegeDirector
     {
         arrived = false;
         // Gave up on its gate a moment ago: left alone until that runs out.
-        if (_gateWalk.TryGetValue(k, out var rest) && Now < rest.Item2) return false;
+        if (_gateWalk.TryGetValue(k, out var rest) && Now < rest.until) return false;
         // Once the route is known, only gates on that route or the main gate count; before that,
         // any door does.
         bool Usable(Entity d) => d != Entity.Null && IsDoor(d)
@@ -125,7 +125,7 @@ public partial class SiegeDirector
         // The first time through, it stamps the walk start; the give-up end of 0 never blocks the
         // check at the top.
         if (!_gateWalk.TryGetValue(k, out rest)) _gateWalk[k] = rest = (Now, 0f);
-        if (Now - rest.Item1 > 15f)
+        if (Now - rest.from > 15f)
         {
             // The raider is left out until 20 s from now, and its next walk is timed from then.
             _gateWalk[k] = (Now + 20f, Now + 20f);
@@ -172,7 +172,7 @@ public partial class SiegeDirector
         // is neither put back nor called idle.
         var standing = s.Blockers.Where(b => Ecs.EM.Exists(b) && !Ecs.Has<Dead>(b)).Select(b => (XZ(PiecePos(b)), WideBy(b))).ToList();
         // Where raiders are on the move: a raider put back is set down beside one of them.
-        var movers = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.Item2 < lingerSeconds).Select(Pos).ToList();
+        var movers = s.Tracked.Where(t => IsAlive(t) && Ecs.Has<Translation>(t) && _still.TryGetValue(Key(t), out var q) && Now - q.at < lingerSeconds).Select(Pos).ToList();
         int parked = 0; int kept = 0; int far = 0; int dug = 0; int idle = 0; int off = 0;
         List<(float2, float2, float)>? walls = null;
         List<(Entity, float3)>? doors = null;
@@ -189,7 +189,7 @@ public partial class SiegeDirector
             float3 p = Pos(e);
             // The still timer restarts whenever the raider has drifted more than 1.5 m from where
             // it was last seen.
-            if (!_still.TryGetValue(k, out var st) || math.distance(st.Item1, p) > 1.5f) { _still[k] = (p, Now); st = _still[k]; }
+            if (!_still.TryGetValue(k, out var st) || math.distance(st.pos, p) > 1.5f) { _still[k] = (p, Now); st = _still[k]; }
             // No player within 60 m.
             bool alone = !AnyWithin(defs, p, 60f);
             // Alone and standing still: set down beside a raider on the move that is no further in,
@@ -198,7 +198,7 @@ public partial class SiegeDirector
             _rescues.TryGetValue(k, out int tries);
             // It must also be 8 s into the wave, not fighting, not at a blocker, and more than 3 m
             // beyond the heart stand-off.
-            bool putBack = alone && tries < maxRescues && Now - st.Item2 >= lingerSeconds
+            bool putBack = alone && tries < maxRescues && Now - st.at >= lingerSeconds
                 && Now - s.WaveStartedAt >= 8f
                 && !_engaged.Contains(k) && !NearStanding(standing, XZ(p), reachPad + 0.5f)
                 && math.distance(XZ(p), XZ(s.Home)) > standOff + 3f
@@ -239,13 +239,13 @@ public partial class SiegeDirector
                 else _lastNearDefender[k] = Now;
                 // Both conditions are needed: far from every defender for StragglerSeconds, and
                 // stuck for as long. A raider with no stuck entry is never a stray.
-                bool stray = farFromAll && Now - _lastNearDefender[k] >= loseSeconds && _stuck.TryGetValue(k, out var sk) && Now - sk.Item2 >= loseSeconds;
+                bool stray = farFromAll && Now - _lastNearDefender[k] >= loseSeconds && _stuck.TryGetValue(k, out var sk) && Now - sk.t >= loseSeconds;
                 bool leftIdle = !_engaged.Contains(k) && !AnyWithin(defs, p, aggroRange)
                     && math.distance(XZ(p), XZ(s.Home)) > standOff + 3f
                     && !NearStanding(standing, XZ(p), reachPad + 0.5f)
                     && math.distance(XZ(p), XZ(s.FormUp)) > 15f
                     && !(s.Bomb != null && math.distance(XZ(p), XZ(s.Bomb.DoorPos)) <= Settings.F("BombStandBack") + 8f)
-                    && Now - st.Item2 >= loseSeconds;
+                    && Now - st.at >= loseSeconds;
                 // A raider is only counted as underground when no player is within 10 m of its
                 // height, so fights in cellars stay.
                 bool under = Underground(s, p) && !defs.Any(d => math.abs(d.Pos.y - p.y) < 10f);
@@ -281,7 +281,7 @@ public partial class SiegeDirector
         // underground.
         if (p.y >= math.min(s.Home.y, s.FormUp.y) - GateApproachRange) return false;
         var ground = GroundAt(p, s.FormUp.y);
-        return ground.Item3 == 0 || p.y < ground.Item1 - 15f;
+        return ground.n == 0 || p.y < ground.h - 15f;
     }
 
     // The game switches off units with no player near; a raider is kept on. True when it had
@@ -361,17 +361,17 @@ public partial class SiegeDirector
             var nodeOf = new Dictionary<int, int>();
             var inside = new bool[trail.Count];
             for (int t = 0; t < trail.Count; t++)
-                inside[t] = math.distance(XZ(trail[t].Item1), XZ(s.Home)) <= 140f && InTerritory(s, trail[t].Item1);
+                inside[t] = math.distance(XZ(trail[t].P), XZ(s.Home)) <= 140f && InTerritory(s, trail[t].P);
             // Spots outside the territory are kept, and inside it only those next to a spot outside
             // on the same walk.
             for (int t = 0; t < trail.Count; t++)
             {
-                float3 q = trail[t].Item1;
+                float3 q = trail[t].P;
                 if (math.distance(XZ(q), XZ(s.Home)) > 140f) continue;
                 // A spot inside the territory is kept only when a neighbour on the same walk lies
                 // outside it. This joins the outer net to the way in.
-                bool edge = (t > 0 && trail[t - 1].Item2 == trail[t].Item2 && !inside[t - 1])
-                    || (t + 1 < trail.Count && trail[t + 1].Item2 == trail[t].Item2 && !inside[t + 1]);
+                bool edge = (t > 0 && trail[t - 1].Seg == trail[t].Seg && !inside[t - 1])
+                    || (t + 1 < trail.Count && trail[t + 1].Seg == trail[t].Seg && !inside[t + 1]);
                 if (inside[t] && !edge) continue;
                 // nodeOf maps a trail index to a node index. Dropped spots have no entry, so links
                 // to them are skipped.
@@ -404,7 +404,7 @@ public partial class SiegeDirector
                                     // This is the flat distance from the spot to the wall
                                     // rectangle. For a rectangle (0,0)-(4,4) and a spot at (5,1),
                                     // the gap is (1,0), length 1, so within 2 m.
-                                    if (math.abs(r.Item3 - q.y) <= 3f && math.length(math.max(math.max(r.Item1 - q2, q2 - r.Item2), float2.zero)) <= 2f)
+                                    if (math.abs(r.floor - q.y) <= 3f && math.length(math.max(math.max(r.lo - q2, q2 - r.hi), float2.zero)) <= 2f)
                                     {
                                         nearWall[t] = true;
                                         break;
@@ -417,7 +417,7 @@ public partial class SiegeDirector
             for (int t = 1; t < trail.Count; t++)
             {
                 // Only neighbours on the same walk where both spots were kept.
-                if (trail[t].Item2 != trail[t - 1].Item2 || !nodeOf.TryGetValue(t, out int a) || !nodeOf.TryGetValue(t - 1, out int b)) continue;
+                if (trail[t].Seg != trail[t - 1].Seg || !nodeOf.TryGetValue(t, out int a) || !nodeOf.TryGetValue(t - 1, out int b)) continue;
                 // Steps longer than 8 m, or more than 2.5 m in height, are not linked.
                 if (math.distance(XZ(g.N[a]), XZ(g.N[b])) > 8f || math.abs(g.N[a].y - g.N[b].y) > 2.5f) continue;
                 if (CrossesWall(a, b)) cut++;

@@ -182,7 +182,7 @@ public partial class SiegeDirector
     // is still actually aggroed on that target.
     bool GoodFight(Entity e, long k, Entity target, float dist, bool stalled, float stillSince, float idle)
     {
-        if (_giveUp.TryGetValue(k, out var given) && given.Item1 == target && Now < given.Item2) return false;
+        if (_giveUp.TryGetValue(k, out var given) && given.e == target && Now < given.at) return false;
         // Giving up needs all of these: stalled, more than 4 m off, and still for idle + 3 s. With
         // idle 5 that is 8 s.
         if (!stalled || dist <= 4f || Now - stillSince < idle + 3f) return true;

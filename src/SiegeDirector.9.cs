@@ -152,7 +152,7 @@ namespace CastleSieges
                     if (_engaged.Contains(k) || !_stuck.TryGetValue(k, out var st)) continue;
                     // A raider must have been stuck for IdleChargeSeconds, plus 10 more if it
                     // already has a door; with 15 that means 25.
-                    if (Now - st.Item2 < idle + (_unitDoor.ContainsKey(k) ? 10f : 0f)) continue;
+                    if (Now - st.t < idle + (_unitDoor.ContainsKey(k) ? 10f : 0f)) continue;
                     float3 t = Pos(m);
                     // Only raiders within 30 of home, within 4 in height, and not already within
                     // reach of the heart are counted.
@@ -273,7 +273,7 @@ namespace CastleSieges
                 var all = new List<(Entity piece, float3 pos, float radius)>();
                 var seen = new HashSet<Entity>();
                 foreach (Entity m in PiecesOf(s.Heart))
-                    if (Ecs.EM.Exists(m) && seen.Add(m)) all.Add((m, PiecePos(m), Math.Max(0.5f, Geom(m).Item2)));
+                    if (Ecs.EM.Exists(m) && seen.Add(m)) all.Add((m, PiecePos(m), Math.Max(0.5f, Geom(m).half)));
                 float cut = CutOf(s);
                 var nearby = new[]
                 {
@@ -283,9 +283,9 @@ namespace CastleSieges
                 foreach (var list in nearby)
                     foreach (var found in list)
                     {
-                        Entity u = found.Item1;
+                        Entity u = found.e;
                         if (OwnerOf(u) == s.Heart && !IsWall(u) && !IsDoor(u) && HasHealth(u) && seen.Add(u))
-                            all.Add((u, PiecePos(u), Math.Max(0.5f, Geom(u).Item2)));
+                            all.Add((u, PiecePos(u), Math.Max(0.5f, Geom(u).half)));
                     }
                 bool[] isDoor = new bool[all.Count];
                 var doors = new List<(float3 pos, (float2, float2, float) rect)>();
@@ -307,7 +307,7 @@ namespace CastleSieges
                             // the door, its rectangle grown by 0.5 holds the door centre, or the
                             // two rectangles overlap.
                             if (math.distance(XZ(d.pos), XZ(entry.pos)) < 1.8f
-                                || math.all(XZ(d.pos) >= rect.Item1 - 0.5f & XZ(d.pos) <= rect.Item2 + 0.5f)
+                                || math.all(XZ(d.pos) >= rect.min - 0.5f & XZ(d.pos) <= rect.max + 0.5f)
                                 || Overlap(rect, d.rect))
                             {
                                 frame = true;
