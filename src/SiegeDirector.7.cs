@@ -225,7 +225,7 @@ namespace CastleSieges
             ScanBlockers(s);
             // Farthest doors first (or any blocker when there is no door).
             var doors = s.Blockers.Where(b => IsDoor(b)).ToList();
-            var candidates  = doors.Count > 0 ? doors : s.Blockers;
+            var candidates = doors.Count > 0 ? doors : s.Blockers;
             // With no blockers at all, a random direction is tried. RingPoint is used when no
             // territory edge is found that way.
             if (candidates.Count == 0)
